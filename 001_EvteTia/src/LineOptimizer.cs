@@ -1,0 +1,126 @@
+using MyGeometry;
+using System;
+using System.Collections.Generic;
+
+namespace EvteTia
+{
+    /// <summary>
+    /// Fits a line ax+by+c=0 to points by Levenberg-Marquardt, using the algebraic residual
+    /// ax+by+c.
+    /// </summary>
+    public class LineOptimizer
+    {
+        double[] initialx = null;
+        List<Vector2d> points = null;
+
+        int multivariate = 1;
+
+        public void Init(List<Vector2d> points, double[] init_x)
+        {
+            int multivariates = points.Count;
+            this.initialx = init_x;
+            this.points = points;
+            this.multivariate = multivariates;
+        }
+
+        public double[] Optimize()
+        {
+            double[] x = initialx;
+
+            double epsf = 0.0000000001;
+            double epsx = 0;
+            double stpmax = 0;
+
+            int maxits = 100;
+
+            alglib.minlmstate state;
+            alglib.minlmcreatevj(multivariate, x, out state);
+            alglib.minlmsetcond(state, epsf, epsx, stpmax, maxits);
+
+            // The residual is linear and unscaled, so a=b=c=0 gives zero error. The result depends
+            // on the starting point and is not normalised.
+            alglib.minlmoptimize(state, function, jacobi, null, null);
+            alglib.minlmreport rep;
+            alglib.minlmresults(state, out x, out rep);
+
+            return x;
+        }
+
+        /// <summary>
+        /// Averages the true perpendicular distance. An empty point list divides by zero, and a=b=0
+        /// gives NaN.
+        /// </summary>
+        public double GetFittingError(double[] x)     // x - solution, average error per point
+        {
+            double fitting_error = 0;
+            foreach (Vector2d p in points)
+            {
+                double[] coef = new double[3];
+                coef[0] = x[0];//a
+                coef[1] = x[1];//b
+                coef[2] = x[2];//c
+                //distance = |ax+by+c|/sqrt(a*a+b*b)
+                double dist = Math.Abs(coef[0] * p.x + coef[1] * p.y + coef[2]);
+                dist /= Math.Sqrt(coef[0] * coef[0] + coef[1] * coef[1]);
+                fitting_error += dist;
+            }
+            return fitting_error / points.Count;
+        }
+
+        #region alglib functions of LM
+        // caller function
+        //      func[i] = f_i
+        void function(double[] x, double[] func, object obj)
+        {
+            /*
+            * this callback calculates f_i(x_0,x_1,...)
+            */
+
+            int cur = 0;
+            foreach(Vector2d p in points)
+            {
+                double[] param = new double[3];
+                param[0] = x[0];
+                param[1] = x[1];
+                param[2] = x[2];
+
+                double val = param[0] * p.x + param[1] * p.y + param[2];
+                func[cur] = val;
+                cur ++;
+            }
+        }
+
+        void jacobi(double[] x, double[] func, double[,] jacoi, object obj)
+        {
+            int cur = 0;
+            foreach(Vector2d p in points)
+            {
+                double[] param = new double[3];
+                param[0] = x[0];
+                param[1] = x[1];
+                param[2] = x[2];
+
+                double val = param[0] * p.x + param[1] * p.y + param[2];
+                func[cur] = val;
+
+                // The residual is linear in (a, b, c), so every Jacobian row is simply (x, y, 1).
+                jacoi[cur, 0] = p.x;
+                jacoi[cur, 1] = p.y;
+                jacoi[cur,2] = 1;
+                cur ++;
+            }
+        }
+        #endregion
+
+        private void OutputEnergy(double[] x, string prefix_text)
+        {
+            Console.Write("x = [");
+            for (int i = 0; i < x.Length; i++)
+                Console.Write(x[i].ToString("f3") + ",");
+            Console.WriteLine("]");
+
+            double eng = GetFittingError(x);
+            Console.WriteLine(prefix_text + " energy = " + eng);
+        }
+    }
+}

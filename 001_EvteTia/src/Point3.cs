@@ -1,0 +1,62 @@
+namespace EvteTia
+{
+
+    /// <summary>
+    /// A 3D point with a working position pos and a reference position origin_pos used for
+    /// repeatable transforms.
+    /// </summary>
+    public class Point3 : Editable
+    {
+        public MyGeometry.Vector3d pos;
+        public MyGeometry.Vector3d origin_pos;
+
+        public Point3(double x, double y, double z)
+        {
+            pos = new MyGeometry.Vector3d(x, y, z);
+            origin_pos = new MyGeometry.Vector3d(x, y, z);
+        }
+
+        public Point3(MyGeometry.Vector3d p)
+        {
+            pos = p;
+            origin_pos = new MyGeometry.Vector3d(p);
+        }
+
+        public void Transform(MyGeometry.Matrix4d T)
+        {
+            MyGeometry.Vector3d p1 = (T * new MyGeometry.Vector4d(pos)).XYZ();
+            pos = p1;
+        }
+
+        /// <summary>
+        /// Overwrites pos from origin_pos, so the result does not depend on earlier transforms.
+        /// </summary>
+        public void Transform_from_origin(MyGeometry.Matrix4d T)
+        {
+            MyGeometry.Vector3d p1 = (T * new MyGeometry.Vector4d(origin_pos)).XYZ();
+            pos = p1;
+        }
+
+        /// <summary>
+        /// Stores T applied to pos as the new origin_pos and leaves pos unchanged.
+        /// </summary>
+        public void Transform_to_origin(MyGeometry.Matrix4d T)
+        {
+            MyGeometry.Vector3d p1 = (T * new MyGeometry.Vector4d(pos)).XYZ();
+            origin_pos = p1;
+        }
+
+        public MyGeometry.Vector3d CalTransform(MyGeometry.Matrix4d T)
+        {
+            MyGeometry.Vector3d p1 = (T * new MyGeometry.Vector4d(pos)).XYZ();
+            return p1;
+        }
+
+        public object Clone()
+        {
+            Point3 p = new Point3(this.pos);
+            return p;
+        }
+    }
+
+}
