@@ -1,5 +1,4 @@
 using Tao.OpenGl;
-using Tao.FreeGlut;
 
 using MyGeometry;
 

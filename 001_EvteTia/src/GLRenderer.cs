@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Tao.OpenGl;
-using Tao.Platform.Windows;
 using MyGeometry;
 using System.Drawing;
 using System.Windows.Forms;

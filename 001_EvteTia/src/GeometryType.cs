@@ -8,7 +8,14 @@ namespace EvteTia
         Contact,
         Support,
         Attach,
-        None
+        None,
+        Static,
+        Attachable,
+        FixedHingle,
+        Constant,
+        Slideable,
+        HO_InnerOuter,
+        HI_Declined
     }
 
     public enum LayerOperation

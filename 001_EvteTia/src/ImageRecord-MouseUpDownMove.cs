@@ -228,14 +228,14 @@ namespace EvteTia
             // 150 for a 60-wide range. Opacity is restored and the geometry hidden.
             if (totoal_angle > total_ration*2.5)//rotate complete
             {                
-                this.SketchView.Opacity = 1.0f;
+                SketchView.Opacity = 1.0f;
                 this.ShowGeometry = false;
                 return;
             }
             // The sketch fades by 0.05 per tick, so it is gone after about 20 ticks; after that
             // the geometry is shown.
-            if (this.SketchView.Opacity > 0)
-                this.SketchView.Opacity -= 0.05f;                                   
+            if (SketchView.Opacity > 0)
+                SketchView.Opacity -= 0.05f;                                   
             else
                 this.ShowGeometry = true;
             if (this.ShowOcclusion)//show the occluded points 
@@ -945,7 +945,7 @@ namespace EvteTia
             List<Vector3d> vs = new List<Vector3d>();
             foreach (MeshSketchObject s in this.selectedSketchObjects)
             {
-                List<Vector3d> sv = s.hostPlane.points.ConvertAll<Vector3d>(new Converter<Point3, Vector3d>(delegate(Point3 p3) {return p3.pos; }));
+                List<Vector3d> sv = new List<Vector3d>(Array.ConvertAll<Point3, Vector3d>(s.hostPlane.points, new Converter<Point3, Vector3d>(delegate(Point3 p3) {return p3.pos; })));
                 vs.AddRange(sv);
             }
             Cuboid c = Utils.FindBoundingBox(vs);

@@ -15,26 +15,6 @@ namespace EvteTia
 {
     public partial class ImageRecord : IDisposable
     {
-        public Image<Bgr, byte> Canvas;
-
-        public RelationGraph relationGraph;
-
-        private PaintStroke currPaintStroke;
-        public Cuboid RoomBox;
-        public Cuboid viewRoomBox;
-
-
-        public VPCamera Camera;
-        private SketchView parentView; //pointer to a containing SketchView
-        private float drawingRadius;
-        private List<SketchContact> sketchContacts;
-        public List<ElementalGeometry> geometryObjects;
-        private List<SketchHinge> sketchHingleRelations; // assume they are between two planar objects for now
-        private List<SketchParallelRelation> parallelRelations; // for now we assume one mesh sketch can only belong to one group
-        private List<StrokePoint> allFixedPoint;
-        public List<MeshSketchObject> meshSketchObjects;
-        private Vector3d currTransCenter; // the reference point about which scale operation is performed.
-        private double strokeLengthLimit; // limit the length of each stroke to the maximal length of the view room box
 
         private void DrawPaintStrokes()
         {

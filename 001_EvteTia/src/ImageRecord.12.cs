@@ -8,8 +8,6 @@ using System.IO;
 using MyGeometry;
 using Emgu.CV;
 
-using Accord.Statistics.Distributions.Multivariate;
-using Accord.Math;
 
 namespace EvteTia
 {

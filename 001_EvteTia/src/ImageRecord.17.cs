@@ -1,26 +1,15 @@
 using System;
 using System.Collections.Generic;
-using Accord.Statistics;
-using Accord.Statistics.Testing;
-using Accord.Math;
-using ImagePlay;
-using Loyc;
-using Loyc.Collections;
-using Loyc.Syntax;
-using Loyc.Utilities;
-using Loyc.Syntax.Les;
 using MyGeometry;
 using System.Windows.Forms;
 using System.Drawing;
-using Tao.FreeGlut;
 using Tao.OpenGl;
-using Loyc.Math;
 
 namespace EvteTia
 {
     public partial class ImageRecord : IDisposable
     {
-        public enum SketchStyleMode { Original=0, PencilSketch=1 };
+        public enum SketchStyleMode { Original=0, PencilSketch=1, BasicSketch };
 
         /// <summary>
         /// Builds currTransformation in two rotations about fixed pivots: first the camera's view

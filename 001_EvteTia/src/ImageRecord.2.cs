@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MyGeometry;
-using Accord.Statistics.Analysis;
 using System.Drawing;
 
 namespace EvteTia

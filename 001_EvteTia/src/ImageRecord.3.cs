@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MyGeometry;
-using MyGeometry.MathUtilility;
-using MyGeometry.FittingTools;
 
 namespace EvteTia
 {

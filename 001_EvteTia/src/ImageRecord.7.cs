@@ -6,8 +6,6 @@ using Emgu.CV;
 using Emgu.CV.Structure;
 using Emgu.CV.UI;
 using MyGeometry;
-using MyVisualizer;
-using Tao.FreeGlut;
 
 namespace EvteTia
 {

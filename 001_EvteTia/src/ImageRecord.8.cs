@@ -10,7 +10,6 @@ using System.Drawing;
 
 using Tao.OpenGl;
 using Plane = EvteTia.Plane;
-using Line2d = MyGeometry.Line2d;
 using Utils = EvteTia.Utils;
 using V3 = MyGeometry.Vector3d;
 using V2 = MyGeometry.Vector2d;

@@ -9,8 +9,6 @@ using MyGeometry;
 
 using System.Collections.Generic;
 using System.Windows;
-using Emgu.CV.CvEnum;
-using Accord.Statistics.Distributions.Univariate;
 
 namespace EvteTia
 {
@@ -350,7 +348,7 @@ namespace EvteTia
                     {
                         Gl.glColor4ub(strokePoint.color.R, strokePoint.color.G, strokePoint.color.B,
                             strokePoint.opacity);
-                        UV_texture uv = strokePoint.texQuad;
+                        Quad3D uv = strokePoint.texQuad;
                         Point3[] ps = uv.points;
                         // The texture corners (0,0), (0,1), (1,1), (1,0) are mapped to texQuad
                         // points 0 to 3 in order, so the four points must be stored in this

@@ -5,7 +5,6 @@ using Emgu.CV.Structure;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Xml.Serialization;
-using MyCode;
 using System.Linq;
 using System;
 

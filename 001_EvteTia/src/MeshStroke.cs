@@ -287,7 +287,7 @@ namespace EvteTia
         /// rebuilds only the 2D vertices. tag 3 rebuilds only the 3D vertices. Any other tag
         /// rebuilds both. The list that is not rebuilt is left as it was.
         /// </summary>
-        public void ChangeStrokeStyle(int tag)
+        public void ChangeStrokeStyle(int tag = 0)
         {
             int n = this.strokePoints.Count;
             float numOfVertices = n;

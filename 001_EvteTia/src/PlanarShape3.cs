@@ -44,7 +44,7 @@ namespace EvteTia
 
         }
 
-        public PlanarShape3(Point3[] points3)
+        public PlanarShape3(params Point3[] points3)
         {
             this.points = points3;
             this.ComputeCenter();

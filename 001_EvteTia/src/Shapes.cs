@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using System.Drawing;
 using System.Collections.Generic;
 using Tao.OpenGl;
-using Tao.Platform.Windows;
 using Emgu.CV;
 using Emgu.CV.UI;
 using MyGeometry;

@@ -1,5 +1,4 @@
 using Tao.OpenGl;
-using Tao.FreeGlut;
 using System.Drawing.Imaging;
 using System.Windows.Forms;
 

@@ -1,0 +1,1 @@
+namespace MyGeometry { public struct Vector2d { public double x, y; } }
