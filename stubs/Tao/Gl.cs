@@ -1,0 +1,156 @@
+// Stand-in for Tao.OpenGl: Gl and Glu as DllImport onto Debian's Mesa (libGL.so.1, libGLU.so.1).
+using System.Runtime.InteropServices;
+
+namespace Tao.OpenGl
+{
+    public static class Gl
+    {
+        const string L = "libGL.so.1";
+
+        public const int GL_ADD = 0x0104;
+        public const int GL_AMBIENT = 0x1200;
+        public const int GL_BGR = 0x80E0;
+        public const int GL_BLEND = 0x0BE2;
+        public const int GL_COLOR_BUFFER_BIT = 0x4000;
+        public const int GL_COLOR_MATERIAL = 0x0B57;
+        public const int GL_CULL_FACE = 0x0B44;
+        public const int GL_DECAL = 0x2101;
+        public const int GL_DEPTH_BUFFER_BIT = 0x0100;
+        public const int GL_DEPTH_TEST = 0x0B71;
+        public const int GL_DIFFUSE = 0x1201;
+        public const int GL_DITHER = 0x0BD0;
+        public const int GL_DONT_CARE = 0x1100;
+        public const int GL_FALSE = 0x0000;
+        public const int GL_FILL = 0x1B02;
+        public const int GL_FOG_COLOR = 0x0B66;
+        public const int GL_FOG_DENSITY = 0x0B62;
+        public const int GL_FOG_END = 0x0B64;
+        public const int GL_FOG_HINT = 0x0C54;
+        public const int GL_FOG_MODE = 0x0B65;
+        public const int GL_FOG_START = 0x0B63;
+        public const int GL_FRONT = 0x0404;
+        public const int GL_FRONT_AND_BACK = 0x0408;
+        public const int GL_LEQUAL = 0x0203;
+        public const int GL_LESS = 0x0201;
+        public const int GL_LIGHT0 = 0x4000;
+        public const int GL_LIGHT1 = 0x4001;
+        public const int GL_LIGHT2 = 0x4002;
+        public const int GL_LIGHT3 = 0x4003;
+        public const int GL_LIGHTING = 0x0B50;
+        public const int GL_LINE = 0x1B01;
+        public const int GL_LINEAR = 0x2601;
+        public const int GL_LINES = 0x0001;
+        public const int GL_LINE_SMOOTH = 0x0B20;
+        public const int GL_LINE_SMOOTH_HINT = 0x0C52;
+        public const int GL_LUMINANCE = 0x1909;
+        public const int GL_MODELVIEW = 0x1700;
+        public const int GL_MODELVIEW_MATRIX = 0x0BA6;
+        public const int GL_MODULATE = 0x2100;
+        public const int GL_MULTISAMPLE = 0x809D;
+        public const int GL_MULTISAMPLE_FILTER_HINT_NV = 0x8534;
+        public const int GL_NEAREST = 0x2600;
+        public const int GL_NICEST = 0x1102;
+        public const int GL_NORMALIZE = 0x0BA1;
+        public const int GL_ONE_MINUS_SRC_ALPHA = 0x0303;
+        public const int GL_PERSPECTIVE_CORRECTION_HINT = 0x0C50;
+        public const int GL_POINTS = 0x0000;
+        public const int GL_POINT_SMOOTH = 0x0B10;
+        public const int GL_POINT_SMOOTH_HINT = 0x0C51;
+        public const int GL_POLYGON = 0x0009;
+        public const int GL_POLYGON_OFFSET_FILL = 0x8037;
+        public const int GL_POLYGON_SMOOTH = 0x0B41;
+        public const int GL_POLYGON_SMOOTH_HINT = 0x0C53;
+        public const int GL_POSITION = 0x1203;
+        public const int GL_PROJECTION = 0x1701;
+        public const int GL_PROJECTION_MATRIX = 0x0BA7;
+        public const int GL_QUADS = 0x0007;
+        public const int GL_REPEAT = 0x2901;
+        public const int GL_RGB = 0x1907;
+        public const int GL_SAMPLES = 0x80A9;
+        public const int GL_SAMPLE_ALPHA_TO_ONE = 0x809F;
+        public const int GL_SAMPLE_BUFFERS = 0x80A8;
+        public const int GL_SHININESS = 0x1601;
+        public const int GL_SMOOTH = 0x1D01;
+        public const int GL_SPECULAR = 0x1202;
+        public const int GL_SRC_ALPHA = 0x0302;
+        public const int GL_SRC_ALPHA_SATURATE = 0x0308;
+        public const int GL_TEXTURE_2D = 0x0DE1;
+        public const int GL_TEXTURE_ENV = 0x2300;
+        public const int GL_TEXTURE_ENV_MODE = 0x2200;
+        public const int GL_TEXTURE_MAG_FILTER = 0x2800;
+        public const int GL_TEXTURE_MIN_FILTER = 0x2801;
+        public const int GL_TEXTURE_WRAP_S = 0x2802;
+        public const int GL_TEXTURE_WRAP_T = 0x2803;
+        public const int GL_TRIANGLES = 0x0004;
+        public const int GL_TRIANGLE_STRIP = 0x0005;
+        public const int GL_TRUE = 0x0001;
+        public const int GL_UNPACK_ALIGNMENT = 0x0CF5;
+        public const int GL_UNSIGNED_BYTE = 0x1401;
+        public const int GL_VIEWPORT = 0x0BA2;
+
+        [DllImport(L)] public static extern void glBegin(int mode);
+        [DllImport(L)] public static extern void glBindTexture(int target, uint texture);
+        [DllImport(L)] public static extern void glBlendEquation(int mode);
+        [DllImport(L)] public static extern void glBlendFunc(int sfactor, int dfactor);
+        [DllImport(L)] public static extern void glClear(int mask);
+        [DllImport(L)] public static extern void glClearColor(float red, float green, float blue, float alpha);
+        [DllImport(L)] public static extern void glClearDepth(double depth);
+        [DllImport(L)] public static extern void glColor3b(sbyte red, sbyte green, sbyte blue);
+        [DllImport(L)] public static extern void glColor3ub(byte red, byte green, byte blue);
+        [DllImport(L)] public static extern void glColor4f(float red, float green, float blue, float alpha);
+        [DllImport(L)] public static extern void glColor4ub(byte red, byte green, byte blue, byte alpha);
+        [DllImport(L)] public static extern void glDeleteTextures(int n, uint[] textures);
+        [DllImport(L)] public static extern void glDepthFunc(int func);
+        [DllImport(L)] public static extern void glDepthMask(int flag);
+        [DllImport(L)] public static extern void glDisable(int cap);
+        [DllImport(L)] public static extern void glEnable(int cap);
+        [DllImport(L)] public static extern void glEnd();
+        [DllImport(L)] public static extern void glFinish();
+        [DllImport(L)] public static extern void glFlush();
+        [DllImport(L)] public static extern void glFogf(int pname, float param);
+        [DllImport(L)] public static extern void glFogfv(int pname, float[] parameters);
+        [DllImport(L)] public static extern void glFogi(int pname, int param);
+        [DllImport(L)] public static extern void glGenTextures(int n, uint[] textures);
+        [DllImport(L)] public static extern void glGetDoublev(int pname, double[] parameters);
+        [DllImport(L)] public static extern void glGetIntegerv(int pname, out int parameter);
+        [DllImport(L)] public static extern void glGetIntegerv(int pname, int[] parameters);
+        [DllImport(L)] public static extern void glHint(int target, int mode);
+        [DllImport(L)] public static extern void glLightfv(int light, int pname, float[] parameters);
+        [DllImport(L)] public static extern void glLineWidth(float width);
+        [DllImport(L)] public static extern void glLoadIdentity();
+        [DllImport(L)] public static extern void glLoadMatrixd(double[] m);
+        [DllImport(L)] public static extern void glMaterialfv(int face, int pname, float[] parameters);
+        [DllImport(L)] public static extern void glMatrixMode(int mode);
+        [DllImport(L)] public static extern void glMultMatrixd(double[] m);
+        [DllImport(L)] public static extern void glNormal3d(double nx, double ny, double nz);
+        [DllImport(L)] public static extern void glNormal3dv(double[] v);
+        [DllImport(L)] public static extern void glPixelStorei(int pname, int param);
+        [DllImport(L)] public static extern void glPointSize(float size);
+        [DllImport(L)] public static extern void glPolygonMode(int face, int mode);
+        [DllImport(L)] public static extern void glPolygonOffset(float factor, float units);
+        [DllImport(L)] public static extern void glPopAttrib();
+        [DllImport(L)] public static extern void glPopMatrix();
+        [DllImport(L)] public static extern void glPushAttrib(int mask);
+        [DllImport(L)] public static extern void glPushMatrix();
+        [DllImport(L)] public static extern void glReadPixels(int x, int y, int width, int height, int format, int type, byte[] pixels);
+        [DllImport(L)] public static extern void glRectd(double x1, double y1, double x2, double y2);
+        [DllImport(L)] public static extern void glScaled(double x, double y, double z);
+        [DllImport(L)] public static extern void glShadeModel(int mode);
+        [DllImport(L)] public static extern void glTexCoord2d(double s, double t);
+        [DllImport(L)] public static extern void glTexCoord2f(float s, float t);
+        [DllImport(L)] public static extern void glTexEnvf(int target, int pname, float param);
+        [DllImport(L)] public static extern void glTexEnvi(int target, int pname, int param);
+        [DllImport(L)] public static extern void glTexImage2D(int target, int level, int internalformat, int width, int height, int border, int format, int type, byte[] pixels);
+        [DllImport(L)] public static extern void glTexParameteri(int target, int pname, int param);
+        [DllImport(L)] public static extern void glTranslated(double x, double y, double z);
+        [DllImport(L)] public static extern void glVertex2d(double x, double y);
+        [DllImport(L)] public static extern void glVertex2f(float x, float y);
+        [DllImport(L)] public static extern void glVertex3d(double x, double y, double z);
+        [DllImport(L)] public static extern void glViewport(int x, int y, int width, int height);
+    }
+
+    public static class Glu
+    {
+        [DllImport("libGLU.so.1")] public static extern void gluOrtho2D(double left, double right, double bottom, double top);
+    }
+}
