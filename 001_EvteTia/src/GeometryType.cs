@@ -8,14 +8,7 @@ namespace EvteTia
         Contact,
         Support,
         Attach,
-        None,
-        Static,
-        Attachable,
-        FixedHingle,
-        Constant,
-        Slideable,
-        HO_InnerOuter,
-        HI_Declined
+        None
     }
 
     public enum LayerOperation
@@ -31,7 +24,14 @@ namespace EvteTia
         Sliding,
         Rotatable,
         NonAxisAligned,
-        None
+        None,
+        Static,
+        Attachable,
+        FixedHingle,
+        Constant,
+        Slideable,
+        HO_InnerOuter,
+        HI_Declined
     }
 
 }
