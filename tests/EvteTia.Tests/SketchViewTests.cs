@@ -1,0 +1,335 @@
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using EvteTia;
+using MyGeometry;
+using Xunit;
+using Mode = EvteTia.SketchView.EnumOperationMode;
+
+// The jobs of the main window, each driven through the view's own mouse and key handlers.
+[Collection("GL")]
+public class SketchViewTests
+{
+    static Vector3d P3(ImageRecord r, int sketch = 0)
+    {
+        return r.meshSketchObjects[sketch].strokes[0].strokePoints[0].pos3;
+    }
+
+    // Two separate sketches meeting at (100, 200): a vertical stroke and a floor stroke towards the right vanishing point.
+    static void TwoSketches(TestScene s)
+    {
+        s.record.EnableAutoGrouping = false;
+        s.view.Drag(100, 120, 100, 200);
+        s.view.Drag(100, 200, 160, 160);
+    }
+
+    // Plane optimisation on entering the view tool gives each sketch a host plane and canvas.
+    static void Lift(TestScene s)
+    {
+        s.view.SetMode(Mode.Viewing);
+        Assert.All(s.record.meshSketchObjects, o => Assert.NotNull(o.hostPlane));
+    }
+
+    [Fact]
+    public void OpeningAPhotoShowsItAndMakesItsRecord()
+    {
+        using (TestScene s = new TestScene())
+        {
+            ImageRecord r = s.record;
+            Assert.Equal(new Size(320, 240), r.Canvas.Size);
+            Assert.Empty(r.SketchPoints);
+            Assert.Same(s.form.candViews, r.candviews);
+            Assert.All(r.candviews, c => Assert.Same(r.Camera, c.camera));
+            Assert.Equal(Path.Combine(s.dir, "room_0.skt"), r.sketch3DnameAuto);
+            Assert.Equal(Color.Beige.ToArgb(), s.Pixel(10, 10).ToArgb());
+            Assert.Equal(Color.SaddleBrown.ToArgb(), s.Pixel(10, 230).ToArgb());
+            Assert.Equal(Color.White.ToArgb(), s.Pixel(330, 10).ToArgb());
+            s.view.Key(Keys.X);
+            Assert.False(r.ShowRoomBox);
+        }
+    }
+
+    [Fact]
+    public void CalibratingMovesTheCalibratorsAndRebuildsTheRoom()
+    {
+        using (TestScene s = new TestScene())
+        {
+            ImageRecord r = s.record;
+            Cuboid room = r.RoomBox;
+            double[] modelView = (double[])r.Camera.glmodelViewMatrix.Clone();
+            s.view.Key(Keys.C);
+            Assert.True(r.ShowCalibratingStruct);
+            Assert.Equal(Mode.Calibrating, s.view.CurrentMode);
+            Vector2d end = r.Camera.xycalibrators[0].u.pos, vx = r.Camera.vx;
+            s.view.Drag(end.x, end.y, end.x - 20, end.y + 10);
+            Assert.Equal(end.x - 20, r.Camera.xycalibrators[0].u.pos.x, 6);
+            Assert.NotEqual(vx.y, r.Camera.vx.y);
+            Vector2d corner = r.Camera.adjustablePoints[0].pos;
+            s.view.Drag(MouseButtons.Right, corner.x, corner.y, corner.x, corner.y + 8);
+            Assert.NotEqual(corner.y, r.Camera.adjustablePoints[0].pos.y);
+            s.view.Key(Keys.C);
+            Assert.False(r.ShowCalibratingStruct);
+            Assert.True(r.Camera.calibrated);
+            Assert.NotSame(room, r.RoomBox);
+            Assert.NotNull(r.groundPlane);
+            Assert.NotEqual(modelView, r.Camera.glmodelViewMatrix);
+        }
+    }
+
+    [Fact]
+    public void AStrokeBecomesASketchObjectAndTwoAreSavedBesideThePhoto()
+    {
+        using (TestScene s = new TestScene())
+        {
+            ImageRecord r = s.record;
+            s.view.Drag(100, 120, 100, 200);
+            Assert.Single(r.meshSketchObjects);
+            Assert.Single(r.meshSketchObjects[0].strokes);
+            s.view.Drag(200, 150, 205, 152);
+            Assert.Single(r.meshSketchObjects);
+            r.EnableAutoGrouping = false;
+            s.view.Drag(250, 100, 250, 180);
+            Assert.Equal(2, r.meshSketchObjects.Count);
+            Assert.True(File.Exists(Path.Combine(s.dir, "room_0.skt2D")));
+        }
+    }
+
+    [Fact]
+    public void ViewingRotatesTheScene()
+    {
+        using (TestScene s = new TestScene())
+        {
+            TwoSketches(s);
+            Lift(s);
+            Vector3d corner = s.record.viewRoomBox.points[1].pos;
+            s.view.Drag(300, 300, 340, 310);
+            Assert.NotEqual(corner, s.record.viewRoomBox.points[1].pos);
+        }
+    }
+
+    [Fact]
+    public void ARectangleInCandidateModeSelectsAndSamplesPlanes()
+    {
+        using (TestScene s = new TestScene())
+        {
+            TwoSketches(s);
+            s.view.SetMode(Mode.ViewCandidatePlanes);
+            s.view.Drag(80, 110, 120, 170);
+            MeshSketchObject o = Assert.Single(s.record.selectedSketchObjects);
+            Assert.Same(s.record.meshSketchObjects[0], o);
+            Assert.NotEmpty(o.candidatePlanes);
+        }
+    }
+
+    [Fact]
+    public void ErasingTrimsWithTheLeftButtonAndDeletesWithTheRight()
+    {
+        using (TestScene s = new TestScene())
+        {
+            ImageRecord r = s.record;
+            TwoSketches(s);
+            s.view.SetMode(Mode.Erasing);
+            int points = r.meshSketchObjects[0].strokes.Sum(k => k.strokePoints.Count);
+            s.view.Drag(90, 160, 110, 160);
+            Assert.True(r.meshSketchObjects[0].strokes.Sum(k => k.strokePoints.Count) < points);
+            s.view.Drag(MouseButtons.Right, 130, 170, 130, 195);
+            Assert.Single(r.meshSketchObjects);
+        }
+    }
+
+    [Fact]
+    public void PaintingOnASelectedCanvasAddsPaintPoints()
+    {
+        using (TestScene s = new TestScene())
+        {
+            TwoSketches(s);
+            Lift(s);
+            s.view.SetMode(Mode.SelectSketchObject);
+            s.view.Move(100, 150);
+            s.view.Click(100, 150);
+            s.view.SetMode(Mode.Painting);
+            s.view.Drag(95, 140, 105, 170);
+            Assert.NotEmpty(s.record.meshSketchObjects[0].hostPlane.paintStrokePoints);
+        }
+    }
+
+    [Fact]
+    public void ACuboidIsBuiltFromThreeGroundClicksAndALift()
+    {
+        using (TestScene s = new TestScene())
+        {
+            ImageRecord r = s.record;
+            int n = r.geometryObjects.Count;
+            s.view.SetMode(Mode.CreateRefGeometry);
+            s.view.Click(140, 210);
+            s.view.Move(180, 215);
+            s.view.Click(180, 215);
+            s.view.Move(180, 230);
+            s.view.Click(180, 230);
+            s.view.Move(180, 200);
+            s.view.Click(180, 200);
+            Assert.Equal(n + 1, r.geometryObjects.Count);
+            Assert.IsType<Cuboid>(r.geometryObjects[n]);
+        }
+    }
+
+    [Fact]
+    public void TheReferencePlaneFollowsTheMouseUntilPinned()
+    {
+        using (TestScene s = new TestScene())
+        {
+            ImageRecord r = s.record;
+            s.view.SetMode(Mode.SelectReferencePlane);
+            s.view.Move(600, 400);
+            Assert.Null(r.groundPlane);
+            Vector2d c = r.Camera.Compute2D(r.geometryObjects[2].planarElements[0].center);
+            s.view.Move(c.x, c.y);
+            Assert.NotNull(r.groundPlane);
+            s.view.Click(c.x, c.y);
+            s.view.Move(600, 400);
+            Assert.NotNull(r.groundPlane);
+            s.view.Click(600, 400, MouseButtons.Right);
+            s.view.Move(600, 400);
+            Assert.Null(r.groundPlane);
+        }
+    }
+
+    [Fact]
+    public void DraggingAContactMovesIt()
+    {
+        using (TestScene s = new TestScene())
+        {
+            TwoSketches(s);
+            SketchContact c = Assert.Single(s.Field<List<SketchContact>>("sketchContacts"));
+            Vector2d p = c.pos2;
+            s.view.SetMode(Mode.EditConnectors);
+            s.view.Move(p.x, p.y);
+            s.view.Drag(p.x, p.y, p.x + 10, p.y - 5);
+            Assert.Equal(p.x + 10, c.pos2.x, 6);
+            Assert.Equal(p.y - 5, c.pos2.y, 6);
+        }
+    }
+
+    [Fact]
+    public void MovingAndRotatingShiftTheSelectedSketch()
+    {
+        using (TestScene s = new TestScene())
+        {
+            ImageRecord r = s.record;
+            TwoSketches(s);
+            Lift(s);
+            s.view.SetMode(Mode.SelectSketchObject);
+            s.view.Move(100, 150);
+            s.view.Click(100, 150);
+            Vector3d p = P3(r);
+            s.view.SetMode(Mode.MoveSketchObjects);
+            s.view.Drag(150, 150, 170, 150);
+            Assert.NotEqual(p, P3(r));
+            p = P3(r);
+            s.view.SetMode(Mode.RotateSketchObjects);
+            s.view.Drag(150, 220, 190, 225);
+            Assert.NotEqual(p, P3(r));
+        }
+    }
+
+    [Fact]
+    public void AHingeSketchTurnsAboutItsHingeAndTheWheelScalesIt()
+    {
+        using (TestScene s = new TestScene())
+        {
+            ImageRecord r = s.record;
+            TwoSketches(s);
+            s.view.SetMode(Mode.SelectSketchObject);
+            s.view.Move(100, 150);
+            s.view.Click(100, 150);
+            r.SetHingeSketch();
+            SketchContact c = s.Field<List<SketchContact>>("sketchContacts")[0];
+            s.view.SetMode(Mode.AssignHingeRelation);
+            s.view.Move(c.pos2.x, c.pos2.y);
+            s.view.Drag(c.pos2.x, c.pos2.y, c.pos2.x + 60, c.pos2.y + 12);
+            Lift(s);
+            s.view.SetMode(Mode.SelectSketchObject);
+            s.view.Move(100, 150);
+            s.view.Click(100, 150);
+            s.view.SetMode(Mode.EditHingeSketch);
+            Vector3d p = P3(r);
+            s.view.Drag(100, 130, 120, 135);
+            Assert.NotEqual(p, P3(r));
+            Point3[] host = r.meshSketchObjects[0].hostPlane.points;
+            double size = (host[0].pos - host[2].pos).Length();
+            s.view.Wheel(120);
+            Assert.Equal(size * 1.1, (host[0].pos - host[2].pos).Length(), 6);
+        }
+    }
+
+    [Fact]
+    public void DraggingFromAContactAssignsAHinge()
+    {
+        using (TestScene s = new TestScene())
+        {
+            TwoSketches(s);
+            SketchContact c = s.Field<List<SketchContact>>("sketchContacts")[0];
+            s.view.SetMode(Mode.AssignHingeRelation);
+            s.view.Move(c.pos2.x, c.pos2.y);
+            s.view.Drag(c.pos2.x, c.pos2.y, c.pos2.x + 60, c.pos2.y + 12);
+            SketchHinge h = Assert.Single(s.Field<List<SketchHinge>>("sketchHingleRelations"));
+            Assert.Equal(SketchHingleType.Rotatable, h.hingleType);
+            Assert.Equal(Mode.SelectSketchObject, s.view.CurrentMode);
+            s.view.SetMode(Mode.AssignNonAxisAlignedRefLine);
+            s.view.Move(c.pos2.x, c.pos2.y);
+            s.view.Drag(c.pos2.x, c.pos2.y, c.pos2.x - 40, c.pos2.y);
+            Assert.Equal(SketchHingleType.NonAxisAligned, s.Field<List<SketchHinge>>("sketchHingleRelations")[1].hingleType);
+        }
+    }
+
+    [Fact]
+    public void ClickingAndBrushingSelectSketchesAndStrokes()
+    {
+        using (TestScene s = new TestScene())
+        {
+            ImageRecord r = s.record;
+            TwoSketches(s);
+            s.view.SetMode(Mode.SelectSketchObject);
+            s.view.Move(100, 150);
+            s.view.Click(100, 150);
+            Assert.Equal(new[] { r.meshSketchObjects[0] }, r.selectedSketchObjects);
+            s.view.Drag(130, 165, 135, 195);
+            Assert.Equal(2, r.selectedSketchObjects.Count);
+            s.view.SetMode(Mode.SelectStroke);
+            s.view.Drag(90, 150, 110, 150);
+            Assert.Equal(new[] { r.meshSketchObjects[0].strokes[0] }, r.selectedStrokes);
+        }
+    }
+
+    [Fact]
+    public void PolygonsCutOutOfThePhotoAndOntoACanvas()
+    {
+        using (TestScene s = new TestScene())
+        {
+            ImageRecord r = s.record;
+            TwoSketches(s);
+            s.view.SetMode(Mode.DrawPolygon);
+            s.view.Click(20, 20);
+            s.view.Click(80, 20);
+            s.view.Click(50, 60);
+            s.view.Click(50, 60, MouseButtons.Right);
+            Assert.Single(r.allPolygon2s_);
+            Lift(s);
+            s.view.SetMode(Mode.SpecifyDrawingCanvas);
+            s.view.Drag(80, 110, 120, 170);
+            Assert.Single(r.selectedSketchObjects);
+            Plane host = r.meshSketchObjects[0].hostPlane;
+            s.view.SetMode(Mode.SelectPolygonVertex);
+            s.view.Click(90, 120);
+            s.view.Click(110, 120);
+            s.view.Click(110, 200);
+            s.view.Click(90, 200);
+            s.view.Click(90, 200, MouseButtons.Right);
+            Assert.Equal(4, host.drawingCanvas.points.Length);
+            Assert.True(host.drawingCanvas.clipped);
+            Assert.NotNull(r.meshSketchObjects[0].strokeOffsetPolygon);
+        }
+    }
+}
