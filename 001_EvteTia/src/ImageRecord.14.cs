@@ -575,7 +575,8 @@ namespace EvteTia
             List<Vector3d> pts = new List<Vector3d>();
             foreach (MeshSketchObject sketch in copiedObjects)
             {
-                foreach (Point3 pt in sketch.hostGeometry.points)
+                // Nothing assigns hostGeometry, so a sketch without one is measured by its host plane.
+                foreach (Point3 pt in (sketch.hostGeometry != null ? sketch.hostGeometry.points : sketch.hostPlane.points))
                 {
                     pts.Add(pt.pos);
                 }
@@ -613,7 +614,8 @@ namespace EvteTia
                 sketch.Transform(resT);
                 // Host geometry is transformed separately here because it is added to
                 // geometryObjects on its own.
-                sketch.hostGeometry.Transform(resT);
+                if (sketch.hostGeometry != null)
+                    sketch.hostGeometry.Transform(resT);
 
             }
 
@@ -621,7 +623,8 @@ namespace EvteTia
             foreach (MeshSketchObject s in copiedObjects)
             {
                 meshSketchObjects.Add(s);
-                geometryObjects.Add(s.hostGeometry);
+                if (s.hostGeometry != null)
+                    geometryObjects.Add(s.hostGeometry);
             }
         }
 

@@ -138,9 +138,9 @@ namespace EvteTia
                 // This index is never used; both new strokes are added at the end of the list, not
                 // in the old stroke's place.
                 int index = currentSketchObject.strokes.IndexOf(currSelectedStroke);
+                currentSketchObject.AddStroke(newstroke1);
+                currentSketchObject.AddStroke(newstroke2);
                 DeleteMeshStroke(currSelectedStroke);
-                currentSketchObject.strokes.Add(newstroke1);
-                currentSketchObject.strokes.Add(newstroke2);
                 // Candidate planes are sampled again because the set of strokes changed.
                 SampleSketchCandidatePlanes(currentSketchObject);
                 currSelectedStroke = null;
@@ -496,6 +496,7 @@ namespace EvteTia
                 var cuboid = new Cuboid(cuboidpoints);
                 offsetSurfaces.Add(cuboid);
             }            
+            BindTextureToTriangleFace(CanvasTextureId);
         }
 
         /// <summary>
@@ -563,6 +564,7 @@ namespace EvteTia
             }
 
             }
+            BindTextureToTriangleFace(CanvasTextureId);
         }
 
         /// <summary>

@@ -876,6 +876,8 @@ namespace EvteTia
             {
                 camera.Compute2D(viewRoomBox);
                 viewRoomBox.corner = viewRoomBox.planarElements[0].points2[0];
+                // The stroke readers match strokes to these before any view change computes them.
+                viewRoomBox.GetVanishingPoints();
             }
             foreach (MeshSketchObject sketchObj in this.meshSketchObjects)
             {
@@ -961,10 +963,10 @@ namespace EvteTia
        private void UpdateCameraViewport()
         {
             Vector2d dist = RoomBox.corner.pos - RoomBox.corner.oldpos;
-            Camera.viewport[0] += (int)dist.x;
+            Camera.viewport[0] += (int)Math.Round(dist.x);
             // Viewport y is subtracted because image y grows downward while the viewport's grows
             // upward.
-            Camera.viewport[1] -= (int)dist.y;
+            Camera.viewport[1] -= (int)Math.Round(dist.y);
         }
         private void InitGeometryList()
         {

@@ -41,10 +41,8 @@ namespace EvteTia
                 {
                     if (sketchObejct.axisAlignedBoundRect.ContainsPoint(mousepos))
                     {
-                        // The view is given the previously selected record, before
-                        // currImageRecord_ is updated.
-                        parentView.CurrImageRecord = currImageRecord_;
                         currImageRecord_ = imgrecord;
+                        parentView.CurrImageRecord = currImageRecord_;
                         currSketchObject_ = sketchObejct;
                         selectedAnchor = imgrecord.RoomBox.corner;
                         notDone = false;
@@ -136,8 +134,8 @@ namespace EvteTia
                 {
                     if (plane.ContainsPoint(mousepos))
                     {
-                        parentView.CurrImageRecord = currImageRecord_;
                         currImageRecord_ = imgrecord;
+                        parentView.CurrImageRecord = currImageRecord_;
                         currPolygon = plane;
                         notDone = false;
                         break;
