@@ -38,9 +38,8 @@ namespace EvteTia
 
             // save geometry objects
             writer.WriteLine("geometry " + geometryObjects.Count);
-            // Only Cuboid and FoldingPlanar are written. Other geometry types are skipped, but
-            // they are still counted in the header above, so the reader would then expect more
-            // records than the file holds.
+            // Cuboid, FoldingPlanar and Prism (the cylinder and polygonal reference geometry)
+            // are written; any other type would be counted in the header above but not written.
             foreach (var geo in geometryObjects)
             {
                 if (geo is Cuboid)
@@ -51,9 +50,9 @@ namespace EvteTia
                     foreach (var p in geo.points) writer.WriteLine(p.pos.x + " " + p.pos.y + " " + p.pos.z);
                     continue;
                 }
-                if (geo is FoldingPlanar)
+                if (geo is FoldingPlanar || geo is Prism)
                 {
-                    writer.WriteLine("folding " +
+                    writer.WriteLine((geo is Prism ? "prism " : "folding ") +
                                      geo.categoryName_ + " " +
                                      geo.points.Length);
                     foreach (var p in geo.points) writer.WriteLine(p.pos.x + " " + p.pos.y + " " + p.pos.z);
@@ -170,6 +169,9 @@ namespace EvteTia
                                     break;
                                 case "folding":
                                     geo = new FoldingPlanar(vertices);
+                                    break;
+                                case "prism":
+                                    geo = new Prism(vertices);
                                     break;
                             }
                             geo.categoryName_ = items[1];

@@ -419,10 +419,10 @@ namespace EvteTia
                                     int conIdx1 = int.Parse(subDatas[5]);
 
                                     int hType = int.Parse(subDatas[6]);
-                                    // Type 1 maps to HO_InnerOuter and 0 to HI_Declined. Any other
-                                    // value gets the enum default.
-                                    SketchHingleType type = hType == 1 ? SketchHingleType.HO_InnerOuter :
-                                        (hType == 0 ? SketchHingleType.HI_Declined : default(SketchHingleType));
+                                    // Type 1 maps to Rotatable and 2 to Constant, as SaveSketchObjects
+                                    // writes them; 0 to HI_Declined.
+                                    SketchHingleType type = hType == 1 ? SketchHingleType.Rotatable :
+                                        (hType == 2 ? SketchHingleType.Constant : SketchHingleType.HI_Declined);
 
                                     SketchHinge hinge = new SketchHinge(sketchContacts[conIdx0],
                                         sketchContacts[conIdx1], type);

@@ -367,11 +367,9 @@ namespace EvteTia
                 // ones.
                 PlanarShape3 s = mso.hostPlane.drawingCanvas;
                 foreach (Point3 v in s.points) {
-                    // This negates y on the host canvas points themselves, not on a copy, so the
-                    // stored canvas stays flipped after the save. Only the host sheets get this
-                    // flip; the planar elements and stroke patches below are written unchanged.
-                    v.pos.y = -v.pos.y;
-                    sr.Write("v "); sr.Write(v.pos[0] + " "); sr.Write(v.pos[1] + " "); sr.WriteLine(v.pos[2] + " ");
+                    // Only the host sheets are written with y negated; the planar elements and
+                    // stroke patches below are written unchanged.
+                    sr.Write("v "); sr.Write(v.pos[0] + " "); sr.Write(-v.pos[1] + " "); sr.WriteLine(v.pos[2] + " ");
                 }
                 numFaces++;
                 numFaceVertices.Add(s.points.Length);

@@ -331,9 +331,7 @@ namespace EvteTia
 
             if (dif < conor)
             {
-              MyGeometry.Vector3d meshPlanePoint = new MyGeometry.Vector3d(this.mesh.VertexPos[this.mesh.FaceIndex[j]], 
-                                                                           this.mesh.VertexPos[this.mesh.FaceIndex[j + 1]],
-                                                                           this.mesh.VertexPos[this.mesh.FaceIndex[j + 2]]);
+              MyGeometry.Vector3d meshPlanePoint = new MyGeometry.Vector3d(this.mesh.VertexPos, 3 * this.mesh.FaceIndex[j]);
               // Entries are stored in pairs, normal first and then point, so entry 2k is a normal
               // and entry 2k+1 is its point.
               planes.Add(meshPlaneNormal);
@@ -1267,6 +1265,7 @@ namespace EvteTia
             if (IsAGoodCandidatePlane(sketch_object, plane))
             {
               Plane candidatePlane = new Plane(plane, sampleCenter, faceNormal);
+              candidatePlane.hostSketch = sketch_object;
 
               // Accepted planes are shrunk to 60 percent. Those whose normal has z below 0.1 are
               // extended to touch the ground.
