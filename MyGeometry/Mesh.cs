@@ -55,21 +55,24 @@ namespace MyGeometry
             return (Vertex(FaceIndex[3 * f + 1]) - a).Cross(Vertex(FaceIndex[3 * f + 2]) - a);
         }
 
-        static void Store(double[] arr, int i, Vector3d v)
+        static void Put(double[] arr, int i, Vector3d v)
         {
-            double len = v.Length();
-            if (len > 0)
-                v = v / len;
             arr[3 * i] = v.x;
             arr[3 * i + 1] = v.y;
             arr[3 * i + 2] = v.z;
+        }
+
+        static void PutUnit(double[] arr, int i, Vector3d v)
+        {
+            double len = v.Length();
+            Put(arr, i, len > 0 ? v / len : v);
         }
 
         public void ComputeFaceNormal()
         {
             FaceNormal = new double[FaceIndex.Length];
             for (int f = 0; f < FaceCount; f++)
-                Store(FaceNormal, f, FaceCross(f));
+                PutUnit(FaceNormal, f, FaceCross(f));
         }
 
         // Area-weighted mean of the normals of the faces around each vertex.
@@ -84,19 +87,14 @@ namespace MyGeometry
             }
             VertexNormal = new double[VertexPos.Length];
             for (int i = 0; i < sum.Length; i++)
-                Store(VertexNormal, i, sum[i]);
+                PutUnit(VertexNormal, i, sum[i]);
         }
 
         // Moves the vertices by T; the normals are recomputed to follow.
         public void Transform(Matrix4d T)
         {
             for (int i = 0; i < VertexCount; i++)
-            {
-                Vector3d p = (T * new Vector4d(Vertex(i))).XYZ();
-                VertexPos[3 * i] = p.x;
-                VertexPos[3 * i + 1] = p.y;
-                VertexPos[3 * i + 2] = p.z;
-            }
+                Put(VertexPos, i, (T * new Vector4d(Vertex(i))).XYZ());
             ComputeFaceNormal();
             ComputeVertexNormal();
         }

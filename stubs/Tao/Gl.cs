@@ -99,14 +99,11 @@ namespace Tao.OpenGl
         [DllImport(L)] public static extern void glColor3ub(byte red, byte green, byte blue);
         [DllImport(L)] public static extern void glColor4f(float red, float green, float blue, float alpha);
         [DllImport(L)] public static extern void glColor4ub(byte red, byte green, byte blue, byte alpha);
-        [DllImport(L)] public static extern void glDeleteTextures(int n, uint[] textures);
         [DllImport(L)] public static extern void glDepthFunc(int func);
         [DllImport(L)] public static extern void glDepthMask(int flag);
         [DllImport(L)] public static extern void glDisable(int cap);
         [DllImport(L)] public static extern void glEnable(int cap);
         [DllImport(L)] public static extern void glEnd();
-        [DllImport(L)] public static extern void glFinish();
-        [DllImport(L)] public static extern void glFlush();
         [DllImport(L)] public static extern void glFogf(int pname, float param);
         [DllImport(L)] public static extern void glFogfv(int pname, float[] parameters);
         [DllImport(L)] public static extern void glFogi(int pname, int param);
