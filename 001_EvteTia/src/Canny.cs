@@ -5,11 +5,9 @@ using Emgu.CV.Structure;
 
 namespace EvteTia
 {
-    /// <summary>
-    /// Canny edge detector. Arrays are indexed [x, y] (x = column). EdgeMap is 1 on one-pixel-wide
-    /// edges and 0 elsewhere, with the outer border always 0. Tangent is the edge direction in
-    /// degrees, folded into (-90, 90], for every pixel.
-    /// </summary>
+    // Canny edge detector. Arrays are indexed [x, y] (x = column). EdgeMap is 1 on one-pixel-wide
+    // edges and 0 elsewhere, with the outer border always 0. Tangent is the edge direction in
+    // degrees, folded into (-90, 90], for every pixel.
     public class Canny
     {
         public int[,] EdgeMap;

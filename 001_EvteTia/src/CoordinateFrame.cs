@@ -6,8 +6,9 @@ namespace EvteTia
     // coordinates are measured along the axes from o; the xy half-extents bound the shape.
     public class CoordinateFrame
     {
-        public Vector3d o, x, y, z;
+        public Vector3d x, y;
         public Matrix3d XYZFrame;
+        readonly Vector3d o, z;
         double xBound = double.MaxValue, yBound = double.MaxValue;
 
         public CoordinateFrame(Vector3d o, Vector3d x, Vector3d y, Vector3d z)

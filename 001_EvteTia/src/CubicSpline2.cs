@@ -4,11 +4,9 @@ using MyGeometry;
 
 namespace EvteTia
 {
-    /// <summary>
-    /// Natural cubic spline through the control points, parameterised by chord length. The
-    /// SamplePoints methods fill the sample, unit tangent and unit normal lists; samples are evenly
-    /// spaced in arc length and include both ends.
-    /// </summary>
+    // Natural cubic spline through the control points, parameterised by chord length. The
+    // SamplePoints methods fill the sample, unit tangent and unit normal lists; samples are evenly
+    // spaced in arc length and include both ends.
     public class CubicSpline2
     {
         public List<Vector2d> jointPoints_ = new List<Vector2d>();

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using MyGeometry;
 
@@ -6,10 +5,8 @@ namespace EvteTia
 {
     public static class Douglas
     {
-        /// <summary>
-        /// Douglas-Peucker reduction: keeps both end points and every point farther than tolerance
-        /// from the chord of the span it splits.
-        /// </summary>
+        // Douglas-Peucker reduction: keeps both end points and every point farther than tolerance
+        // from the chord of the span it splits.
         public static List<Vector2d> DouglasPeuckerReduction(List<Vector2d> points, double tolerance)
         {
             if (points == null || points.Count < 3)

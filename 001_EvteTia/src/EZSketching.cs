@@ -6,9 +6,7 @@ using MyGeometry;
 
 namespace EvteTia
 {
-    /// <summary>
-    /// Snaps stroke points (image pixel coordinates, x = column) onto edges of the canvas image.
-    /// </summary>
+    // Snaps stroke points (image pixel coordinates, x = column) onto edges of the canvas image.
     public class EZSketching
     {
         int[,] edges_;
@@ -18,10 +16,8 @@ namespace EvteTia
             edges_ = new Canny(image).EdgeMap;
         }
 
-        /// <summary>
-        /// Each point moves to the nearest edge pixel within threshold; points with no edge that
-        /// close stay where they are. Returns a new list of the same length.
-        /// </summary>
+        // Each point moves to the nearest edge pixel within threshold; points with no edge that
+        // close stay where they are. Returns a new list of the same length.
         public List<Vector2d> Refine(List<Vector2d> stroke, float threshold)
         {
             int w = edges_.GetLength(0), h = edges_.GetLength(1), r = (int)Math.Ceiling(threshold);

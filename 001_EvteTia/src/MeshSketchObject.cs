@@ -1,6 +1,6 @@
-using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using MyGeometry;
 using Tao.OpenGl;
 
@@ -56,7 +56,7 @@ namespace EvteTia
         {
         }
 
-        public MeshSketchObject(List<MeshSketchObject> sketches) : this(Flatten(sketches))
+        public MeshSketchObject(List<MeshSketchObject> sketches) : this(sketches.SelectMany(s => s.strokes).ToList())
         {
             foreach (MeshSketchObject s in sketches)
             {
@@ -67,36 +67,13 @@ namespace EvteTia
             }
         }
 
-        static List<MeshStroke> Flatten(List<MeshSketchObject> sketches)
-        {
-            List<MeshStroke> all = new List<MeshStroke>();
-            foreach (MeshSketchObject s in sketches)
-            {
-                all.AddRange(s.strokes);
-            }
-            return all;
-        }
-
         // Screen-space box around every stroke point, computed on each read.
         public Quad2D axisAlignedBoundRect
         {
             get
             {
-                Vector2d min = Vector2d.MaxValue, max = Vector2d.MinValue;
-                foreach (MeshStroke s in strokes)
-                {
-                    foreach (StrokePoint p in s.strokePoints)
-                    {
-                        min = Vector2d.Min(min, p.pos2);
-                        max = Vector2d.Max(max, p.pos2);
-                    }
-                }
-                if (min.x > max.x)
-                {
-                    min = max = new Vector2d();
-                }
-                return new Quad2D(new Point2(min), new Point2(new Vector2d(max.x, min.y)),
-                    new Point2(max), new Point2(new Vector2d(min.x, max.y)));
+                List<Vector2d> pts = strokes.SelectMany(s => s.Get2DPoints()).ToList();
+                return Utils.FindBoundingBox(pts.Count > 0 ? pts : new List<Vector2d> { new Vector2d() });
             }
         }
 
@@ -209,7 +186,7 @@ namespace EvteTia
         public void StoreTmpPosition3()
         {
             tmpStrokes = new List<MeshStroke>(strokes);
-            tmpPos3 = strokes.ConvertAll(s => s.strokePoints.ConvertAll(p => p.pos3).ToArray());
+            tmpPos3 = strokes.ConvertAll(s => s.Get3DPoints().ToArray());
             tmpMesh3 = strokes.ConvertAll(s => s.meshVertices3.ToArray());
             tmpLines3 = strokes.ConvertAll(s =>
             {
@@ -341,7 +318,7 @@ namespace EvteTia
                 return false;
             }
             PlanarShape3 canvas = other.hostPlane.drawingCanvas ?? other.hostPlane;
-            Vector3d n = canvas.normal, c = canvas.center;
+            Vector3d n = canvas.normal, c = canvas.center, hit;
             foreach (MeshStroke s in strokes)
             {
                 // A crossing is a change of side between successive points off the plane, so a
@@ -355,7 +332,7 @@ namespace EvteTia
                     {
                         continue;
                     }
-                    if (dl * d < 0 && IsInside(canvas, last + (p.pos3 - last) * (dl / (dl - d))))
+                    if (dl * d < 0 && Utils.IsLinePlaneIntersect(last, p.pos3, n, canvas.points, out hit))
                     {
                         return true;
                     }
@@ -364,28 +341,6 @@ namespace EvteTia
                 }
             }
             return false;
-        }
-
-        // q lies in the plane of the convex shape; inside when it is on the same side of every edge.
-        static bool IsInside(PlanarShape3 shape, Vector3d q)
-        {
-            int sign = 0;
-            Point3[] pts = shape.points;
-            for (int k = 0; k < pts.Length; k++)
-            {
-                Vector3d a = pts[k].pos, b = pts[(k + 1) % pts.Length].pos;
-                double side = (b - a).Cross(q - a).Dot(shape.normal);
-                int sk = Math.Sign(side);
-                if (sk != 0 && sign != 0 && sk != sign)
-                {
-                    return false;
-                }
-                if (sk != 0)
-                {
-                    sign = sk;
-                }
-            }
-            return pts.Length > 2;
         }
 
         public double Get3DLength()
@@ -506,6 +461,7 @@ namespace EvteTia
             Gl.glBlendFunc(Gl.GL_SRC_ALPHA, Gl.GL_ONE_MINUS_SRC_ALPHA);
             Gl.glEnable(Gl.GL_TEXTURE_2D);
             Gl.glBindTexture(Gl.GL_TEXTURE_2D, SketchView.brushTextureId);
+            float[] uv = { 0, 0, 0, 1, 1, 1, 1, 0 };
             Gl.glBegin(Gl.GL_QUADS);
             foreach (MeshStroke s in paintStrokes)
             {
@@ -517,7 +473,6 @@ namespace EvteTia
                     }
                     Gl.glColor4ub(s.color.R, s.color.G, s.color.B, p.opacity);
                     Point3[] q = p.texQuad.points;
-                    float[] uv = { 0, 0, 0, 1, 1, 1, 1, 0 };
                     for (int k = 0; k < 4; k++)
                     {
                         Gl.glTexCoord2f(uv[2 * k], uv[2 * k + 1]);

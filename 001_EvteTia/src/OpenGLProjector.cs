@@ -30,7 +30,7 @@ namespace EvteTia
             this.viewport = viewport;
         }
 
-        static Matrix4d FromColumns(double[] m)
+        internal static Matrix4d FromColumns(double[] m)
         {
             var r = new Matrix4d();
             for (int i = 0; i < 16; i++)

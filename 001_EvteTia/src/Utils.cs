@@ -5,9 +5,7 @@ using MyGeometry;
 
 namespace EvteTia
 {
-    /// <summary>
-    /// Shared tolerances, the colour palette and small 2D/3D geometry tests.
-    /// </summary>
+    // Shared tolerances, the colour palette and small 2D/3D geometry tests.
     public static class Utils
     {
         // Numeric tolerance: angles in radians, world distances, speed ratios.
@@ -66,10 +64,8 @@ namespace EvteTia
             return Math.Abs(a.Dot(b)) / (la * lb) > 0.99;
         }
 
-        /// <summary>
-        /// Axis-aligned box with the corner order of Cuboid.UnitCube: the first ring (the bottom
-        /// face, GetBottomFace) at the lowest z, the second ring above it.
-        /// </summary>
+        // Axis-aligned box with the corner order of Cuboid.UnitCube: the first ring (the bottom
+        // face, GetBottomFace) at the lowest z, the second ring above it.
         public static Cuboid FindBoundingBox(List<Vector3d> pts)
         {
             Vector3d lo = Vector3d.MaxValue, hi = Vector3d.MinValue;
@@ -87,10 +83,8 @@ namespace EvteTia
             return new Cuboid(c);
         }
 
-        /// <summary>
-        /// Corners (minx, maxy), (maxx, maxy), (maxx, miny), (minx, miny): points_[1] is the
-        /// maximum and points_[3] the minimum corner.
-        /// </summary>
+        // Corners (minx, maxy), (maxx, maxy), (maxx, miny), (minx, miny): points_[1] is the
+        // maximum and points_[3] the minimum corner.
         public static Quad2D FindBoundingBox(List<Vector2d> pts)
         {
             Vector2d lo = Vector2d.MaxValue, hi = Vector2d.MinValue;
@@ -166,11 +160,9 @@ namespace EvteTia
             return PointTolineSegmentDistance2(c, a, b) <= r;
         }
 
-        /// <summary>
-        /// Where the segment ab crosses the circle (c, r): the first crossing from a, so with a
-        /// inside and b outside it is the exit point. Without a crossing, the segment point
-        /// nearest c.
-        /// </summary>
+        // Where the segment ab crosses the circle (c, r): the first crossing from a, so with a
+        // inside and b outside it is the exit point. Without a crossing, the segment point
+        // nearest c.
         public static Vector2d FindLinesegmentCircleIntersection(Vector2d a, Vector2d b, Vector2d c, double r)
         {
             Vector2d d = b - a, f = a - c;
@@ -188,10 +180,8 @@ namespace EvteTia
             return a + d * t;
         }
 
-        /// <summary>
-        /// Does the segment uv cross the planar polygon pts (normal n)? ipoint is the crossing
-        /// with the polygon's plane, tested for lying inside the polygon.
-        /// </summary>
+        // Does the segment uv cross the planar polygon pts (normal n)? ipoint is the crossing
+        // with the polygon's plane, tested for lying inside the polygon.
         public static bool IsLinePlaneIntersect(Vector3d u, Vector3d v, Vector3d n, Point3[] pts, out Vector3d ipoint)
         {
             ipoint = new Vector3d();

@@ -75,13 +75,7 @@ namespace EvteTia
 
         static Vector2d Intersect(LineSegment2 a, LineSegment2 b)
         {
-            Vector3d p = Line(a).Cross(Line(b));
-            return new Vector2d(p.x / p.z, p.y / p.z);
-        }
-
-        static Vector3d Line(LineSegment2 s)
-        {
-            return new Vector3d(s.u.pos.x, s.u.pos.y, 1).Cross(new Vector3d(s.v.pos.x, s.v.pos.y, 1));
+            return Utils.GetIntersectPoint(a.u.pos, a.v.pos, b.u.pos, b.v.pos);
         }
 
         // Moving o carries x, y and z along with it at their stored distances; x, y and z
@@ -98,7 +92,7 @@ namespace EvteTia
             if (i < 0)
                 return;
             Vector2d d = AxisDir(i);
-            if (Finite(d))
+            if (!Utils.isNull(d))
                 p.pos = o.pos + (p.oldpos + off - o.pos).Dot(d) * d;
         }
 
@@ -116,7 +110,7 @@ namespace EvteTia
             for (int i = 0; i < 3; i++)
             {
                 Vector2d d = AxisDir(i);
-                if (Finite(d))
+                if (!Utils.isNull(d))
                     lengths[i] = (p[i].pos - o.pos).Dot(d);
             }
         }
@@ -127,14 +121,9 @@ namespace EvteTia
             for (int i = 0; i < 3; i++)
             {
                 Vector2d d = AxisDir(i);
-                if (Finite(d))
+                if (!Utils.isNull(d))
                     p[i].pos = o.pos + lengths[i] * d;
             }
-        }
-
-        static bool Finite(Vector2d v)
-        {
-            return !double.IsNaN(v.x + v.y) && !double.IsInfinity(v.x + v.y);
         }
 
         Vector2d Centre()
@@ -142,12 +131,13 @@ namespace EvteTia
             return new Vector2d(viewport[2] / 2.0, viewport[3] / 2.0);
         }
 
-        // The focal length that makes the two vanishing directions orthogonal; NaN if none does.
+        // The focal length that makes the two vanishing directions orthogonal; NaN if no finite
+        // one does.
         double Focal()
         {
             Vector2d c = Centre();
             double f2 = -(vx - c).Dot(vy - c);
-            return f2 > 0 ? Math.Sqrt(f2) : double.NaN;
+            return f2 > 0 && !double.IsInfinity(f2) ? Math.Sqrt(f2) : double.NaN;
         }
 
         // Unit image direction at o of the room axis i: toward vx, toward vy, or toward the
@@ -157,7 +147,7 @@ namespace EvteTia
             if (i < 2)
                 return ((i == 0 ? vx : vy) - o.pos).Normalize();
             double f = Focal();
-            if (!(f > 0) || double.IsInfinity(f))
+            if (double.IsNaN(f))
                 return new Vector2d(0, 1);
             Vector2d c = Centre();
             Vector3d r3 = new Vector3d(vx.x - c.x, vx.y - c.y, f).Cross(new Vector3d(vy.x - c.x, vy.y - c.y, f));
@@ -188,7 +178,7 @@ namespace EvteTia
             this.viewport = (int[])viewport.Clone();
             viewHeight = height;
             double f = Focal();
-            if (!(f > 0) || double.IsInfinity(f))
+            if (double.IsNaN(f))
                 return;
             Vector2d c = Centre();
             K = new[] { f, 0, c.x, 0, f, c.y, 0, 0, 1 };
@@ -220,11 +210,7 @@ namespace EvteTia
                 for (int j = 0; j < 3; j++)
                     R[3 * i + j] = r[j][i];
             t = d0 / scale;
-            double a = len[0] / scale, b = len[1] / scale, h = len[2] / scale;
-            var pts = new Point3[8];
-            for (int k = 0; k < 8; k++)
-                pts[k] = new Point3(k % 4 == 1 || k % 4 == 2 ? a : 0, k % 4 >= 2 ? b : 0, k >= 4 ? h : 0);
-            cuboid = new Cuboid(pts);
+            cuboid = Utils.FindBoundingBox(new List<Vector3d> { new Vector3d(), new Vector3d(len[0], len[1], len[2]) / scale });
             calibrated = true;
             GetGLMatrices(viewport[2], viewport[3], zNear, zFar);
         }
@@ -283,9 +269,7 @@ namespace EvteTia
         // Column-major, as ImageRecord sends it.
         public void SetBallMatrix(double[] m)
         {
-            ball = new Matrix4d();
-            for (int i = 0; i < 16; i++)
-                ball[i % 4, i / 4] = m[i];
+            ball = OpenGLProjector.FromColumns(m);
             if (projection != null)
                 UpdateModelView();
         }
@@ -319,7 +303,7 @@ namespace EvteTia
         public int UnProject(double winx, double winy, double winz, double[] result)
         {
             Vector3d p = window.UnProject(winx, viewHeight - winy, winz);
-            if (double.IsNaN(p.x + p.y + p.z) || double.IsInfinity(p.x + p.y + p.z))
+            if (Utils.isNull(p))
                 return 0;
             result[0] = p.x;
             result[1] = p.y;

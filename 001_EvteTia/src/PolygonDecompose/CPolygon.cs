@@ -1,11 +1,8 @@
-using System;
 using MyGeometry;
 
 namespace PolygonDecompose
 {
-    /// <summary>
-    /// A simple polygon given by its vertices in order (either winding).
-    /// </summary>
+    // A simple polygon given by its vertices in order (either winding).
     public class CPolygon
     {
         protected Vector2d[] vertices_;
@@ -21,10 +18,8 @@ namespace PolygonDecompose
             return (b.x - a.x) * (c.y - b.y) - (b.y - a.y) * (c.x - b.x);
         }
 
-        /// <summary>
-        /// Convex when every vertex turns the same way (straight vertices are ignored), concave
-        /// otherwise; Unknown below three vertices.
-        /// </summary>
+        // Convex when every vertex turns the same way (straight vertices are ignored), concave
+        // otherwise; Unknown below three vertices.
         public PolygonType GetPolygonType()
         {
             int n = vertices_.Length;

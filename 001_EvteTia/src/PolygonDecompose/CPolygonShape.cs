@@ -4,10 +4,8 @@ using MyGeometry;
 
 namespace PolygonDecompose
 {
-    /// <summary>
-    /// Ear-cutting triangulation of a simple polygon: a polygon of n vertices (none straight)
-    /// gives n - 2 triangles, each in the polygon's own winding.
-    /// </summary>
+    // Ear-cutting triangulation of a simple polygon: a polygon of n vertices (none straight)
+    // gives n - 2 triangles, each in the polygon's own winding.
     public class CPolygonShape : CPolygon
     {
         List<Vector2d[]> triangles_ = new List<Vector2d[]>();
@@ -31,11 +29,9 @@ namespace PolygonDecompose
             return Turn(a, b, p) * sign >= 0 && Turn(b, c, p) * sign >= 0 && Turn(c, a, p) * sign >= 0;
         }
 
-        /// <summary>
-        /// Cuts ears until the polygon is used up. Returns false (keeping the triangles found so
-        /// far) when fewer than three vertices are given or no ear is left, as for a
-        /// self-intersecting outline.
-        /// </summary>
+        // Cuts ears until the polygon is used up. Returns false (keeping the triangles found so
+        // far) when fewer than three vertices are given or no ear is left, as for a
+        // self-intersecting outline.
         public bool CutEar()
         {
             triangles_.Clear();
