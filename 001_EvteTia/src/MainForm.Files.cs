@@ -52,7 +52,7 @@ namespace EvteTia
         }
 
         // Items named Load or Open ask for a file to read, the others for a file to write. A save
-        // whose own guard (notReady) holds says so before asking for a file.
+        // whose guard (notReady: nothing ready to write) holds says so instead of asking for a file.
         void FileCommand(string menuName, string item, string filter, Func<ImageRecord, bool> notReady, Action<ImageRecord, string> work)
         {
             fileWork[item] = (r, path) =>

@@ -95,16 +95,12 @@ namespace EvteTia
             view.MakeCurrent();
             if (SketchView.brushTextureId == 0)
             {
-                // The stroke textures' image files are not shipped: plain white stands in for each.
+                // The stroke textures' image files are not shipped: one plain white texture stands in for all.
                 byte[] white = new byte[8 * 8 * 3];
                 for (int i = 0; i < white.Length; i++)
                     white[i] = 255;
-                SketchView.brushTextureId = Texture(white, 8, 8, Gl.GL_RGB);
-                SketchView.crayonTextureId = Texture(white, 8, 8, Gl.GL_RGB);
-                SketchView.inkTextureId = Texture(white, 8, 8, Gl.GL_RGB);
-                SketchView.waterColorTextureId = Texture(white, 8, 8, Gl.GL_RGB);
-                SketchView.pencilTextureId = Texture(white, 8, 8, Gl.GL_RGB);
-                SketchView.charcoalTextureId = Texture(white, 8, 8, Gl.GL_RGB);
+                SketchView.brushTextureId = SketchView.crayonTextureId = SketchView.inkTextureId = SketchView.waterColorTextureId
+                    = SketchView.pencilTextureId = SketchView.charcoalTextureId = Texture(white, 8, 8, Gl.GL_RGB);
             }
             ImageRecord record = new ImageRecord(view, canvas, mask,
                 Texture(canvas.Bytes, canvas.Width, canvas.Height, Gl.GL_BGR),

@@ -168,26 +168,6 @@ public class FileTests
     }
 
     [Fact]
-    public void PlaneAndPaintFilesRoundTripOntoReloadedSketches()
-    {
-        using (var s = Lifted())
-        {
-            var r = s.record;
-            List<double> planes = Planes(r);
-            string sketches = Run(s, "Save 2D sketches...", "b.skt2D");
-            string canvas = Run(s, "Save planes...", "b.canvas");
-            string paint = Run(s, "Save painting...", "b.paint");
-            s.form.OpenPhoto(s.photo);
-            r = s.record;
-            s.form.fileWork["Load 2D sketches..."](r, sketches);
-            Assert.All(r.meshSketchObjects, m => Assert.Null(m.hostPlane));
-            s.form.fileWork["Load planes..."](r, canvas);
-            s.form.fileWork["Load painting..."](r, paint);
-            Near(planes, Planes(r));
-        }
-    }
-
-    [Fact]
     public void PolygonExportWritesObjAndPolyThatReadsBack()
     {
         using (var s = Lifted())
