@@ -26,6 +26,14 @@ public class SketchViewTests
     }
 
     // Plane optimisation on entering the view tool gives each sketch a host plane and canvas.
+    // Clicks the first of TwoSketches in selection mode.
+    static void SelectFirst(TestScene s)
+    {
+        s.view.SetMode(Mode.SelectSketchObject);
+        s.view.Move(100, 150);
+        s.view.Click(100, 150);
+    }
+
     static void Lift(TestScene s)
     {
         s.view.SetMode(Mode.Viewing);
@@ -146,9 +154,7 @@ public class SketchViewTests
         {
             TwoSketches(s);
             Lift(s);
-            s.view.SetMode(Mode.SelectSketchObject);
-            s.view.Move(100, 150);
-            s.view.Click(100, 150);
+            SelectFirst(s);
             s.view.SetMode(Mode.Painting);
             s.view.Drag(95, 140, 105, 170);
             Assert.NotEmpty(s.record.meshSketchObjects[0].hostPlane.paintStrokePoints);
@@ -220,9 +226,7 @@ public class SketchViewTests
             ImageRecord r = s.record;
             TwoSketches(s);
             Lift(s);
-            s.view.SetMode(Mode.SelectSketchObject);
-            s.view.Move(100, 150);
-            s.view.Click(100, 150);
+            SelectFirst(s);
             Vector3d p = P3(r);
             s.view.SetMode(Mode.MoveSketchObjects);
             s.view.Drag(150, 150, 170, 150);
@@ -241,18 +245,14 @@ public class SketchViewTests
         {
             ImageRecord r = s.record;
             TwoSketches(s);
-            s.view.SetMode(Mode.SelectSketchObject);
-            s.view.Move(100, 150);
-            s.view.Click(100, 150);
+            SelectFirst(s);
             r.SetHingeSketch();
             SketchContact c = s.Field<List<SketchContact>>("sketchContacts")[0];
             s.view.SetMode(Mode.AssignHingeRelation);
             s.view.Move(c.pos2.x, c.pos2.y);
             s.view.Drag(c.pos2.x, c.pos2.y, c.pos2.x + 60, c.pos2.y + 12);
             Lift(s);
-            s.view.SetMode(Mode.SelectSketchObject);
-            s.view.Move(100, 150);
-            s.view.Click(100, 150);
+            SelectFirst(s);
             s.view.SetMode(Mode.EditHingeSketch);
             Vector3d p = P3(r);
             s.view.Drag(100, 130, 120, 135);
@@ -291,9 +291,7 @@ public class SketchViewTests
         {
             ImageRecord r = s.record;
             TwoSketches(s);
-            s.view.SetMode(Mode.SelectSketchObject);
-            s.view.Move(100, 150);
-            s.view.Click(100, 150);
+            SelectFirst(s);
             Assert.Equal(new[] { r.meshSketchObjects[0] }, r.selectedSketchObjects);
             s.view.Drag(130, 165, 135, 195);
             Assert.Equal(2, r.selectedSketchObjects.Count);
