@@ -42,6 +42,8 @@ namespace EvteTia
                     view.CurrentGeometryMode = g;
                     view.SetMode(SketchView.EnumOperationMode.CreateRefGeometry);
                 });
+            foreach (EnumGeometricRelation g in Enum.GetValues(typeof(EnumGeometricRelation)))
+                AddCommand("Mode", "Relation " + g, () => view.CurrentRelationMode = g);
             AddCommands();
         }
 

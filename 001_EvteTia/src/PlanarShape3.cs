@@ -528,6 +528,7 @@ namespace EvteTia
         {
             // Deep copies the first four vertices of quad; any further points are dropped.
             points = new Point3[]{ new Point3(quad.points[0].pos), new Point3(quad.points[1].pos), new Point3(quad.points[2].pos), new Point3(quad.points[3].pos) };
+            HostGeometry_ = quad.HostGeometry_;
             this.ComputeCenter();
             this.ComputeNormal();
         }

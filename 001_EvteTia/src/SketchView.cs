@@ -56,15 +56,32 @@ namespace EvteTia
             renderer = new GLRenderer(this);
         }
 
-        // Modes whose tool needs setting up on entry do it here.
+        // Modes whose tool needs setting up on entry, or putting away on leaving, do it here.
         public void SetMode(EnumOperationMode mode)
         {
-            this.CurrentMode = mode;
             ImageRecord r = CurrImageRecord;
             if (r == null)
                 return;
             MakeCurrent();
-            if (mode == EnumOperationMode.RotateSketchObjects)
+            // Leaving Calibrating hides the structure and calibrates from the moved calibrators, as c does.
+            if (CurrentMode == EnumOperationMode.Calibrating && mode != EnumOperationMode.Calibrating)
+            {
+                r.ShowCalibratingStruct = false;
+                Calibrate();
+            }
+            // Leaving Collage puts each photo's viewport back at the view's top-left corner.
+            if (CurrentMode == EnumOperationMode.Collage && mode != EnumOperationMode.Collage)
+                foreach (ImageRecord c in Main.collageRecords)
+                {
+                    c.Move(new Vector2d(-c.Camera.viewport[0], c.Camera.viewport[1] - (Height - c.Canvas.Height)));
+                    c.UpdateOld2DPos();
+                }
+            this.CurrentMode = mode;
+            if (mode == EnumOperationMode.Viewing || mode == EnumOperationMode.Translation)
+                r.CalculateViewAxisCoords();
+            if (mode == EnumOperationMode.Calibrating)
+                r.ShowCalibratingStruct = true;
+            else if (mode == EnumOperationMode.RotateSketchObjects)
                 r.CreateRotationalMetaphor();
             else if (mode == EnumOperationMode.EditHingeSketch && r.selectedSketchObjects.Count > 0
                 && r.selectedSketchObjects[0].isHingeSketch)
@@ -216,8 +233,19 @@ namespace EvteTia
                 case EnumOperationMode.EditHingeSketch: r.EditMouseMove(prev, p, down); break;
                 case EnumOperationMode.AssignHingeRelation:
                 case EnumOperationMode.AssignNonAxisAlignedRefLine: r.AssignHingeRelationMouseMove(p, down); break;
-                case EnumOperationMode.Viewing: if (down) r.ViewingMouseMove(prev, p, e); break;
-                case EnumOperationMode.Translation: if (down) r.TranslationMouseMove(prev, p, e); break;
+                // Between drags, hovering picks the rotation ring or the translation axis.
+                case EnumOperationMode.Viewing:
+                    if (r.inSelectRotationAxis)
+                        r.SelectRotationAxis(p);
+                    else if (down)
+                        r.ViewingMouseMove(prev, p, e);
+                    break;
+                case EnumOperationMode.Translation:
+                    if (r.inSelectTranslationAxis)
+                        r.SelectTranslationAxis(p, prev);
+                    else if (down)
+                        r.TranslationMouseMove(prev, p, e);
+                    break;
                 case EnumOperationMode.DrawPolygon: r.DrawPolygonMouseMove(p); break;
                 case EnumOperationMode.SelectPolygonVertex: if (down) r.SelectPolygonVertexMouseMove(p); break;
                 case EnumOperationMode.Collage: if (down) Main.CollageMouseMove(prev, p, e); break;
@@ -304,7 +332,10 @@ namespace EvteTia
                 case Keys.I: r.ShowGeometry = !r.ShowGeometry; break;
                 case Keys.Y: r.ShowInitialPlanes = !r.ShowInitialPlanes; break;
                 case Keys.N: r.DrawTransparent = !r.DrawTransparent; break;
-                case Keys.U: r.FixAxisRotation = !r.FixAxisRotation; break;
+                case Keys.U:
+                    r.FixAxisRotation = !r.FixAxisRotation;
+                    r.showRotAxis = !r.FixAxisRotation;
+                    break;
                 case Keys.A: r.ShowHostingPlane = !r.ShowHostingPlane; break;
                 case Keys.R: r.ShowConvexHull = !r.ShowConvexHull; break;
                 case Keys.X: r.ShowRoomBox = !r.ShowRoomBox; break;
@@ -315,15 +346,7 @@ namespace EvteTia
                 case Keys.H: r.ShowAllContacts = !r.ShowAllContacts; break;
                 case Keys.G: r.ShowGroups = !r.ShowGroups; break;
                 case Keys.C:
-                    // Showing the structure starts calibrating; hiding it calibrates from the moved calibrators.
-                    r.ShowCalibratingStruct = !r.ShowCalibratingStruct;
-                    if (r.ShowCalibratingStruct)
-                        CurrentMode = EnumOperationMode.Calibrating;
-                    else
-                    {
-                        Calibrate();
-                        CurrentMode = EnumOperationMode.Sketching;
-                    }
+                    SetMode(r.ShowCalibratingStruct ? EnumOperationMode.Sketching : EnumOperationMode.Calibrating);
                     break;
                 default: return;
             }

@@ -104,7 +104,8 @@ public class FileTests
     {
         using (var s = new TestScene())
         {
-            // A cylinder stood on the floor: two base clicks, then its height.
+            // A cylinder stood on the floor, which supports it: two base clicks, then its height.
+            s.view.CurrentRelationMode = EnumGeometricRelation.Support;
             s.view.CurrentGeometryMode = SketchView.EnumGeometryOperationMode.Cylinder;
             s.view.SetMode(SketchView.EnumOperationMode.CreateRefGeometry);
             s.view.Click(140, 165);
@@ -118,7 +119,7 @@ public class FileTests
                 .Concat(r.RoomBox.points.SelectMany(p => Xyz(p.pos))).Concat(r.geometryObjects.SelectMany(g => g.points.SelectMany(p => Xyz(p.pos)))).ToList();
             List<string> kinds0 = kinds(s.record);
             List<double> numbers0 = numbers(s.record);
-            Assert.Equal(4, kinds0.Count);
+            Assert.Equal("3 2 Support", kinds0.Last());
             string path = Run(s, "Save scene...", "a.scene");
             // A new record of the photo, its camera not yet calibrated: all comes from the file.
             s.form.OpenPhoto(s.photo);

@@ -67,9 +67,8 @@ public class SketchViewTests
             ImageRecord r = s.record;
             Cuboid room = r.RoomBox;
             double[] modelView = (double[])r.Camera.glmodelViewMatrix.Clone();
-            s.view.Key(Keys.C);
+            s.view.SetMode(Mode.Calibrating);
             Assert.True(r.ShowCalibratingStruct);
-            Assert.Equal(Mode.Calibrating, s.view.CurrentMode);
             Vector2d end = r.Camera.xycalibrators[0].u.pos, vx = r.Camera.vx;
             s.view.Drag(end.x, end.y, end.x - 20, end.y + 10);
             Assert.Equal(end.x - 20, r.Camera.xycalibrators[0].u.pos.x, 6);
@@ -77,12 +76,16 @@ public class SketchViewTests
             Vector2d corner = r.Camera.adjustablePoints[0].pos;
             s.view.Drag(MouseButtons.Right, corner.x, corner.y, corner.x, corner.y + 8);
             Assert.NotEqual(corner.y, r.Camera.adjustablePoints[0].pos.y);
-            s.view.Key(Keys.C);
+            s.view.SetMode(Mode.Sketching);
             Assert.False(r.ShowCalibratingStruct);
             Assert.True(r.Camera.calibrated);
             Assert.NotSame(room, r.RoomBox);
             Assert.NotNull(r.groundPlane);
             Assert.NotEqual(modelView, r.Camera.glmodelViewMatrix);
+            s.view.Key(Keys.C);
+            Assert.Equal(Mode.Calibrating, s.view.CurrentMode);
+            s.view.Key(Keys.C);
+            Assert.Equal(Mode.Sketching, s.view.CurrentMode);
         }
     }
 
@@ -178,6 +181,39 @@ public class SketchViewTests
             s.view.Click(180, 200);
             Assert.Equal(n + 1, r.geometryObjects.Count);
             Assert.IsType<Cuboid>(r.geometryObjects[n]);
+        }
+    }
+
+    [Fact]
+    public void ACuboidMadeAfterACollageLiesUnderItsClicks()
+    {
+        using (TestScene s = new TestScene())
+        {
+            ImageRecord r = s.record;
+            Vector3d g = r.Camera.ProjectPointToPlane(new Vector2d(140, 210), r.groundPlane.center, r.groundPlane.normal);
+            s.view.SetMode(Mode.Collage);
+            Assert.NotEqual(0, r.Camera.viewport[0]);
+            s.view.SetMode(Mode.CreateRefGeometry);
+            s.view.Click(140, 210);
+            s.view.Move(180, 215);
+            s.view.Click(180, 215);
+            s.view.Move(180, 230);
+            s.view.Click(180, 230);
+            s.view.Move(180, 200);
+            s.view.Click(180, 200);
+            Assert.Contains(r.geometryObjects.Last().points, q => (q.pos - g).Length() < 1e-6);
+        }
+    }
+
+    [Fact]
+    public void CollageChosenWithoutAPhotoLeavesTheNextPhotoInItsMode()
+    {
+        using (TestScene s = new TestScene())
+        {
+            s.view.CurrImageRecord = null;
+            s.view.SetMode(Mode.Collage);
+            s.form.OpenPhoto(s.photo);
+            Assert.Equal(Mode.Sketching, s.view.CurrentMode);
         }
     }
 
@@ -328,6 +364,60 @@ public class SketchViewTests
             Assert.Equal(4, host.drawingCanvas.points.Length);
             Assert.True(host.drawingCanvas.clipped);
             Assert.NotNull(r.meshSketchObjects[0].strokeOffsetPolygon);
+        }
+    }
+
+    [Fact]
+    public void TranslationPicksAnAxisByHoverAndMovesTheSelectionOrTheView()
+    {
+        using (TestScene s = new TestScene())
+        {
+            ImageRecord r = s.record;
+            TwoSketches(s);
+            Lift(s);
+            SelectFirst(s);
+            s.view.SetMode(Mode.Translation);
+            Assert.True(r.showTransAxis);
+            Assert.NotNull(s.Field<Vector3d[,]>("translationAxisCoords"));
+            Vector3d p = P3(r);
+            s.view.Move(150, 150);
+            s.view.Move(160, 150);
+            s.view.Drag(160, 150, 190, 150);
+            Vector3d axis = r.viewRoomBox.GetXYZAxes()[s.Field<int>("currTranslationAxis")], d = P3(r) - p;
+            Assert.True(d.Length() > 1e-3);
+            Assert.Equal(0, d.Cross(axis).Length(), 6);
+            r.ReleaseSelection();
+            s.view.SetMode(Mode.Translation);
+            Vector3d corner = r.viewRoomBox.points[1].pos;
+            s.view.Move(150, 150);
+            s.view.Move(150, 160);
+            s.view.Drag(150, 160, 150, 190);
+            Assert.NotEqual(corner, r.viewRoomBox.points[1].pos);
+        }
+    }
+
+    [Fact]
+    public void WithUTheViewTurnsAboutTheRingPickedByHovering()
+    {
+        using (TestScene s = new TestScene())
+        {
+            ImageRecord r = s.record;
+            TwoSketches(s);
+            Lift(s);
+            s.view.Key(Keys.U);
+            double[,] ring = s.Field<double[,]>("rotationAxisCoords");
+            Vector3d c = s.Field<Vector3d>("transformToolCenter");
+            System.Func<int, Vector2d> onRing = k => r.Camera.Compute2D(c + new Vector3d(0, ring[k, 0], ring[k, 1]));
+            Vector2d a = onRing(40), b = onRing(60);
+            s.view.Move(a.x + 1, a.y);
+            s.view.Move(a.x, a.y);
+            Assert.Equal(0, s.Field<int>("currRotationAxis"));
+            double[] x = r.viewRoomBox.points.Select(q => q.pos.x).ToArray();
+            Vector3d corner = r.viewRoomBox.points[1].pos;
+            s.view.Drag(a.x, a.y, onRing(45).x, onRing(45).y, onRing(50).x, onRing(50).y, b.x, b.y);
+            Assert.NotEqual(corner, r.viewRoomBox.points[1].pos);
+            for (int i = 0; i < 8; i++)
+                Assert.Equal(x[i], r.viewRoomBox.points[i].pos.x, 6);
         }
     }
 }
