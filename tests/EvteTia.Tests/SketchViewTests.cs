@@ -25,7 +25,6 @@ public class SketchViewTests
         s.view.Drag(100, 200, 160, 160);
     }
 
-    // Plane optimisation on entering the view tool gives each sketch a host plane and canvas.
     // Clicks the first of TwoSketches in selection mode.
     static void SelectFirst(TestScene s)
     {
@@ -34,6 +33,20 @@ public class SketchViewTests
         s.view.Click(100, 150);
     }
 
+    // Three ground clicks from (140, 210) and a lift, in CreateRefGeometry mode.
+    static void BuildCuboid(TestScene s)
+    {
+        s.view.SetMode(Mode.CreateRefGeometry);
+        s.view.Click(140, 210);
+        s.view.Move(180, 215);
+        s.view.Click(180, 215);
+        s.view.Move(180, 230);
+        s.view.Click(180, 230);
+        s.view.Move(180, 200);
+        s.view.Click(180, 200);
+    }
+
+    // Plane optimisation on entering the view tool gives each sketch a host plane and canvas.
     static void Lift(TestScene s)
     {
         s.view.SetMode(Mode.Viewing);
@@ -171,14 +184,7 @@ public class SketchViewTests
         {
             ImageRecord r = s.record;
             int n = r.geometryObjects.Count;
-            s.view.SetMode(Mode.CreateRefGeometry);
-            s.view.Click(140, 210);
-            s.view.Move(180, 215);
-            s.view.Click(180, 215);
-            s.view.Move(180, 230);
-            s.view.Click(180, 230);
-            s.view.Move(180, 200);
-            s.view.Click(180, 200);
+            BuildCuboid(s);
             Assert.Equal(n + 1, r.geometryObjects.Count);
             Assert.IsType<Cuboid>(r.geometryObjects[n]);
         }
@@ -193,14 +199,7 @@ public class SketchViewTests
             Vector3d g = r.Camera.ProjectPointToPlane(new Vector2d(140, 210), r.groundPlane.center, r.groundPlane.normal);
             s.view.SetMode(Mode.Collage);
             Assert.NotEqual(0, r.Camera.viewport[0]);
-            s.view.SetMode(Mode.CreateRefGeometry);
-            s.view.Click(140, 210);
-            s.view.Move(180, 215);
-            s.view.Click(180, 215);
-            s.view.Move(180, 230);
-            s.view.Click(180, 230);
-            s.view.Move(180, 200);
-            s.view.Click(180, 200);
+            BuildCuboid(s);
             Assert.Contains(r.geometryObjects.Last().points, q => (q.pos - g).Length() < 1e-6);
         }
     }
