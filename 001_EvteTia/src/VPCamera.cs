@@ -51,7 +51,7 @@ namespace EvteTia
                 ls.color = k < 2 ? Color.Red : Color.Green;
                 xycalibrators.Add(ls);
             }
-            o = new Point2(new Vector2d(width / 2, height * 0.8));
+            o = new Point2(new Vector2d(width * 0.4, height * 0.8));
             x = new Point2(o.pos + 0.25 * width * (vx - o.pos).Normalize());
             y = new Point2(o.pos + 0.25 * width * (vy - o.pos).Normalize());
             Vector2d up = AxisDir(2);

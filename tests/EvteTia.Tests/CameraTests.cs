@@ -4,6 +4,7 @@ using Xunit;
 
 namespace EvteTia.Tests
 {
+    [Collection("GL")]
     public class CameraTests
     {
         // A known camera: focal length 700, principal point at the centre of an 800 x 600 canvas,
@@ -104,5 +105,18 @@ namespace EvteTia.Tests
             Assert.Equal(1, cam.UnProject(w.x, w.y, w.z, back));
             Assert.True((new Vector3d(back, 0) - p).Length() < 1e-6);
         }
+
+        // Opening a photo calibrates from the default room points: a vertical stroke leans to the vertical.
+        [Fact]
+        public void TheDefaultCalibrationHasAVerticalDirection()
+        {
+            using (var s = new TestScene())
+            {
+                s.view.Drag(100, 200, 100, 120);
+                double[] p = s.record.meshSketchObjects[0].strokes[0].vanishingDirProb;
+                Assert.True(p[2] > p[0] && p[2] > p[1], string.Join(" ", p));
+            }
+        }
+
     }
 }
