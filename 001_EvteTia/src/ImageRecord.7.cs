@@ -993,7 +993,17 @@ namespace EvteTia
                 }
                 FoldingPlanar mr = new FoldingPlanar(orderedPts);
                 mr.categoryName_ = geoCategory[i++];
-                AddGeometry(mr);
+                if (geometryObjects.Count < 3)
+                {
+                    AddGeometry(mr);
+                    continue;
+                }
+                // A recalibration: the new face takes the old one's place and graph node.
+                ComputeFoldingPlanarVisibleFaces(mr);
+                BindTexturesToRefGeometry(mr);
+                geometryObjects[i - 1] = mr;
+                mr.hostNode_ = relationGraph.nodes_[i - 1];
+                mr.hostNode_.geo_ = mr;
             }
         }
 

@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Windows.Forms;
 using MyGeometry;
 using Xunit;
 
@@ -118,5 +120,25 @@ namespace EvteTia.Tests
             }
         }
 
+        // Two recalibrations, each after a calibrator drag, leave one room of the last calibration.
+        [Fact]
+        public void RecalibrationReplacesTheRoom()
+        {
+            using (var s = new TestScene())
+            {
+                ImageRecord r = s.record;
+                for (int i = 0; i < 2; i++)
+                {
+                    Vector2d u = r.Camera.xycalibrators[0].u.pos;
+                    s.view.Key(Keys.C);
+                    s.view.Drag(u.x, u.y, u.x, u.y + 10);
+                    s.view.Key(Keys.C);
+                }
+                Assert.Equal(new[] { "wall_1", "wall_2", "ground" }, r.geometryObjects.Select(g => g.categoryName_));
+                Assert.All(r.geometryObjects.SelectMany(g => g.points), p => Assert.Contains(p, r.RoomBox.points));
+                Assert.Equal(r.geometryObjects, r.relationGraph.nodes_.Select(n => n.geo_));
+                Assert.Equal(r.geometryObjects[2].planarElements[0].center, r.groundPlane.center);
+            }
+        }
     }
 }
