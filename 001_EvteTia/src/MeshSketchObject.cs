@@ -24,7 +24,6 @@ namespace EvteTia
         // Probability of each room axis being the canvas normal.
         public double[] vanishingDirProb = new double[3];
         public Cuboid strokeOffsetPolygon;
-        public Cuboid hostingCuboid;
         public ElementalGeometry hostGeometry;
         public SketchHinge hinge;
         public Color color = Color.Black;
@@ -74,6 +73,15 @@ namespace EvteTia
             {
                 List<Vector2d> pts = strokes.SelectMany(s => s.Get2DPoints()).ToList();
                 return Utils.FindBoundingBox(pts.Count > 0 ? pts : new List<Vector2d> { new Vector2d() });
+            }
+        }
+
+        // The box around the host plane, computed on each read; null while the sketch is not lifted.
+        public Cuboid hostingCuboid
+        {
+            get
+            {
+                return hostPlane == null ? null : Utils.FindBoundingBox(hostPlane.points.Select(p => p.pos).ToList());
             }
         }
 

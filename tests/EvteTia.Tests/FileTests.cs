@@ -223,10 +223,16 @@ public class FileTests
             var r = s.record;
             Func<string, string[]> lines = path => File.ReadAllLines(path);
             Func<string[], string, int> count = (l, tag) => l.Count(x => x.StartsWith(tag + " "));
-            // Hosting cuboids: 8 corners and 6 quads for each.
-            r.meshSketchObjects[0].hostingCuboid = new Cuboid(Enumerable.Range(0, 8).Select(i => new Point3(i & 1, (i >> 1) & 1, i >> 2)).ToArray());
+            // Hosting cuboids: for each sketch, 8 corners of the box around its host plane and 6 quads.
             string[] cub = lines(Run(s, "Export hosting cuboids...", "h.obj"));
-            Assert.Equal(new[] { 8, 6 }, new[] { count(cub, "v"), count(cub, "f") });
+            Assert.Equal(new[] { 16, 12 }, new[] { count(cub, "v"), count(cub, "f") });
+            var corners = cub.Where(l => l.StartsWith("v ")).Select(l => l.Split(' ').Skip(1).Take(3).Select(double.Parse).ToArray()).ToList();
+            for (int i = 0; i < 6; i++)
+            {
+                var plane = r.meshSketchObjects[i / 3].hostPlane.points.Select(p => p.pos[i % 3]).ToList();
+                var box = corners.Skip(i / 3 * 8).Take(8).Select(c => c[i % 3]).ToList();
+                Near(new List<double> { plane.Min(), plane.Max() }, new List<double> { box.Min(), box.Max() });
+            }
             // Offset polygons, written to <name>_cuboid.obj: a face for each side of each sketch's slab.
             Run(s, "Export offset polygons...", "o.obj");
             string[] off = lines(Path.Combine(s.dir, "o_cuboid.obj"));
