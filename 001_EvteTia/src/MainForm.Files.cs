@@ -38,21 +38,22 @@ namespace EvteTia
             FileCommand("File", "Load single-stroke sketches...", "Single-stroke sketches|*.sketch_single", null, (r, p) => r.ReadSketchObjects_singleStroke(p));
             FileCommand("File", "Load old sketches...", "Old sketches|*.*", null, (r, p) => r.ReadSketchObjects_old(p));
             FileCommand("File", "Load planes...", "Planes|*.canvas", null, (r, p) => r.ReadHostingPlanesFromFile(p));
-            FileCommand("File", "Load painting...", "Painting|*.paint", null, (r, p) => r.ReadPaintingStrokes(p));
-            FileCommand("File", "Load polygons...", "Polygons|*.poly", null, (r, p) => r.ReadPolygonFile(p));
-            FileCommand("File", "Export polygons...", obj, null, (r, p) => r.SaveStrokPolygon(p));
+            FileCommand("File", "Load painting...", "Painting|*.paint", not3D, (r, p) => r.ReadPaintingStrokes(p));
+            FileCommand("File", "Load polygons...", "Polygons|*.poly", not3D, (r, p) => r.ReadPolygonFile(p));
+            FileCommand("File", "Export polygons...", obj, not3D, (r, p) => r.SaveStrokPolygon(p));
             FileCommand("File", "Export offset polygons...", obj, null, (r, p) => r.SaveStrokeOffsetPolygons(p));
             FileCommand("File", "Export hosting cuboids...", obj, null, (r, p) => r.SaveHostingCuboids(p));
             FileCommand("File", "Export sketch meshes...", obj, null, (r, p) => r.SaveUserSketches(p));
-            FileCommand("File", "Export camera...", "Camera|*.camera", null, (r, p) => r.SaveCameraParamter(p));
+            FileCommand("File", "Export camera...", "Camera|*.camera", not3D, (r, p) => r.SaveCameraParamter(p));
             FileCommand("Ground truth", "Open mesh...", obj, null, LoadGroundTruth);
             AddCommand("Ground truth", "Rotate XY", () => view.CurrImageRecord?.RotXY());
             AddCommand("Ground truth", "Evaluate", () => view.CurrImageRecord?.EvaluateWithGroundTruth());
             FileCommand("Ground truth", "Save edited mesh...", obj, null, (r, p) => r.SaveEditedGroudTruthMesh(p));
         }
 
-        // Items named Load or Open ask for a file to read, the others for a file to write. A save
-        // whose guard (notReady: nothing ready to write) holds says so instead of asking for a file.
+        // Items named Load or Open ask for a file to read, the others for a file to write. While
+        // notReady holds (nothing ready to write, or sketches not lifted for what needs their
+        // planes) the item says so instead of asking for a file.
         void FileCommand(string menuName, string item, string filter, Func<ImageRecord, bool> notReady, Action<ImageRecord, string> work)
         {
             fileWork[item] = (r, path) =>

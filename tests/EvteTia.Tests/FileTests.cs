@@ -251,8 +251,9 @@ public class FileTests
         }
     }
 
-    // Runs the action, closing any message box it shows; returns what it printed.
-    static string Printed(Action a)
+    // Runs the action, closing any message box or dialog it shows (their titles go to closed);
+    // returns what it printed.
+    static string Printed(Action a, List<string> closed = null)
     {
         var printed = new StringWriter();
         TextWriter old = System.Console.Out;
@@ -260,7 +261,10 @@ public class FileTests
         timer.Tick += (o, e) =>
         {
             foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+            {
+                closed?.Add(f.Text);
                 f.Close();
+            }
         };
         System.Console.SetOut(printed);
         timer.Start();
@@ -274,6 +278,22 @@ public class FileTests
             System.Console.SetOut(old);
         }
         return printed.ToString();
+    }
+
+    // Before lifting, the items that need host planes say so instead of asking for a file.
+    [Fact]
+    public void ItemsNeedingLiftedSketchesSaySoBeforeLifting()
+    {
+        using (var s = new TestScene())
+        {
+            s.view.Drag(160, 175, 128, 159, 160, 143);
+            ToolStripMenuItem file = s.form.MainMenuStrip.Items.Cast<ToolStripMenuItem>().First(m => m.Text == "File");
+            string[] items = { "Export polygons...", "Export camera...", "Load polygons...", "Load painting..." };
+            var closed = new List<string>();
+            foreach (string item in items)
+                Printed(() => file.DropDownItems.Cast<ToolStripItem>().First(i => i.Text == item).PerformClick(), closed);
+            Assert.Equal(items, closed);
+        }
     }
 
     [Fact]
