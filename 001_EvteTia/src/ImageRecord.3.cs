@@ -875,7 +875,7 @@ namespace EvteTia
                     ori_strokes.Add(ori_s);
                 }
                 MeshSketchObject tmpMs = new MeshSketchObject(ori_strokes);
-                if (ms.fixedPoint != null && tmpMs.fixePointPlane != null)
+                if (ms.fixedPoint != null && ms.fixePointPlane != null)
                 {
                     StrokePoint newFp = new StrokePoint(ms.fixedPoint.pos2);
                     newFp.pos3 = new Vector3d(ms.fixedPoint.pos3);

@@ -55,6 +55,32 @@ public class CommandTests
         }
     }
 
+    // A fixed point on a floor loop survives lifting, a double-click on a candidate view and
+    // Post-optimize, which needs it as its one constraint.
+    [Fact]
+    public void FixedPointSurvivesACandidatePick()
+    {
+        using (var s = new TestScene())
+        {
+            ImageRecord r = s.record;
+            s.view.Drag(160, 175, 128, 159, 160, 143, 192, 159, 160, 175);
+            s.view.SetMode(SketchView.EnumOperationMode.SelectStroke);
+            s.view.Click(160, 175);
+            Click(s.form, "Edit", "Fix point at last click");
+            Click(s.form, "Lift", "Optimize planes");
+            typeof(Control).GetMethod("OnMouseDoubleClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(s.form.candViews[0], new object[] { new MouseEventArgs(MouseButtons.Left, 2, 10, 10, 0) });
+            var printed = new StringWriter();
+            TextWriter old = Console.Out;
+            Console.SetOut(printed);
+            Click(s.form, "Lift", "Post-optimize planes");
+            Console.SetOut(old);
+            Assert.DoesNotContain("Not enough constraints.", printed.ToString());
+            Assert.NotNull(r.meshSketchObjects[0].fixePointPlane);
+            Assert.True((r.meshSketchObjects[0].fixedPoint.pos2 - new Vector2d(160, 175)).Length() < 0.01);
+        }
+    }
+
     [Fact]
     public void GroupThenUngroupSketches()
     {
