@@ -233,9 +233,9 @@ namespace EvteTia
                 case EnumOperationMode.EditHingeSketch: r.EditMouseMove(prev, p, down); break;
                 case EnumOperationMode.AssignHingeRelation:
                 case EnumOperationMode.AssignNonAxisAlignedRefLine: r.AssignHingeRelationMouseMove(p, down); break;
-                // Between drags, hovering picks the rotation ring or the translation axis.
+                // Between drags, hovering picks the rotation ring (while the rings are on) or the translation axis.
                 case EnumOperationMode.Viewing:
-                    if (r.inSelectRotationAxis)
+                    if (r.inSelectRotationAxis && r.showRotAxis)
                         r.SelectRotationAxis(p);
                     else if (down)
                         r.ViewingMouseMove(prev, p, e);
