@@ -70,12 +70,7 @@ public class CommandTests
             Click(s.form, "Lift", "Optimize planes");
             typeof(Control).GetMethod("OnMouseDoubleClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
                 .Invoke(s.form.candViews[0], new object[] { new MouseEventArgs(MouseButtons.Left, 2, 10, 10, 0) });
-            var printed = new StringWriter();
-            TextWriter old = Console.Out;
-            Console.SetOut(printed);
-            Click(s.form, "Lift", "Post-optimize planes");
-            Console.SetOut(old);
-            Assert.DoesNotContain("Not enough constraints.", printed.ToString());
+            Assert.DoesNotContain("Not enough constraints.", FileTests.Printed(() => Click(s.form, "Lift", "Post-optimize planes")));
             Assert.NotNull(r.meshSketchObjects[0].fixePointPlane);
             Assert.True((r.meshSketchObjects[0].fixedPoint.pos2 - new Vector2d(160, 175)).Length() < 0.01);
         }

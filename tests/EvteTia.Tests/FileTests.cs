@@ -253,7 +253,7 @@ public class FileTests
 
     // Runs the action, closing any message box or dialog it shows (their titles go to closed);
     // returns what it printed.
-    static string Printed(Action a, List<string> closed = null)
+    internal static string Printed(Action a, List<string> closed = null)
     {
         var printed = new StringWriter();
         TextWriter old = System.Console.Out;
