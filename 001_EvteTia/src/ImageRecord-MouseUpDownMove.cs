@@ -288,7 +288,7 @@ namespace EvteTia
             double dmin2 = double.MaxValue;
             double dis;
             Point2 point1 = null;
-            LineSegment2 segment1 = null;
+            LineSegment2 segment1 = null, segment2 = null;
             foreach (LineSegment2 ls in Camera.xycalibrators)
             {
                 //for the first pivotal point
@@ -307,12 +307,12 @@ namespace EvteTia
                     segment1 = ls;
                     dmin1 = dis;
                 }
-                // A segment body is tested separately, with its own minimum. A nearby endpoint
-                // wins over a segment even when the segment is closer.
+                // A segment body is tested separately, with its own minimum and segment. A nearby
+                // endpoint wins over a segment even when the segment is closer.
                 dis = Utils.PointTolineSegmentDistance2(actualpoint,ls.u.pos,ls.v.pos);
                 if (dis < dmin2)
                 {
-                    segment1 = ls;
+                    segment2 = ls;
                     dmin2 = dis;
                 }
             }
@@ -322,7 +322,7 @@ namespace EvteTia
             }
             else if (dmin2 < Utils.pixel_thresh)
             {
-                this.selectedSegment2 = segment1;
+                this.selectedSegment2 = segment2;
             }
             //search the adjustable points
             this.isAdjustingRoom = false;

@@ -769,11 +769,11 @@ namespace EvteTia
             float dis = (float)(Math.Sqrt(dx * dx + dy * dy));
 
             // One brush point every 2 pixels along the segment. When prev and current positions
-            // are equal, dis is 0 and s is NaN for the single point at i=0.
+            // are equal, dis is 0 and the single point at i=0 takes the current position.
             for (int i = 0; i < (int)dis + 1; i += 2)
             {
                 BrushPoint point = new BrushPoint();
-                double s = (double)(i) / (double)(dis);
+                double s = dis > 0 ? (double)(i) / (double)(dis) : 0;
                 point.pos2 = prevmousepos * (1.0 - s) + mousepos * s;
                 point.size = SketchView.StrokeSize;
                 point.color = SketchView.PaintColor;
@@ -903,6 +903,9 @@ namespace EvteTia
                                         break;
                                     }
                                 }
+                                // One stroke links to the current one; the next link is
+                                // searched from it.
+                                break;
                             }
                         }
                     }
@@ -1175,7 +1178,7 @@ namespace EvteTia
             {
                 //use prefix
                 int i = 0;
-                for (; i < count - 1; i++)
+                for (; i < count - 2; i++)
                 {
                     Vector2d p0 = stroke.strokePoints[i].pos2;
                     Vector2d p1 = stroke.strokePoints[i + 1].pos2;
@@ -1187,7 +1190,8 @@ namespace EvteTia
                 }
 
                 // Removes points 0..i; point i+1, the far end of the matching segment, becomes the
-                // one right after the new endpoint.
+                // one right after the new endpoint. Without a match i stops at count - 2, so the
+                // far end stays.
                 for (int k = 0; k <=i; k++)
                 {
                     stroke.strokePoints.RemoveAt(0);
@@ -1199,7 +1203,7 @@ namespace EvteTia
             {
                 //use suffix
                 int i = count - 1;
-                for (; i > 0; i--)
+                for (; i > 1; i--)
                 {
                     Vector2d p0 = stroke.strokePoints[i].pos2;
                     Vector2d p1 = stroke.strokePoints[i - 1].pos2;

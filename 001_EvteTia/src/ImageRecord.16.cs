@@ -231,8 +231,8 @@ namespace EvteTia
                                 stroke.splitStrokeRegressionLines.RemoveAt(j-1);
                                 stroke.splitStrokeVanishingDirProb.RemoveAt(j-1);
                                 stroke.splitStrokeVanishingDirs.RemoveAt(j-1);
-                                j--;
                                 flag = j;
+                                j--;
                             }
                         double dist = (stroke.strokePoints[end].pos2 - stroke.strokePoints[stroke.splitIndex[flag]].pos2).Length();
                         // A shortened first segment is kept and refitted if it still exceeds
@@ -825,11 +825,11 @@ namespace EvteTia
             Plane hostPlane = null;
             PlanarShape3 drawingCanvas = null;
             // An explicit selection takes priority over the depth search. Only the first selected
-            // sketch is used, and its hostPlane is read without a null check.
+            // sketch is used; before it is lifted it has no plane, and the point stays unattached.
             if (selectedSketchObjects.Count > 0)
             {
                 hostPlane = selectedSketchObjects[0].hostPlane;
-                drawingCanvas = hostPlane.drawingCanvas;
+                drawingCanvas = hostPlane?.drawingCanvas;
             }
             else
             {
@@ -965,6 +965,8 @@ namespace EvteTia
             // is on the stack. It has to be created before the pop.
             glProjector = new OpenGLProjector();
             Tao.OpenGl.Gl.glPopMatrix();
+            // This pop matches the push at the start, so the matrix stack does not grow.
+            Tao.OpenGl.Gl.glPopMatrix();
         }
 
         public void ObtainGLProjector_Identity()
@@ -987,6 +989,8 @@ namespace EvteTia
             Tao.OpenGl.Gl.glPushMatrix();
             Tao.OpenGl.Gl.glMultMatrixd(modelTransformation.Transpose().ToArray());
             glProjector = new OpenGLProjector();
+            Tao.OpenGl.Gl.glPopMatrix();
+            // This pop matches the push at the start, so the matrix stack does not grow.
             Tao.OpenGl.Gl.glPopMatrix();
         }
         #endregion

@@ -45,6 +45,8 @@ namespace EvteTia
 				for (int i = 0; i < 3; i++)
 					if ((sketch_object.vanishingDirProb[i] / max) < 0.3)
 						indices.Remove(i);
+				// The sweep below runs over the normals, so they follow the pruned indices.
+				normals = indices.Select(i => viewRoomBox.GetXYZAxes()[i]).ToArray();
 			}
 			// do vanishing point detection if enumeration is needed
 			else if (enumerate && indices.Count < 2)
@@ -392,10 +394,10 @@ namespace EvteTia
 				}
 			}
 
-			// The sketch is kept on this plane only if its total 3D length stays under ten times
-			// the plane's perimeter, it still reprojects onto its 2D strokes, and no stroke is
-			// longer than the ground plane's perimeter.
-			proposed = sketch_length < plane.GetPerimeter() * 10;
+			// The sketch is kept on this plane only if no stroke is longer than strokeLengthLimit,
+			// its total 3D length stays under ten times the plane's perimeter, it still reprojects
+			// onto its 2D strokes, and no stroke is longer than the ground plane's perimeter.
+			proposed = proposed && sketch_length < plane.GetPerimeter() * 10;
 			// don't discard the best plane candidate
 			if (!proposed || !IsSketch3DConsistentWith2D(sketch) || !IsSketchStrokeInReasonableLength(sketch))
 			{
@@ -819,6 +821,9 @@ namespace EvteTia
 
 			foreach (Plane p in allHostingPlanes)
 			{
+				// The list holds null for a sketch without a plane after DecidePlaneOptimization.
+				if (p == null)
+					continue;
 				int i_len = p.points.Length;
 				double av_value = 0;
 				for (int i = 0; i < i_len; i++)
@@ -860,7 +865,7 @@ namespace EvteTia
 
 			foreach (Plane pn in this.allHostingPlanes)
 			{
-				PlanarShape3 cv = pn.drawingCanvas;
+				PlanarShape3 cv = pn?.drawingCanvas;
 				if (cv != null)
 				{
 					int cv_len = cv.points2.Length;
@@ -927,8 +932,8 @@ namespace EvteTia
 
 			foreach (Plane pn in this.allHostingPlanes)
 			{
-				// exclude itself
-				if (pn != hostplane)
+				// exclude itself, and the null entry of a sketch without a plane
+				if (pn != hostplane && pn != null)
 				{
 					bool is_intersected = false;
 					PlanarShape3 cvt = pn.drawingCanvas;
@@ -970,7 +975,8 @@ namespace EvteTia
 		{
 			foreach (MeshSketchObject s in this.selectedSketchObjects)
 			{
-				s.hostPlane.color = c;
+				if (s.hostPlane != null)
+					s.hostPlane.color = c;
 			}
 		}
 

@@ -82,13 +82,15 @@ namespace EvteTia
                 if (xyswitched)
                 {
                     newx = p.y;
-                    dxdy = newx;
+                    // The fitted curve is (x(y), y), so the tangent's y part is 1.
+                    dxdy = 1;
                     alglib.barycentricdiff1(p1, newx, out newy, out dydx);
                 }
                 else
                 {
                     newy = p.x;
-                    dydx = newy;
+                    // The fitted curve is (x, y(x)), so the tangent's x part is 1.
+                    dydx = 1;
                     alglib.barycentricdiff1(p1, newy, out newx, out dxdy);
                 }
                 // The fitted curve's abscissa and ordinate are stored back in x,y order whichever
@@ -462,6 +464,11 @@ namespace EvteTia
             }
             MeshSketchObject sketch1 = hinge.contact1.sketch1;
             MeshSketchObject sketch2 = hinge.contact1.sketch2;
+            // A hinge dragged from away from any contact joins no sketches.
+            if (sketch1 == null || sketch2 == null)
+            {
+                return;
+            }
             MeshSketchObject sketchToUpdate = null;
             MeshSketchObject sketchToRemain = null;
             List<Plane> newCandidatePlanes = new List<Plane>();

@@ -168,13 +168,12 @@ namespace EvteTia
                                 int q3 = meshStroke.meshFaceIndex[i + 2];
                                 int q4 = meshStroke.meshFaceIndex[i + 3];
 
-                                // This check compares with '>' and not '>=', so an index equal to
-                                // Count still reaches the indexer below. When it fires, only the
-                                // current stroke's loop is stopped.
-                                if (q1 > meshStroke.meshVertices3.Count ||
-                                    q2 > meshStroke.meshVertices3.Count ||
-                                    q3 > meshStroke.meshVertices3.Count ||
-                                    q4 > meshStroke.meshVertices3.Count)
+                                // An index past the vertex list stops only the current stroke's
+                                // loop.
+                                if (q1 >= meshStroke.meshVertices3.Count ||
+                                    q2 >= meshStroke.meshVertices3.Count ||
+                                    q3 >= meshStroke.meshVertices3.Count ||
+                                    q4 >= meshStroke.meshVertices3.Count)
                                 {
                                     Console.WriteLine("Not matched #vertices.");
                                     break;
@@ -248,8 +247,7 @@ namespace EvteTia
 
         void DrawAllSketchStrokeTriMesh3D()
         {
-            // The palette index starts at 5 and is not wrapped, so ColorMall must hold at least 5
-            // plus the number of objects entries when ShowGroups is on, or the indexer throws.
+            // The palette index starts at 5 and wraps round at the end of ColorMall.
             int bboxInd = 5;
             Color cc;
             bool ignoreCtrlPoints;
@@ -259,7 +257,7 @@ namespace EvteTia
                 ignoreCtrlPoints = false;
                 if (ShowGroups)
                 {
-                    cc = Utils.ColorMall[bboxInd++];
+                    cc = Utils.ColorMall[bboxInd++ % Utils.ColorMall.Length];
                     ignoreCtrlPoints = true;
                 }
                 else if (!meshSketchObj.layerActive)
@@ -297,7 +295,7 @@ namespace EvteTia
                 cc = meshSketchObj.color;
                 if (ShowGroups)
                 {
-                    cc = Utils.ColorMall[bboxInd++];
+                    cc = Utils.ColorMall[bboxInd++ % Utils.ColorMall.Length];
                 }
                 foreach (MeshStroke meshStroke in meshSketchObj.strokes)
                 {
@@ -531,8 +529,9 @@ namespace EvteTia
             PlanarShape3 shape3 = null;
             foreach (MeshSketchObject meshSketchObj in meshSketchObjects)
             {
-                // hostPlane is dereferenced without a null check here, unlike most other loops in
-                // this file.
+                // A sketch not lifted yet has no plane and nothing to draw.
+                if (meshSketchObj.hostPlane == null)
+                    continue;
                 shape3 = meshSketchObj.hostPlane.drawingCanvas;
                 if (shape3 != null)
                 {
@@ -547,7 +546,7 @@ namespace EvteTia
 
             foreach (MeshSketchObject meshSketchObj in meshSketchObjects)
             {
-                if (meshSketchObj.hostPlane.drawingCanvas != null)
+                if (meshSketchObj.hostPlane != null && meshSketchObj.hostPlane.drawingCanvas != null)
                     meshSketchObj.hostPlane.Draw();
             }
             // This disables polygon offset even though the method does not enable it, so it relies
@@ -742,7 +741,7 @@ namespace EvteTia
 
             foreach (MeshSketchObject meshSketchObj in meshSketchObjects)
             {
-                if (meshSketchObj.hostPlane.drawingCanvas != null)
+                if (meshSketchObj.hostPlane != null && meshSketchObj.hostPlane.drawingCanvas != null)
                 {
                     meshSketchObj.hostPlane.drawingCanvas.DrawOutLine(Color.Blue, 255);
                 }

@@ -99,6 +99,14 @@ public class SketchViewTests
             Assert.Equal(Mode.Calibrating, s.view.CurrentMode);
             s.view.Key(Keys.C);
             Assert.Equal(Mode.Sketching, s.view.CurrentMode);
+            s.view.SetMode(Mode.Calibrating);
+            // A press on the middle of calibrator 0 drags it, also when another calibrator's end
+            // is nearer than its own ends, but out of reach.
+            LineSegment2 c0 = r.Camera.xycalibrators[0], c3 = r.Camera.xycalibrators[3];
+            Vector2d mid = c0.Center(), side = new Vector2d(-c0.Dir().y, c0.Dir().x) * 15;
+            s.view.Drag(c3.u.pos.x, c3.u.pos.y, mid.x + side.x, mid.y + side.y);
+            s.view.Drag(mid.x, mid.y, mid.x, mid.y + 20);
+            Assert.Equal(mid.y + 20, c0.Center().y, 6);
         }
     }
 
@@ -130,6 +138,15 @@ public class SketchViewTests
             Vector3d corner = s.record.viewRoomBox.points[1].pos;
             s.view.Drag(300, 300, 340, 310);
             Assert.NotEqual(corner, s.record.viewRoomBox.points[1].pos);
+            // Each drag step takes a new projector, and the modelview stack stays one deep.
+            s.view.MakeCurrent();
+            int depth;
+            Tao.OpenGl.Gl.glGetIntegerv(0x0BA3, out depth); // GL_MODELVIEW_STACK_DEPTH
+            Assert.Equal(1, depth);
+            // Groups take palette colours, which wrap round when there are more sketches.
+            s.record.meshSketchObjects.AddRange(Enumerable.Repeat(s.record.meshSketchObjects[0], 60));
+            s.view.Key(Keys.G);
+            s.record.Draw();
         }
     }
 
@@ -163,17 +180,45 @@ public class SketchViewTests
         }
     }
 
+    // A bent stroke, its eraser circle covering the first two of its three sections.
+    [Fact]
+    public void ErasingPastTwoBendsLeavesTheLastSection()
+    {
+        using (TestScene s = new TestScene())
+        {
+            s.view.Drag(60, 60, 60, 110, 110, 110, 110, 160, 160, 160);
+            MeshStroke k = s.record.meshSketchObjects[0].strokes[0];
+            Assert.Equal(3, k.splitStrokeRegressionLines.Count);
+            s.view.SetMode(Mode.Erasing);
+            for (int i = 0; i < 29; i++)
+                s.view.Wheel(120);
+            s.view.Drag(85, 110, 86, 110);
+            Assert.Single(k.splitStrokeRegressionLines);
+            Assert.Equal(new[] { 0, k.strokePoints.Count - 1 }, k.splitIndex);
+        }
+    }
+
     [Fact]
     public void PaintingOnASelectedCanvasAddsPaintPoints()
     {
         using (TestScene s = new TestScene())
         {
             TwoSketches(s);
+            SelectFirst(s);
+            // Before lifting there is no canvas to paint on or colour.
+            s.view.SetMode(Mode.Painting);
+            s.view.Drag(95, 140, 105, 170);
+            s.record.SetCanvasColor(Color.Red);
             Lift(s);
             SelectFirst(s);
             s.view.SetMode(Mode.Painting);
-            s.view.Drag(95, 140, 105, 170);
+            // A move that stays where it was adds no point without a position.
+            s.view.Down(95, 140);
+            s.view.Move(95, 140, MouseButtons.Left);
+            s.view.Move(100, 155, MouseButtons.Left);
+            s.view.Up(105, 170);
             Assert.NotEmpty(s.record.meshSketchObjects[0].hostPlane.paintStrokePoints);
+            Assert.All(s.record.meshSketchObjects[0].hostPlane.paintStrokePoints, p => Assert.False(double.IsNaN(p.pos2.x)));
         }
     }
 
@@ -316,6 +361,11 @@ public class SketchViewTests
             s.view.Move(c.pos2.x, c.pos2.y);
             s.view.Drag(c.pos2.x, c.pos2.y, c.pos2.x - 40, c.pos2.y);
             Assert.Equal(SketchHingleType.NonAxisAligned, s.Field<List<SketchHinge>>("sketchHingleRelations")[1].hingleType);
+            // A hinge dragged from away from any contact joins no sketches.
+            s.view.SetMode(Mode.AssignHingeRelation);
+            s.view.Move(250, 60);
+            s.view.Drag(250, 60, 290, 70);
+            Assert.Null(s.Field<List<SketchHinge>>("sketchHingleRelations")[2].sketch1);
         }
     }
 
