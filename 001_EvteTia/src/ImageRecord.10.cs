@@ -353,10 +353,12 @@ namespace EvteTia
                 }
             }
 
-            int hingleCount = sketchHingleRelations.Count;
+            // A reference line drawn away from any sketch has no sketches and is not written.
+            int hingleCount = sketchHingleRelations.FindAll(h => h.sketch1 != null && h.sketch2 != null).Count;
             fileData.AddRange(BitConverter.GetBytes(hingleCount));
             foreach (var hingle in sketchHingleRelations)
             {
+                if (hingle.sketch1 == null || hingle.sketch2 == null) continue;
                 int meshIndex1 = meshSketchObjects.IndexOf(hingle.sketch1);
                 int meshIndex2 = meshSketchObjects.IndexOf(hingle.sketch2);
                 int isHingleSketch1 = (hingle.sketch1.isHingeSketch ? 1 : 0);
@@ -668,7 +670,7 @@ namespace EvteTia
             }
 
             // save hingle relations
-            int hingleCount = sketchHingleRelations.Count;
+            int hingleCount = sketchHingleRelations.FindAll(h => h.sketch1 != null && h.sketch2 != null).Count;
             writer.WriteLine("h " + hingleCount + " %hinges");
             foreach (var hingle in sketchHingleRelations)
             {
@@ -676,7 +678,7 @@ namespace EvteTia
                 int meshIndex2 = meshSketchObjects.IndexOf(hingle.sketch2);
 
                 // The null check comes after IndexOf, which returns -1 and does not throw for
-                // null. Skipped hinges are still counted in the "h" header.
+                // null. Skipped hinges are left out of the "h" header too.
                 if (hingle.sketch1 == null || hingle.sketch2 == null) continue;
                 int isHingleSketch1 = (hingle.sketch1.isHingeSketch ? 1 : 0);
                 int isHingleSketch2 = (hingle.sketch2.isHingeSketch ? 1 : 0);

@@ -635,15 +635,14 @@ namespace EvteTia
             }
 
             //write hingle relations
-            int hingleRelCount = sketchHingleRelations.Count;            
+            int hingleRelCount = sketchHingleRelations.FindAll(h => h.sketch1 != null && h.sketch2 != null).Count;
             stringWriter.WriteLine("h " + hingleRelCount + " %hinges");
             foreach (SketchHinge si in sketchHingleRelations)
 			{
                 int sIndex1 = meshSketchObjects.IndexOf(si.sketch1);
                 int sIndex2 = meshSketchObjects.IndexOf(si.sketch2);
                 // Indices are taken before this null check, but a hinge with a null sketch is
-                // skipped before anything is written. The "h" count above still includes it, so
-                // the count can exceed the lines that follow.
+                // skipped before anything is written, and the "h" count above leaves it out.
                 if (si.sketch1 == null || si.sketch2 == null){
 					continue;
 				}

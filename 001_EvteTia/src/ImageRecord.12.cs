@@ -68,7 +68,8 @@ namespace EvteTia
                             byte colorB = byte.Parse(subDatas[3]);
                             byte colorA = byte.Parse(subDatas[4]);
 
-                            // The file order is R G B A, but Color.FromArgb takes alpha first. For
+                            // The savers write A R G B, the order Color.FromArgb takes, so the
+                            // fields named R, G, B and A here hold alpha, red, green and blue. For
                             // example, "0 255 0 0 128" gives alpha 255, red 0, green 0, blue 128.
                             strokeColor = Color.FromArgb(colorR, colorG,
                                     colorB, colorA);
@@ -536,8 +537,8 @@ namespace EvteTia
                             byte colorB = byte.Parse(subDatas[3]);
                             byte colorA = byte.Parse(subDatas[4]);
 
-                            // The file order is R G B A, but Color.FromArgb takes alpha first, so
-                            // field 1 becomes alpha.
+                            // The file order is A R G B, as the savers write it, so field 1 is
+                            // alpha.
                             strokeColor = Color.FromArgb(colorR, colorG,
                                     colorB, colorA);
                         }

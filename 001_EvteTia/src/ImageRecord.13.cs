@@ -746,6 +746,7 @@ namespace EvteTia
             
             // load folded sketch
             surfaces = new List<FoldingPlanar>();
+            offsetSurfaces = new List<Cuboid>();
             while (sr.Peek() > -1) {
                 line = sr.ReadLine();
                 if (line.Length >= "Stroke".Length && line.Substring(0, "Stroke".Length) == "Stroke") break;

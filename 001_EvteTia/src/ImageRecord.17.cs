@@ -127,9 +127,9 @@ namespace EvteTia
                 List<Vector2d> pointset2=new List<Vector2d>();
                 List<Vector2d> all2dpoint=currSelectedStroke.Get2DPoints();
                 pointset1.AddRange(all2dpoint.GetRange(0,currSelectedStrokePointIndex+1));
-                // The count of Count-index-1 leaves out the last point of the original stroke; the
-                // first half keeps index+1 points, including the split point.
-                pointset2.AddRange(all2dpoint.GetRange(currSelectedStrokePointIndex,all2dpoint.Count-currSelectedStrokePointIndex-1));
+                // Both halves keep the split point: the first has index+1 points, the second the
+                // rest up to the last point of the original stroke.
+                pointset2.AddRange(all2dpoint.GetRange(currSelectedStrokePointIndex,all2dpoint.Count-currSelectedStrokePointIndex));
                 MeshStroke newstroke1=new MeshStroke(pointset1, currSelectedStroke.size2);
                 MeshStroke newstroke2 = new MeshStroke(pointset2, currSelectedStroke.size2);
                 AssociateStrokeVanishingInfo(newstroke1);
@@ -533,21 +533,22 @@ namespace EvteTia
                 double zz = 0;
                 Vector3d abpv;
                 // Builds a vector perpendicular to dir by solving the plane equation for the axis
-                // whose dir component is nonzero.
+                // whose dir component is nonzero; zz is already that axis's offset from a, so the
+                // other two are taken from a as well.
                 if (dir.z != 0)
                 {
                     zz = -1 * (dir.x * (xx - a.x) + dir.y * (yy - a.y)) / dir.z;
-                    abpv = new Vector3d(xx, yy, zz).Normalize();
+                    abpv = new Vector3d(xx - a.x, yy - a.y, zz).Normalize();
                 }
                 else if (dir.y != 0)
                 {
                     zz = -1 * (dir.x * (xx - a.x) + dir.z * (yy - a.z)) / dir.y;
-                    abpv = new Vector3d(xx, zz, yy).Normalize();
+                    abpv = new Vector3d(xx - a.x, zz, yy - a.z).Normalize();
                 }
                 else
                 {
                     zz = -1 * (dir.y * (xx - a.y) + dir.z * (yy - a.z)) / dir.x;
-                    abpv = new Vector3d(zz, xx, yy).Normalize();
+                    abpv = new Vector3d(zz, xx - a.y, yy - a.z).Normalize();
                 }
                 Vector3d cross = abpv.Cross(dir).Normalize();
                 Vector3d center = c;

@@ -87,7 +87,7 @@ namespace EvteTia
         {
             if (viewRoomBox == null || meshSketchObjects.Count == 0)
                 return;
-            transformToolCenter = (viewRoomBox.planarElements[5].center + viewRoomBox.planarElements[4].center) / 5;
+            transformToolCenter = (viewRoomBox.planarElements[5].center + viewRoomBox.planarElements[4].center) / 2;
             double axisLen = (viewRoomBox.planarElements[5].center + viewRoomBox.planarElements[4].center).Length() / 10;
             // There are 360 samples, so theta is one degree in radians. The circle lies in a local
             // 2D plane with radius axisLen, and FindSlidecube later lifts it into 3D around the
@@ -510,7 +510,7 @@ namespace EvteTia
                         double tmpAngle = Math.Acos(l1.Dot(l2));
                         if (tmpAngle < minAngle)
                         {
-                            tmpAngle = minAngle;
+                            minAngle = tmpAngle;
                             startPoint = u1; endPoint = v1;
                             isValidHinge = true;
                             tmpPoints.Add(u1);
@@ -730,10 +730,10 @@ namespace EvteTia
                         cand.active = false;
                         AssignCandView(cand, hostPlanes, this.meshSketchObjects, this.sketchContacts, this.sketchHingleRelations);
                     }
+                    // The best candidate is shown as selected and active.
+                    candviews[0].BorderStyle = System.Windows.Forms.BorderStyle.Fixed3D;
+                    candviews[0].active = true;
                 }
-                // The best candidate is shown as selected and active.
-                candviews[0].BorderStyle = System.Windows.Forms.BorderStyle.Fixed3D;
-                candviews[0].active = true;
                 #endregion
                 #endregion
             }

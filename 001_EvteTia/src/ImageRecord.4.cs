@@ -119,7 +119,7 @@ namespace EvteTia
         }
         /// <summary>
         /// Returns the power of ten that brings value into (0.1, 1]. For example, 0.034 gives 10
-        /// (0.34), 5 gives 0.1 (0.5), and exactly 1 gives 1.
+        /// (0.34), 5 gives 0.1 (0.5), 50 gives 0.01 (0.5), and exactly 1 gives 1.
         /// </summary>
         private double GetScaleOfEnergy(double value)
         {
@@ -129,6 +129,12 @@ namespace EvteTia
                 return 0.0;
             }
             double scale = 1.0;
+            // Large values are first brought down to (1, 10], for example 50 to 5 with scale 0.1.
+            while (value > 10.0)
+            {
+                value /= 10.0;
+                scale /= 10.0;
+            }
             while(value <= 1.0)
             {
                 value *= 10.0;

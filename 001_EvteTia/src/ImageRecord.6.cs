@@ -922,7 +922,8 @@ namespace EvteTia
                     d1 = temp.y;
                     alglib.barycentricdiff1(p_st_line, d1, out fx, out fdx);
                     fy = d1;
-                    fdy = d1;
+                    // The fitted curve is (f(y), y), so its tangent is (f'(y), 1).
+                    fdy = 1;
                     // The fitted value replaces only the dependent coordinate. The sample's
                     // position along the wider axis is kept.
                     spline.sampledPoints_[i] = new Vector2d(fx, d1);
@@ -932,7 +933,8 @@ namespace EvteTia
                 {
                     d1 = temp.x;
                     fx = d1;
-                    fdx = d1;
+                    // The fitted curve is (x, f(x)), so its tangent is (1, f'(x)).
+                    fdx = 1;
                     alglib.barycentricdiff1(p_st_line, d1, out fy, out fdy);
                     spline.sampledPoints_[i] = new Vector2d(d1, fy);
                     spline.sampledPointsTangents_[i] = new Vector2d(fdx, fdy);

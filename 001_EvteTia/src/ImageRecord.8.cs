@@ -687,7 +687,7 @@ namespace EvteTia
                 Gl.glHint(Gl.GL_LINE_SMOOTH_HINT, Gl.GL_NICEST);
 
                 Gl.glEnable(Gl.GL_BLEND);
-                Gl.glBlendEquation(Gl.GL_ADD);
+                Gl.glBlendEquation(Gl.GL_FUNC_ADD);
                 Gl.glBlendFunc(Gl.GL_SRC_ALPHA, Gl.GL_ONE_MINUS_SRC_ALPHA);
                 Gl.glShadeModel(Gl.GL_SMOOTH);
                 Gl.glDepthMask(Gl.GL_FALSE);

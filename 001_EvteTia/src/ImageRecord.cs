@@ -227,10 +227,10 @@ namespace EvteTia
       MyGeometry.Vector3d centerSketch = (maxSketch + minSketch) / 2;
       MyGeometry.Vector3d centerMesh = (maxMesh + minMesh) / 2;
 
-      // The offset is taken from the centres before scaling and is added after scaling. For
+      // The offset is added after scaling, so it is taken from the scaled mesh centre. For
       // example, a mesh extent of 2 against a sketch extent of 4 gives r = 2, and every vertex
-      // becomes 2·v + t.
-      MyGeometry.Vector3d t = centerSketch - centerMesh;
+      // becomes 2·v + t, which puts the mesh centre on the sketch centre.
+      MyGeometry.Vector3d t;
 
       MyGeometry.Vector3d boxMesh = maxMesh - minMesh;
       MyGeometry.Vector3d boxSketch = maxSketch - minSketch;
@@ -243,6 +243,7 @@ namespace EvteTia
       initSketch = (initSketch > boxSketch.z) ? initSketch : boxSketch.z;
 
       double r = initSketch / initMesh;
+      t = centerSketch - centerMesh * r;
 
       for (int i = 0, j = 0; i < this.mesh.VertexCount; i++, j += 3)
       {
@@ -358,7 +359,9 @@ namespace EvteTia
               minPlaneErr = totalError;
           }
 
-           error += minPlaneErr;
+           // A sketch whose plane matches no face adds nothing, like a sketch without a plane.
+           if (planes.Count > 0)
+             error += minPlaneErr;
         }
       }
       // The total is divided by the count of all sketch objects, so objects without a host plane
@@ -716,9 +719,9 @@ namespace EvteTia
               }
             }
 
-            // A plane replaces the current choice only if it is both nearer and covers more points
-            // than the best so far. Both conditions are strict.
-            if (psketchobj.hostPlane.depth < currPlaneDepth && pointcountinplane > maxPointCountInPlane)
+            // A plane replaces the current choice if it is nearer and covers more than the
+            // threshold of points. Both conditions are strict.
+            if (psketchobj.hostPlane.depth < currPlaneDepth && pointcountinplane > mincriclevel)
             {
               currPlaneDepth = psketchobj.hostPlane.depth;
               maxPointCountInPlane = pointcountinplane;
@@ -1253,7 +1256,7 @@ namespace EvteTia
           for (int s = 0; s < num_samples; s++)
           {
             Vector3d transVector = sampleLength * moveVector; // the direction to move, not the length
-            Vector3d sampleCenter = center + s * transVector;  //This is to find all candidate planes
+            Vector3d sampleCenter = center + (s + 1) * transVector;  //the face's place after the move below
 
             Matrix4d translate = Matrix4d.TranslationMatrix(transVector);
 

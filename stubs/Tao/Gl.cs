@@ -30,6 +30,7 @@ namespace Tao.OpenGl
         public const int GL_FOG_START = 0x0B63;
         public const int GL_FRONT = 0x0404;
         public const int GL_FRONT_AND_BACK = 0x0408;
+        public const int GL_FUNC_ADD = 0x8006;
         public const int GL_LEQUAL = 0x0203;
         public const int GL_LESS = 0x0201;
         public const int GL_LIGHT0 = 0x4000;

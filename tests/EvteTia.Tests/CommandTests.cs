@@ -102,12 +102,15 @@ public class CommandTests
             Assert.Equal(3, Strokes(r));
             Click(s.form, "Edit", "Erase last stroke");
             Assert.Equal(2, Strokes(r));
-            // A one-stroke sketch divided at a point of its stroke keeps both halves.
+            // A one-stroke sketch divided at a point of its stroke keeps both halves, which share
+            // that point.
             s.view.SetMode(SketchView.EnumOperationMode.SelectStroke);
             s.view.Click(192, 119);
+            int points = r.meshSketchObjects.Sum(o => o.strokes.Sum(k => k.strokePoints.Count));
             Click(s.form, "Edit", "Divide stroke at last click");
             Assert.Equal(2, r.meshSketchObjects.Count);
             Assert.Equal(3, Strokes(r));
+            Assert.Equal(points + 1, r.meshSketchObjects.Sum(o => o.strokes.Sum(k => k.strokePoints.Count)));
             try
             {
                 Click(s.form, "Style", "All strokes: ink");
@@ -136,6 +139,20 @@ public class CommandTests
             FoldingPlanar surface = s.Field<List<FoldingPlanar>>("surfaces").Single();
             Assert.NotEmpty(first.geometry);
             Assert.All(surface.planarElements.Concat(first.geometry.SelectMany(g => g.planarElements)), f => Assert.NotNull(f.texCoord));
+            // Each cylinder piece: its rings lie across the stroke, so each ring edge is at right
+            // angles to the piece's side.
+            Assert.All(first.geometry, g =>
+            {
+                int n = g.points.Length / 2;
+                Vector3d ring = (g.points[1].pos - g.points[0].pos).Normalize(), side = (g.points[n].pos - g.points[0].pos).Normalize();
+                Assert.Equal(0, ring.Dot(side), 6);
+            });
+            // The plane file carries the surface; loading it twice gives one slab per face.
+            string path = Path.Combine(s.dir, "a.canvas");
+            s.form.fileWork["Save planes..."](r, path);
+            s.form.fileWork["Load planes..."](r, path);
+            s.form.fileWork["Load planes..."](r, path);
+            Assert.Equal(surface.planarElements.Length, s.Field<List<Cuboid>>("offsetSurfaces").Count);
         }
     }
 

@@ -13,7 +13,8 @@ using Xunit;
 public class FileTests
 {
     // Two sketches sharing an edge on the photo's floor, lifted by the view tool, made parallel, a
-    // rotatable hinge dragged from one of their contacts, and a paint stroke on a canvas.
+    // rotatable hinge dragged from one of their contacts, a reference line drawn away from the
+    // sketches (it joins none, so the files leave it out), and a paint stroke on a canvas.
     static TestScene Lifted()
     {
         var s = new TestScene();
@@ -27,6 +28,9 @@ public class FileTests
         s.view.SetMode(SketchView.EnumOperationMode.AssignHingeRelation);
         s.view.Move(160, 143);
         s.view.Drag(160, 143, 192, 159);
+        s.view.SetMode(SketchView.EnumOperationMode.AssignNonAxisAlignedRefLine);
+        s.view.Move(250, 60);
+        s.view.Drag(250, 60, 290, 70);
         s.view.SetMode(SketchView.EnumOperationMode.Painting);
         s.view.Drag(150, 160, 170, 160);
         return s;
@@ -72,7 +76,7 @@ public class FileTests
             v.AddRange(new[] { m.fixedPoint.pos2.x, m.fixedPoint.pos2.y }.Concat(Xyz(m.fixePointPlane.normal)));
         foreach (SketchParallelRelation g in s.Field<List<SketchParallelRelation>>("parallelRelations"))
             v.AddRange(g.parallelSketches.Select(m => (double)r.meshSketchObjects.IndexOf(m)).Concat(new[] { -1.0 }));
-        foreach (SketchHinge h in s.Field<List<SketchHinge>>("sketchHingleRelations"))
+        foreach (SketchHinge h in s.Field<List<SketchHinge>>("sketchHingleRelations").Where(h => h.sketch1 != null))
             v.AddRange(new double[] { (int)h.hingleType, contacts.IndexOf(h.contact1), contacts.IndexOf(h.contact2) });
         return v;
     }
@@ -302,8 +306,9 @@ public class FileTests
         using (var s = Lifted())
         {
             var r = s.record;
-            // An OBJ made of the sketches' own 3D points, so that scaling it to them leaves it in
-            // place, with a triangle of each sketch's points: on its host plane, so the error is nil.
+            // An OBJ made of the sketches' own 3D points at twice their size, so that scaling it to
+            // them puts it back in place, with a triangle of each sketch's points: on its host
+            // plane, so the error is nil.
             // The triangle's corners i have i % 3 != the axis they stand for, so that reading a
             // corner's index as a coordinate's index gives another point.
             var obj = new List<string>();
@@ -313,7 +318,7 @@ public class FileTests
                 var pts = m.strokes.SelectMany(k => k.strokePoints).ToList();
                 faces.Add("f" + string.Concat(Enumerable.Range(0, 3).Select(k =>
                     " " + (1 + Enumerable.Range(obj.Count + k * pts.Count / 3, 3).First(i => i % 3 == (k + 1) % 3)))));
-                obj.AddRange(pts.Select(p => "v " + string.Join(" ", Xyz(p.pos3).Select(c => c.ToString("R")))));
+                obj.AddRange(pts.Select(p => "v " + string.Join(" ", Xyz(p.pos3 * 2).Select(c => c.ToString("R")))));
             }
             string path = Path.Combine(s.dir, "truth.obj");
             File.WriteAllLines(path, obj.Concat(faces));
