@@ -156,7 +156,8 @@ namespace EvteTia
 
         private void DrawScene2d()
         {
-            Gl.glViewport(0, 0, this.width, this.height);
+            // The same area as the 3D pass, so the highlight frames the drawn sketches.
+            Gl.glViewport(0, this.Height - this.height, this.width, this.height);
       
             Gl.glPushMatrix();
 
@@ -172,6 +173,8 @@ namespace EvteTia
                 DrawHightRect(Color.Red, offset);
             }
 
+            // The push above saved the modelview matrix, so that is the stack popped.
+            Gl.glMatrixMode(Gl.GL_MODELVIEW);
             Gl.glPopMatrix();
         }
 

@@ -99,7 +99,8 @@ namespace EvteTia
         public object Clone()
         {
             // The constructor call already registers the clone with the non-null sketches and
-            // strokes, so the AddContacts calls below register it a second time.
+            // strokes; AddContacts ignores a contact it already holds, so the calls below add no
+            // duplicate.
             SketchContact c = new SketchContact(this.sketch1, this.sketch2, this.stroke1, this.stroke2, this.pos2);
             if(this.pos3 != null)
             {
@@ -107,8 +108,8 @@ namespace EvteTia
                 // writes to either array do not affect the other; pos3_origin is not copied.
                 c.pos3 = this.pos3.Clone() as MyGeometry.Vector3d[];
             }
-            this.sketch1.AddContacts(c);
-            this.sketch2.AddContacts(c);
+            this.sketch1?.AddContacts(c);
+            this.sketch2?.AddContacts(c);
             if(this.stroke1 != null && this.stroke2 != null)
             {
                 this.stroke1.AddContacts(c);

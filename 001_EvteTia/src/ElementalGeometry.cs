@@ -422,9 +422,8 @@ namespace EvteTia
             confident_scores = new List<double>();
             for (int i = 0; i < 3; i++)
             {
-                // If the smallest angle is exactly 0, its own ratio is 0/0 (NaN) and fails the
-                // test.
-                double conf = Math.Abs(angleDistances[i] - mindis) / (angleDistances[i] + mindis);
+                // The smallest angle itself always passes, also when it is exactly 0 (0/0).
+                double conf = angleDistances[i] == mindis ? 0 : Math.Abs(angleDistances[i] - mindis) / (angleDistances[i] + mindis);
                 if (conf < 0.15)
                 {
                     candidate_dirs.Add(i);
@@ -449,16 +448,18 @@ namespace EvteTia
             double l = 0.5; //must be half to make center on (0,0,0)
             Point3[] unitPoints = new Point3[]{new Point3(-l,-l,-l), new Point3(l,-l,-l), new Point3(l,l,-l), new Point3(-l,l,-l),
                                                new Point3(-l,-l,l), new Point3(l,-l,l), new Point3(l,l,l), new Point3(-l,l,l)};
-            // Faces are rebuilt explicitly. 0 and 1 are the z = -0.5 and z = +0.5 sides, 2 and 4
-            // the y = -0.5 and y = +0.5 sides, and 3 and 5 the x = +0.5 and x = -0.5 sides.
+            // Faces are rebuilt explicitly in the constructor's layout, so that the face pairs
+            // are opposite: 4 and 5 are the z = -0.5 and z = +0.5 sides, 0 and 2 the y = -0.5 and
+            // y = +0.5 sides, and 1 and 3 the x = +0.5 and x = -0.5 sides.
             Cuboid cuboid = new Cuboid(unitPoints);
-            cuboid.planarElements[0] = new Quad3D(new Point3[] { unitPoints[0], unitPoints[1], unitPoints[2], unitPoints[3] });
-            cuboid.planarElements[1] = new Quad3D(new Point3[] { unitPoints[4], unitPoints[5], unitPoints[6], unitPoints[7] });
-            cuboid.planarElements[2] = new Quad3D(new Point3[] { unitPoints[0], unitPoints[1], unitPoints[5], unitPoints[4] });
-            cuboid.planarElements[3] = new Quad3D(new Point3[] { unitPoints[1], unitPoints[2], unitPoints[6], unitPoints[5] });
-            cuboid.planarElements[4] = new Quad3D(new Point3[] { unitPoints[2], unitPoints[3], unitPoints[7], unitPoints[6] });
-            cuboid.planarElements[5] = new Quad3D(new Point3[] { unitPoints[3], unitPoints[0], unitPoints[4], unitPoints[7] });
+            cuboid.planarElements[4] = new Quad3D(new Point3[] { unitPoints[0], unitPoints[1], unitPoints[2], unitPoints[3] });
+            cuboid.planarElements[5] = new Quad3D(new Point3[] { unitPoints[4], unitPoints[5], unitPoints[6], unitPoints[7] });
+            cuboid.planarElements[0] = new Quad3D(new Point3[] { unitPoints[0], unitPoints[1], unitPoints[5], unitPoints[4] });
+            cuboid.planarElements[1] = new Quad3D(new Point3[] { unitPoints[1], unitPoints[2], unitPoints[6], unitPoints[5] });
+            cuboid.planarElements[2] = new Quad3D(new Point3[] { unitPoints[2], unitPoints[3], unitPoints[7], unitPoints[6] });
+            cuboid.planarElements[3] = new Quad3D(new Point3[] { unitPoints[3], unitPoints[0], unitPoints[4], unitPoints[7] });
             cuboid.Compute3DInfo();
+            cuboid.SetTextureFaces();
 
             return cuboid;
         }

@@ -5,8 +5,8 @@ using System.Collections.Generic;
 namespace EvteTia
 {
     /// <summary>
-    /// Fits a line ax+by+c=0 to points by Levenberg-Marquardt, using the algebraic residual
-    /// ax+by+c.
+    /// Fits a line ax+by+c=0 to points by Levenberg-Marquardt, using the perpendicular distance
+    /// (ax+by+c)/sqrt(a*a+b*b) as the residual.
     /// </summary>
     public class LineOptimizer
     {
@@ -37,8 +37,8 @@ namespace EvteTia
             alglib.minlmcreatevj(multivariate, x, out state);
             alglib.minlmsetcond(state, epsf, epsx, stpmax, maxits);
 
-            // The residual is linear and unscaled, so a=b=c=0 gives zero error. The result depends
-            // on the starting point and is not normalised.
+            // The residual is the true distance, so scaling (a, b, c) does not lower it and the
+            // fit cannot run off to a=b=c=0. The result is not normalised.
             alglib.minlmoptimize(state, function, jacobi, null, null);
             alglib.minlmreport rep;
             alglib.minlmresults(state, out x, out rep);
@@ -84,7 +84,7 @@ namespace EvteTia
                 param[1] = x[1];
                 param[2] = x[2];
 
-                double val = param[0] * p.x + param[1] * p.y + param[2];
+                double val = (param[0] * p.x + param[1] * p.y + param[2]) / Math.Sqrt(param[0] * param[0] + param[1] * param[1]);
                 func[cur] = val;
                 cur ++;
             }
@@ -100,13 +100,14 @@ namespace EvteTia
                 param[1] = x[1];
                 param[2] = x[2];
 
-                double val = param[0] * p.x + param[1] * p.y + param[2];
+                double n = Math.Sqrt(param[0] * param[0] + param[1] * param[1]);
+                double val = (param[0] * p.x + param[1] * p.y + param[2]) / n;
                 func[cur] = val;
 
-                // The residual is linear in (a, b, c), so every Jacobian row is simply (x, y, 1).
-                jacoi[cur, 0] = p.x;
-                jacoi[cur, 1] = p.y;
-                jacoi[cur,2] = 1;
+                // d/da of (ax+by+c)/n is x/n - val*a/n^2, and likewise for b; d/dc is 1/n.
+                jacoi[cur, 0] = p.x / n - val * param[0] / (n * n);
+                jacoi[cur, 1] = p.y / n - val * param[1] / (n * n);
+                jacoi[cur,2] = 1 / n;
                 cur ++;
             }
         }

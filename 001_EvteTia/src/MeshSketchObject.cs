@@ -123,8 +123,8 @@ namespace EvteTia
             return c;
         }
 
-        // MeshStroke.Clone needs a 3D end on every split line (and at least one line); a stroke
-        // without them is copied here and left without split data, as if not yet analysed.
+        // A stroke without split lines, or whose split lines have no 3D ends yet, is copied here
+        // and left without split data, as if not yet analysed; the others are cloned.
         static MeshStroke CopyStroke(MeshStroke s)
         {
             List<LineSegment2> lines = s.splitStrokeRegressionLines;

@@ -557,16 +557,16 @@ namespace EvteTia
                 ns.splitStrokeVanishingDirProb.Add(prob);
             }//
 
-            // Without any split regression line this index throws.
-            ns.regressLine = ns.splitStrokeRegressionLines[0];
+            // Without any split regression line the stroke's own line is copied.
+            ns.regressLine = ns.splitStrokeRegressionLines.Count > 0 ? ns.splitStrokeRegressionLines[0] : this.regressLine?.Clone() as LineSegment2;
 
             return ns;
         }
 
         /// <summary>
         /// Copies points, mesh and split data into new lists. hostSketchObject is shared, not
-        /// duplicated. As in SubStroke, regressLine is taken from the first split line, so at least
-        /// one must exist when the split counts match.
+        /// duplicated. As in SubStroke, regressLine is taken from the first split line, or copied
+        /// from the stroke's own when there is none.
         /// </summary>
         public object Clone()
         {
@@ -667,7 +667,7 @@ namespace EvteTia
                 ns.splitStrokeVanishingDirProb.Add(prob);
             }
 
-            ns.regressLine = ns.splitStrokeRegressionLines[0];
+            ns.regressLine = ns.splitStrokeRegressionLines.Count > 0 ? ns.splitStrokeRegressionLines[0] : this.regressLine?.Clone() as LineSegment2;
 
             return ns;
         }
@@ -756,6 +756,10 @@ namespace EvteTia
 
             foreach (var x in splitStrokeRegressionLines)
             {
+                if (x.u3 == null)
+                {
+                    continue;
+                }
                 x.u3.Transform_from_origin(T);
                 x.v3.Transform_from_origin(T);
             }
@@ -794,8 +798,8 @@ namespace EvteTia
 
             foreach (var x in splitStrokeRegressionLines)
             {
-                // Split lines may lack 3D endpoints. Those are skipped here, while
-                // Transform_from_origin dereferences them unconditionally.
+                // Split lines may lack 3D endpoints. Those are skipped here, as in
+                // Transform_from_origin.
                 if (x.u3 == null)
                 {
                     continue;
@@ -1478,7 +1482,7 @@ namespace EvteTia
 
             if (this.regressLine == null)
             {
-                this.LineRegression();
+                this.lineRegressionError = this.LineRegression();
             }
 
             var thres = 0.02 * Get2DLength();
@@ -1538,7 +1542,7 @@ namespace EvteTia
 
             if (this.regressLine == null)
             {
-                this.LineRegression();
+                this.lineRegressionError = this.LineRegression();
             }
 
             var thres = 0.02 * Get2DLength();
@@ -1804,7 +1808,7 @@ namespace EvteTia
 
             Tao.OpenGl.Gl.glColor4ub(c.R, c.G, c.B, 255);
 
-            Tao.OpenGl.Gl.glBegin(Tao.OpenGl.Gl.GL_POLYGON);
+            Tao.OpenGl.Gl.glBegin(Tao.OpenGl.Gl.GL_TRIANGLES);
             // face
             for (int i = 0; i < this.meshFaceIndex.Count; i += 3)
             {
@@ -2886,7 +2890,7 @@ namespace EvteTia
 
             Tao.OpenGl.Gl.glColor4ub(c.R, c.G, c.B, 255);
 
-            Tao.OpenGl.Gl.glBegin(Tao.OpenGl.Gl.GL_POLYGON);
+            Tao.OpenGl.Gl.glBegin(Tao.OpenGl.Gl.GL_QUADS);
             // face
             for (int i = 0; i < this.meshFaceIndex.Count; i += 4)
             {
@@ -3103,7 +3107,7 @@ namespace EvteTia
 
             Tao.OpenGl.Gl.glColor4ub(c.R, c.G, c.B, 255);
 
-            Tao.OpenGl.Gl.glBegin(Tao.OpenGl.Gl.GL_POLYGON);
+            Tao.OpenGl.Gl.glBegin(Tao.OpenGl.Gl.GL_QUADS);
             // face
             for (int i = 0; i < this.meshFaceIndex.Count; i += 4)
             {

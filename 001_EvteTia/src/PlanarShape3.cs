@@ -158,8 +158,8 @@ namespace EvteTia
         }
 
         /// <summary>
-        /// Shoelace sum over local coordinates; its absolute value is twice the polygon area, for
-        /// example 2 for a unit square.
+        /// Shoelace sum over local coordinates; half its absolute value is the polygon area, for
+        /// example 1 for a unit square.
         /// </summary>
         public double GetArea()
         {
@@ -173,7 +173,7 @@ namespace EvteTia
                 double det = pA.x * pB.y - pA.y * pB.x;
                 sum += det;
             }
-            return System.Math.Abs(sum);
+            return System.Math.Abs(sum) / 2;
         }
 
 
@@ -199,6 +199,9 @@ namespace EvteTia
             this.edgePoints = new Point3[pointNum * 2];
             // Each edge gets strokeNum jittered strokes, two points each.
             this.skethPoints = new Point3[strokeNum * pointNum * 2];
+            // One generator for all strokes: generators made in a tight loop share their
+            // time-based seed and give the same values.
+            System.Random r = new System.Random();
             for (int i = 0; i < pointNum; i++)
             {
                 MyGeometry.Vector3d P1 = this.points[i].pos;
@@ -218,7 +221,6 @@ namespace EvteTia
                 for (int j = 0; j < strokeNum; j++)
                 {
                     //randomize the rotation angle
-                    System.Random r = new System.Random();
                     int rand = r.Next() % 6;
                     // Tilts the stroke by 0 to 5 degrees about the face normal around the edge
                     // midpoint.
@@ -686,9 +688,9 @@ namespace EvteTia
             MyGeometry.Matrix4d newFrame4 = new MyGeometry.Matrix4d(newFrame);
             newFrame4[3, 3] = 1;
 
-            MyGeometry.Matrix4d T_from_origin = MyGeometry.Matrix4d.TranslationMatrix(this.center);
-            // Despite its name, this matrix moves to new_center; T_from_origin keeps the current
-            // center.
+            // Despite their names, T_from_origin moves the current center to the origin and
+            // T_to_origin moves the origin to new_center.
+            MyGeometry.Matrix4d T_from_origin = MyGeometry.Matrix4d.TranslationMatrix(new MyGeometry.Vector3d() - this.center);
             MyGeometry.Matrix4d T_to_origin = MyGeometry.Matrix4d.TranslationMatrix(new_center);
 
             var T = T_to_origin * newFrame4 * oldFrame * T_from_origin;

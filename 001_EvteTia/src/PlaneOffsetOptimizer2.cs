@@ -101,7 +101,9 @@ namespace EvteTia
 
             // Planes are updated only after solving, because function reads the original center
             // and normal of every plane. Updating earlier would compound offsets on each
-            // evaluation.
+            // evaluation. All new poses are found before any plane moves, because a hinge plane's
+            // pose is built from its neighbour's original center.
+            Vector3d[] new_centers = new Vector3d[planes.Count], new_normals = new Vector3d[planes.Count];
             for (int i = 0; i < planes.Count; i++)
             {
                 Plane p = planes[i];
@@ -119,8 +121,11 @@ namespace EvteTia
                     new_center = p.center + x[i] * p.normal;
                     new_normal = p.normal;
                 }
-                p.Update(new_center, new_normal);
+                new_centers[i] = new_center;
+                new_normals[i] = new_normal;
             }
+            for (int i = 0; i < planes.Count; i++)
+                planes[i].Update(new_centers[i], new_normals[i]);
 
             return x;
         }
@@ -171,10 +176,9 @@ namespace EvteTia
                     {
                         MyGeometry.Vector3d[] p = GetParams(plane.hostSketch.fixedPoint.pos2);
                         MyGeometry.Vector3d r0 = p[0], r1 = p[1];//ray direction
-                        // This branch does not check determined, unlike the contact and
-                        // projection-length terms. A determined hinge sketch with a fixed point is
-                        // still treated as rotating here.
-                        if (plane.hostSketch.isHingeSketch
+                        // As in the contact term and the final update, only an undetermined
+                        // hinge sketch is treated as rotating.
+                        if (plane.hostSketch.determined == false && plane.hostSketch.isHingeSketch
                         && plane.hostSketch.hinge.hingleType == SketchHingleType.Rotatable)
                         {
                             Vector3d new_center; Vector3d new_normal;
@@ -406,7 +410,7 @@ namespace EvteTia
                     {
                         MyGeometry.Vector3d[] p = GetParams(plane.hostSketch.fixedPoint.pos2);
                         MyGeometry.Vector3d r0 = p[0], r1 = p[1];//ray direction
-                        if (plane.hostSketch.isHingeSketch
+                        if (plane.hostSketch.determined == false && plane.hostSketch.isHingeSketch
                         && plane.hostSketch.hinge.hingleType == SketchHingleType.Rotatable)
                         {
                             Vector3d new_center; Vector3d new_normal;

@@ -27,8 +27,8 @@ namespace EvteTia
 
         /// <summary>
         /// Breadth-first walk over Support edges where the current node is geoNode2_. It collects
-        /// everything resting on this node, directly or transitively. There is no visited set: a
-        /// support cycle never ends, and a node reached by two paths is listed twice.
+        /// everything resting on this node, directly or transitively, each node once, so a
+        /// support cycle ends too.
         /// </summary>
         public List<RelationGraphNode> GetSupportedNodes()
         {
@@ -42,7 +42,7 @@ namespace EvteTia
                 foreach (RelationGraphEdge e in node.edges_)
                 {
                     if (e.relation_ == EnumGeometricRelation.Support &&
-                        e.geoNode2_ == node)
+                        e.geoNode2_ == node && !supportedNodes.Contains(e.geoNode1_))
                     {
                         supportedNodes.Add(e.geoNode1_);
                         todoNodes.Enqueue(e.geoNode1_);
@@ -91,8 +91,7 @@ namespace EvteTia
         }
 
         /// <summary>
-        /// Edges are dropped from the graph list only. The neighbours' edges_ lists still reference
-        /// the removed node.
+        /// Edges are dropped from the graph list and from both nodes' edges_ lists.
         /// </summary>
         public void RemoveNode(RelationGraphNode node)
         {
@@ -110,6 +109,8 @@ namespace EvteTia
             foreach (RelationGraphEdge e in removeList)
             {
                 edges_.Remove(e);
+                e.geoNode1_.edges_.Remove(e);
+                e.geoNode2_.edges_.Remove(e);
             }
         }
  

@@ -51,9 +51,10 @@ namespace EvteTia
         {
             Point2 u1 = u.Clone() as Point2;
             Point2 v1 = v.Clone() as Point2;
-            // Only the point objects are cloned; color is a value type and is copied.
-            return new LineSegment2(u1, v1) { u3 = u3.Clone() as Point3,
-                                              v3 = v3.Clone() as Point3,
+            // Only the point objects are cloned, and the 3D ends only where they are set; color
+            // is a value type and is copied.
+            return new LineSegment2(u1, v1) { u3 = u3?.Clone() as Point3,
+                                              v3 = v3?.Clone() as Point3,
                                               color = color };
         }
         public System.Drawing.Color color;

@@ -88,6 +88,51 @@ namespace EvteTia.Tests
             Assert.Equal(new[] { V(0, 0), V(10, 0), V(10, 10) }, r.ToArray());
         }
 
+        // A unit cube's opposite faces, a unit square's area, a plane moved to a new centre, and
+        // copies of a contact, a segment and a stroke that have no sketch, 3D ends or split data.
+        [Fact]
+        public void ShapesMeasureMoveAndCopyThemselves()
+        {
+            Cuboid cube = Cuboid.UnitCube();
+            Assert.Equal(0, (cube.GetScale() - new Vector3d(1, 1, 1)).Length(), 9);
+            Assert.Same(cube.planarElements[0], cube.textureFaces[0]);
+            Plane p = new Plane(new Vector3d(5, 0, 0), new Vector3d(0, 0, 1), new Vector3d(1, 0, 0));
+            Assert.Equal(1, p.GetArea(), 9);
+            p.Update(new Vector3d(1, 2, 3), new Vector3d(0, 0, 1), new Vector3d(1, 0, 0));
+            Assert.Equal(0, (p.center - new Vector3d(1, 2, 3)).Length(), 9);
+            Assert.Null(((SketchContact)new SketchContact((MeshSketchObject)null, null, V(1, 1)).Clone()).sketch1);
+            Assert.Null(((LineSegment2)new LineSegment2(new Point2(V(0, 0)), new Point2(V(1, 1))).Clone()).u3);
+            MeshStroke k = new MeshStroke(new List<Vector2d> { V(0, 0), V(10, 0), V(20, 0) }, 2f);
+            Assert.Equal(3, ((MeshStroke)k.Clone()).strokePoints.Count);
+        }
+
+        // Support edges: a walk over a cycle ends, and a removed node is gone from its neighbours.
+        [Fact]
+        public void TheSupportWalkEndsAndForgetsRemovedNodes()
+        {
+            RelationGraph g = new RelationGraph();
+            RelationGraphNode[] n = Enumerable.Range(0, 3).Select(i => new RelationGraphNode(Cuboid.UnitCube(), i)).ToArray();
+            foreach (RelationGraphNode x in n)
+                g.AddNode(x);
+            for (int i = 0; i < 3; i++)
+                g.AddEdge(new RelationGraphEdge(n[(i + 1) % 3], n[i], EnumGeometricRelation.Support));
+            Assert.Equal(new[] { n[1], n[2], n[0] }, n[0].GetSupportedNodes());
+            g.RemoveNode(n[2]);
+            Assert.Equal(new[] { n[1] }, n[0].GetSupportedNodes());
+        }
+
+        // The fit finds the line through the points, not the all-zero line.
+        [Fact]
+        public void TheLineFitKeepsALineNormal()
+        {
+            List<Vector2d> pts = Enumerable.Range(0, 20).Select(i => V(100 + 5 * i, 50 + 2 * i + i % 2 * 0.5)).ToList();
+            LineOptimizer opt = new LineOptimizer();
+            opt.Init(pts, new double[] { 0.4, -1, 10 });
+            double[] x = opt.Optimize();
+            Assert.True(Math.Sqrt(x[0] * x[0] + x[1] * x[1]) > 0.1, string.Join(", ", x));
+            Assert.True(opt.GetFittingError(x) < 0.3);
+        }
+
         [Fact]
         public void UtilsPointAndSegmentTests()
         {
