@@ -46,7 +46,8 @@ namespace EvteTia
 					if ((sketch_object.vanishingDirProb[i] / max) < 0.3)
 						indices.Remove(i);
 				// The sweep below runs over the normals, so they follow the pruned indices.
-				normals = indices.Select(i => viewRoomBox.GetXYZAxes()[i]).ToArray();
+				Vector3d[] axes = viewRoomBox.GetXYZAxes();
+				normals = indices.Select(i => axes[i]).ToArray();
 			}
 			// do vanishing point detection if enumeration is needed
 			else if (enumerate && indices.Count < 2)

@@ -227,11 +227,6 @@ namespace EvteTia
       MyGeometry.Vector3d centerSketch = (maxSketch + minSketch) / 2;
       MyGeometry.Vector3d centerMesh = (maxMesh + minMesh) / 2;
 
-      // The offset is added after scaling, so it is taken from the scaled mesh centre. For
-      // example, a mesh extent of 2 against a sketch extent of 4 gives r = 2, and every vertex
-      // becomes 2·v + t, which puts the mesh centre on the sketch centre.
-      MyGeometry.Vector3d t;
-
       MyGeometry.Vector3d boxMesh = maxMesh - minMesh;
       MyGeometry.Vector3d boxSketch = maxSketch - minSketch;
 
@@ -243,7 +238,10 @@ namespace EvteTia
       initSketch = (initSketch > boxSketch.z) ? initSketch : boxSketch.z;
 
       double r = initSketch / initMesh;
-      t = centerSketch - centerMesh * r;
+      // The offset is added after scaling, so it is taken from the scaled mesh centre. For
+      // example, a mesh extent of 2 against a sketch extent of 4 gives r = 2, and every vertex
+      // becomes 2·v + t, which puts the mesh centre on the sketch centre.
+      MyGeometry.Vector3d t = centerSketch - centerMesh * r;
 
       for (int i = 0, j = 0; i < this.mesh.VertexCount; i++, j += 3)
       {
