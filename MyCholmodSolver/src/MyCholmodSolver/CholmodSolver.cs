@@ -4,10 +4,10 @@ namespace MyCholmodSolver
 
 	public partial class CholmodSolver : IDisposable
 	{
-		private unsafe cl* A;
-		private unsafe cm* B;
-		private unsafe cn* solver;
-		private unsafe cl* C;
+		private unsafe CoefficientMatrix* A;
+		private unsafe WorkMatrix* B;
+		private unsafe SolverContext* solver;
+		private unsafe CoefficientMatrix* C;
 
 		public unsafe CholmodSolver()
 		{
@@ -28,64 +28,24 @@ namespace MyCholmodSolver
 		/// </summary>
 		public unsafe void Release()
 		{
-			cn* solver;
-			cl* C;
-			cm* B;
-			cl* A;
-			void* ptrToFree;
-			void* ptrToDestroy;
-			void* ptrToFree2;
-
 			if (this.A != null)
 			{
-				A = this.A;
-				if (A != null)
-				{
-					ptrToFree = Module1.pe(A, 1u);
-				}
-				else
-				{
-					ptrToFree = null;
-				}
+				NativeMethods.FreeList(this.A, 1u);
 				this.A = null;
 			}
 			if (this.B != null)
 			{
-				B = this.B;
-				if (B != null)
-				{
-					ptrToDestroy = Module1.pg(B, 1u);
-				}
-				else
-				{
-					ptrToDestroy = null;
-				}
+				NativeMethods.FreeDense(this.B, 1u);
 				this.B = null;
 			}
 			if (this.C != null)
 			{
-				C = this.C;
-				if (C != null)
-				{
-					ptrToFree2 = Module1.pe(C, 1u);
-				}
-				else
-				{
-					ptrToFree2 = null;
-				}
+				NativeMethods.FreeList(this.C, 1u);
 				this.C = null;
 			}
 			if (this.solver != null)
 			{
-				solver = this.solver;
-				if (solver != null)
-				{
-					ptrToFree = Module1.ph(solver, 1u);
-				}
-				else
-				{
-					ptrToFree = null;
-				}
+				NativeMethods.FreeContext(this.solver, 1u);
 				this.solver = null;
 			}
 		}
@@ -96,87 +56,77 @@ namespace MyCholmodSolver
 		/// </summary>
 		public unsafe void Add_Coef(int i, int j, double val)
 		{
-			Module1.pw(this.A, i, j, val);
+			NativeMethods.AddEntry(this.A, i, j, val);
 		}
 
 		public unsafe void Set_Coef(int i, int j, double val)
 		{
-			Module1.pv(this.A, i, j, val);
+			NativeMethods.SetEntry(this.A, i, j, val);
 		}
 
 		public unsafe void SetFinalPack(int flag)
 		{
-			Module1.po(this.solver, flag);
+			NativeMethods.SetFinalPack(this.solver, flag);
 		}
 
 		public unsafe int Is_LL()
 		{
-			return Module1.pp(this.solver);
+			return NativeMethods.IsLL(this.solver);
 		}
 
 		public unsafe void SetCoef_C(int i, int j, double val)
 		{
-			Module1.pv(this.C, i, j, val);
+			NativeMethods.SetEntry(this.C, i, j, val);
 		}
 
 		public unsafe void AddCoef_C(int i, int j, double val)
 		{
-			Module1.pw(this.C, i, j, val);
+			NativeMethods.AddEntry(this.C, i, j, val);
 		}
 
 		public unsafe void SetCoef_B(int i, int j, double val)
 		{
-			Module1.pz(this.B, i, j, val);
+			NativeMethods.SetDenseEntry(this.B, i, j, val);
 		}
 
 		/// <summary>
-		/// Returns false without touching the solver when C is null. True passes C to pq and false
-		/// passes it to pr.
+		/// Returns false without touching the solver when C is null. True passes C to UpdateFactor
+		/// and false passes it to DowndateFactor.
 		/// </summary>
 		public unsafe bool UpdateFactorization(bool update)
 		{
-			bool result;
-			bool b = true;
 			if (this.C == null)
 			{
-				result = false;
+				return false;
 			}
-			else if (update == b)
+			if (update)
 			{
-				result = Module1.pq(this.solver, this.C);
+				return NativeMethods.UpdateFactor(this.solver, this.C);
 			}
-			else
-			{
-				result = Module1.pr(this.solver, this.C);
-			}
-			return result;
+			return NativeMethods.DowndateFactor(this.solver, this.C);
 		}
 
 		/// <summary>
-		/// Returns false only when solver is null. Otherwise A is passed to ps, whatever its state.
+		/// Returns false only when solver is null. Otherwise A is passed to UpdateMatrix, whatever its
+		/// state.
 		/// </summary>
 		public unsafe bool UpdateAT()
 		{
-			bool result;
 			if (this.solver == null)
 			{
-				result = false;
+				return false;
 			}
-			else
-			{
-				Module1.ps(this.solver, this.A);
-				result = true;
-			}
-			return result;
+			NativeMethods.UpdateMatrix(this.solver, this.A);
+			return true;
 		}
 
 		/// <summary>
 		/// Native memory is released only when called with true. With false nothing happens, and no
 		/// finalizer is shown that would call this.
 		/// </summary>
-		protected virtual void Dispose(bool b)
+		protected virtual void Dispose(bool disposing)
 		{
-			if (b)
+			if (disposing)
 			{
 				this.Destroy();
 				return;
