@@ -512,8 +512,7 @@ namespace EvteTia
             ns.confidentVanishingScores = new List<double>();
             foreach (var x in confidentVanishingScores)
             {
-                double y = (double)x;
-                ns.confidentVanishingScores.Add(y);
+                ns.confidentVanishingScores.Add(x);
             }//
             ns.vanishingDirPoints = new List<StrokePoint>();
             foreach (var x in this.vanishingDirPoints)
@@ -611,14 +610,12 @@ namespace EvteTia
             ns.speedRatios = new List<double>();
             foreach (var x in this.speedRatios)
             {
-                double y = (double)x;
-                ns.speedRatios.Add(y);
+                ns.speedRatios.Add(x);
             }
             ns.gradientChanges = new List<double>();
             foreach (var x in this.gradientChanges)
             {
-                double y = (double)x;
-                ns.gradientChanges.Add(y);
+                ns.gradientChanges.Add(x);
             }
 
             ns.hostSketchObject = this.hostSketchObject;
@@ -626,8 +623,7 @@ namespace EvteTia
             ns.confidentVanishingScores = new List<double>();
             foreach (var x in confidentVanishingScores)
             {
-                double y = (double)x;
-                ns.confidentVanishingScores.Add(y);
+                ns.confidentVanishingScores.Add(x);
             }//
             ns.vanishingDirPoints = new List<StrokePoint>();
             foreach (var x in this.vanishingDirPoints)
@@ -690,7 +686,7 @@ namespace EvteTia
             }
 
             this.size2 = sizes[0];
-            this.size3 = this.size2 / 500f;
+            this.size3 = this.size2 / div;
 
             for (int i = 0; i < n; i++)
             {
@@ -703,8 +699,8 @@ namespace EvteTia
                 Vector2d tan = (p1 - p0).Normalize();
                 Vector2d biTan = new Vector2d(-tan.y, tan.x).Normalize();
 
-                this.meshVertices2.Add(p + (double)sizes[i] * biTan);
-                this.meshVertices2.Add(p - (double)sizes[i] * biTan);
+                this.meshVertices2.Add(p + sizes[i] * biTan);
+                this.meshVertices2.Add(p - sizes[i] * biTan);
             }//
 
             int j = 0;
@@ -1741,7 +1737,7 @@ namespace EvteTia
         public void Draw2DLine(System.Drawing.Color c, float size = 2.0f)
         {
             Tao.OpenGl.Gl.glEnable(Tao.OpenGl.Gl.GL_LINE_SMOOTH);
-            Tao.OpenGl.Gl.glColor4ub(c.R, c.G, c.B, (byte)192);
+            Tao.OpenGl.Gl.glColor4ub(c.R, c.G, c.B, 192);
 
             int n = this.strokePoints.Count;
             if (n < 1)
@@ -1760,7 +1756,7 @@ namespace EvteTia
             Tao.OpenGl.Gl.glVertex2d(last.x, last.y);
             Tao.OpenGl.Gl.glEnd();
 
-            Tao.OpenGl.Gl.glColor4ub(c.R, c.G, c.B, (byte)255);
+            Tao.OpenGl.Gl.glColor4ub(c.R, c.G, c.B, 255);
 
             Tao.OpenGl.Gl.glLineWidth(size2);
 
@@ -1841,7 +1837,7 @@ namespace EvteTia
         public void Draw3DWireframe()
         {
             System.Drawing.Color c = this.color;
-            Tao.OpenGl.Gl.glColor4ub(c.R, c.G, c.B, (byte)255);
+            Tao.OpenGl.Gl.glColor4ub(c.R, c.G, c.B, 255);
 
             Tao.OpenGl.Gl.glEnable(Tao.OpenGl.Gl.GL_BLEND);
             Tao.OpenGl.Gl.glBlendFunc(Tao.OpenGl.Gl.GL_SRC_ALPHA, Tao.OpenGl.Gl.GL_ONE_MINUS_SRC_ALPHA);
@@ -1908,7 +1904,7 @@ namespace EvteTia
 
                 // hints
                 Tao.OpenGl.Gl.glHint(Tao.OpenGl.Gl.GL_PERSPECTIVE_CORRECTION_HINT, Tao.OpenGl.Gl.GL_NICEST);
-                Tao.OpenGl.Gl.glDepthMask((byte)Tao.OpenGl.Gl.GL_FALSE);
+                Tao.OpenGl.Gl.glDepthMask(Tao.OpenGl.Gl.GL_FALSE);
                 Tao.OpenGl.Gl.glHint(Tao.OpenGl.Gl.GL_LINE_SMOOTH_HINT, Tao.OpenGl.Gl.GL_NICEST); //NICEST GL_FASTEST
                 Tao.OpenGl.Gl.glHint(Tao.OpenGl.Gl.GL_POINT_SMOOTH_HINT, Tao.OpenGl.Gl.GL_NICEST);
                 Tao.OpenGl.Gl.glHint(Tao.OpenGl.Gl.GL_POLYGON_SMOOTH_HINT, Tao.OpenGl.Gl.GL_NICEST);
@@ -1951,7 +1947,7 @@ namespace EvteTia
 
                 if (!highlight)
                 {
-                    Tao.OpenGl.Gl.glColor4ub(this.color.R, this.color.G, this.color.B, (byte)ss.opacity);
+                    Tao.OpenGl.Gl.glColor4ub(this.color.R, this.color.G, this.color.B, ss.opacity);
                 }
                 else
                 {
@@ -1971,7 +1967,7 @@ namespace EvteTia
                 Tao.OpenGl.Gl.glDisable(Tao.OpenGl.Gl.GL_POINT_SMOOTH);
                 Tao.OpenGl.Gl.glDisable(Tao.OpenGl.Gl.GL_LINE_SMOOTH);
 
-                Tao.OpenGl.Gl.glDepthMask((byte)Tao.OpenGl.Gl.GL_TRUE);
+                Tao.OpenGl.Gl.glDepthMask(Tao.OpenGl.Gl.GL_TRUE);
             }
             else
             {
@@ -2040,7 +2036,7 @@ namespace EvteTia
 
                 // hints
                 Tao.OpenGl.Gl.glHint(Tao.OpenGl.Gl.GL_PERSPECTIVE_CORRECTION_HINT, Tao.OpenGl.Gl.GL_NICEST);
-                Tao.OpenGl.Gl.glDepthMask((byte)Tao.OpenGl.Gl.GL_FALSE);
+                Tao.OpenGl.Gl.glDepthMask(Tao.OpenGl.Gl.GL_FALSE);
                 Tao.OpenGl.Gl.glHint(Tao.OpenGl.Gl.GL_LINE_SMOOTH_HINT, Tao.OpenGl.Gl.GL_NICEST); //NICEST GL_FASTEST
                 Tao.OpenGl.Gl.glHint(Tao.OpenGl.Gl.GL_POINT_SMOOTH_HINT, Tao.OpenGl.Gl.GL_NICEST);
                 Tao.OpenGl.Gl.glHint(Tao.OpenGl.Gl.GL_POLYGON_SMOOTH_HINT, Tao.OpenGl.Gl.GL_NICEST);
@@ -2079,7 +2075,7 @@ namespace EvteTia
                 Vector2d q = this.meshVertices2[id2];
                 Vector2d r = this.meshVertices2[id3];
 
-                Tao.OpenGl.Gl.glColor4ub((byte)255, (byte)255, (byte)255, (byte)ss.opacity);
+                Tao.OpenGl.Gl.glColor4ub(255, 255, 255, ss.opacity);
 
                 Tao.OpenGl.Gl.glBegin(Tao.OpenGl.Gl.GL_POLYGON);
 
@@ -2118,7 +2114,7 @@ namespace EvteTia
                 Tao.OpenGl.Gl.glDisable(Tao.OpenGl.Gl.GL_POINT_SMOOTH);
                 Tao.OpenGl.Gl.glDisable(Tao.OpenGl.Gl.GL_LINE_SMOOTH);
 
-                Tao.OpenGl.Gl.glDepthMask((byte)Tao.OpenGl.Gl.GL_TRUE);
+                Tao.OpenGl.Gl.glDepthMask(Tao.OpenGl.Gl.GL_TRUE);
             }
             else
             {
@@ -2158,7 +2154,7 @@ namespace EvteTia
 
                 // using precomputed normals
                 Tao.OpenGl.Gl.glShadeModel(Tao.OpenGl.Gl.GL_SMOOTH);
-                Tao.OpenGl.Gl.glDepthMask((byte)Tao.OpenGl.Gl.GL_FALSE);
+                Tao.OpenGl.Gl.glDepthMask(Tao.OpenGl.Gl.GL_FALSE);
             }
             else
             {
@@ -2233,7 +2229,7 @@ namespace EvteTia
                 Tao.OpenGl.Gl.glDisable(Tao.OpenGl.Gl.GL_BLEND);
                 Tao.OpenGl.Gl.glDisable(Tao.OpenGl.Gl.GL_POLYGON_SMOOTH);
 
-                Tao.OpenGl.Gl.glDepthMask((byte)Tao.OpenGl.Gl.GL_TRUE);
+                Tao.OpenGl.Gl.glDepthMask(Tao.OpenGl.Gl.GL_TRUE);
                 Tao.OpenGl.Gl.glDisable(Tao.OpenGl.Gl.GL_DEPTH_TEST);
             }
             else
@@ -2304,7 +2300,7 @@ namespace EvteTia
 
                 // hints
                 Tao.OpenGl.Gl.glHint(Tao.OpenGl.Gl.GL_PERSPECTIVE_CORRECTION_HINT, Tao.OpenGl.Gl.GL_NICEST);
-                Tao.OpenGl.Gl.glDepthMask((byte)Tao.OpenGl.Gl.GL_FALSE);
+                Tao.OpenGl.Gl.glDepthMask(Tao.OpenGl.Gl.GL_FALSE);
                 Tao.OpenGl.Gl.glHint(Tao.OpenGl.Gl.GL_LINE_SMOOTH_HINT, Tao.OpenGl.Gl.GL_NICEST); //NICEST GL_FASTEST
                 Tao.OpenGl.Gl.glHint(Tao.OpenGl.Gl.GL_POINT_SMOOTH_HINT, Tao.OpenGl.Gl.GL_NICEST);
                 Tao.OpenGl.Gl.glHint(Tao.OpenGl.Gl.GL_POLYGON_SMOOTH_HINT, Tao.OpenGl.Gl.GL_NICEST);
@@ -2371,7 +2367,7 @@ namespace EvteTia
                     trans = ss.opacity;
                 }
 
-                Tao.OpenGl.Gl.glColor4ub((byte)255, (byte)255, (byte)255, (byte)trans);
+                Tao.OpenGl.Gl.glColor4ub(255, 255, 255, (byte)trans);
                 Tao.OpenGl.Gl.glBegin(Tao.OpenGl.Gl.GL_POLYGON);
                 if (i % 2 == 1)
                 {
@@ -2403,7 +2399,7 @@ namespace EvteTia
                 Tao.OpenGl.Gl.glDisable(Tao.OpenGl.Gl.GL_POINT_SMOOTH);
                 Tao.OpenGl.Gl.glDisable(Tao.OpenGl.Gl.GL_LINE_SMOOTH);
 
-                Tao.OpenGl.Gl.glDepthMask((byte)Tao.OpenGl.Gl.GL_TRUE);
+                Tao.OpenGl.Gl.glDepthMask(Tao.OpenGl.Gl.GL_TRUE);
             }
             else
             {
@@ -2445,7 +2441,7 @@ namespace EvteTia
 
                 // hints
                 Tao.OpenGl.Gl.glHint(Tao.OpenGl.Gl.GL_PERSPECTIVE_CORRECTION_HINT, Tao.OpenGl.Gl.GL_NICEST);
-                Tao.OpenGl.Gl.glDepthMask((byte)Tao.OpenGl.Gl.GL_FALSE);
+                Tao.OpenGl.Gl.glDepthMask(Tao.OpenGl.Gl.GL_FALSE);
                 Tao.OpenGl.Gl.glHint(Tao.OpenGl.Gl.GL_LINE_SMOOTH_HINT, Tao.OpenGl.Gl.GL_NICEST); //NICEST GL_FASTEST
                 Tao.OpenGl.Gl.glHint(Tao.OpenGl.Gl.GL_POINT_SMOOTH_HINT, Tao.OpenGl.Gl.GL_NICEST);
                 Tao.OpenGl.Gl.glHint(Tao.OpenGl.Gl.GL_POLYGON_SMOOTH_HINT, Tao.OpenGl.Gl.GL_NICEST);
@@ -2474,7 +2470,7 @@ namespace EvteTia
                 Vector2d r = this.meshVertices2[id3];
                 Vector2d s = this.meshVertices2[id4];
 
-                Tao.OpenGl.Gl.glColor4ub(this.color.R, this.color.G, this.color.B, (byte)ss.opacity);
+                Tao.OpenGl.Gl.glColor4ub(this.color.R, this.color.G, this.color.B, ss.opacity);
                 Tao.OpenGl.Gl.glBegin(Tao.OpenGl.Gl.GL_POLYGON);
                 Tao.OpenGl.Gl.glVertex2d(p.x, p.y);
                 Tao.OpenGl.Gl.glVertex2d(q.x, q.y);
@@ -2491,7 +2487,7 @@ namespace EvteTia
                 Tao.OpenGl.Gl.glDisable(Tao.OpenGl.Gl.GL_LINE_SMOOTH);
                 Tao.OpenGl.Gl.glDisable(Tao.OpenGl.Gl.GL_BLEND);
 
-                Tao.OpenGl.Gl.glDepthMask((byte)Tao.OpenGl.Gl.GL_TRUE);
+                Tao.OpenGl.Gl.glDepthMask(Tao.OpenGl.Gl.GL_TRUE);
             }
             else
             {
@@ -2557,7 +2553,7 @@ namespace EvteTia
 
                 // hints
                 Tao.OpenGl.Gl.glHint(Tao.OpenGl.Gl.GL_PERSPECTIVE_CORRECTION_HINT, Tao.OpenGl.Gl.GL_NICEST);
-                Tao.OpenGl.Gl.glDepthMask((byte)Tao.OpenGl.Gl.GL_FALSE);
+                Tao.OpenGl.Gl.glDepthMask(Tao.OpenGl.Gl.GL_FALSE);
                 Tao.OpenGl.Gl.glHint(Tao.OpenGl.Gl.GL_LINE_SMOOTH_HINT, Tao.OpenGl.Gl.GL_NICEST); //NICEST GL_FASTEST
                 Tao.OpenGl.Gl.glHint(Tao.OpenGl.Gl.GL_POINT_SMOOTH_HINT, Tao.OpenGl.Gl.GL_NICEST);
                 Tao.OpenGl.Gl.glHint(Tao.OpenGl.Gl.GL_POLYGON_SMOOTH_HINT, Tao.OpenGl.Gl.GL_NICEST);
@@ -2586,7 +2582,7 @@ namespace EvteTia
                 Vector2d r = this.meshVertices2[id3];
                 Vector2d s = this.meshVertices2[id4];
 
-                Tao.OpenGl.Gl.glColor4ub((byte)255, (byte)255, (byte)255, (byte)ss.opacity);
+                Tao.OpenGl.Gl.glColor4ub(255, 255, 255, ss.opacity);
                 Tao.OpenGl.Gl.glBegin(Tao.OpenGl.Gl.GL_POLYGON);
 
                 Tao.OpenGl.Gl.glTexCoord2d(0, 0);
@@ -2609,7 +2605,7 @@ namespace EvteTia
                 Tao.OpenGl.Gl.glDisable(Tao.OpenGl.Gl.GL_POINT_SMOOTH);
                 Tao.OpenGl.Gl.glDisable(Tao.OpenGl.Gl.GL_LINE_SMOOTH);
 
-                Tao.OpenGl.Gl.glDepthMask((byte)Tao.OpenGl.Gl.GL_TRUE);
+                Tao.OpenGl.Gl.glDepthMask(Tao.OpenGl.Gl.GL_TRUE);
             }
             else
             {
@@ -2652,7 +2648,7 @@ namespace EvteTia
 
                 // using precomputed normals
                 Tao.OpenGl.Gl.glShadeModel(Tao.OpenGl.Gl.GL_SMOOTH);
-                Tao.OpenGl.Gl.glDepthMask((byte)Tao.OpenGl.Gl.GL_FALSE);
+                Tao.OpenGl.Gl.glDepthMask(Tao.OpenGl.Gl.GL_FALSE);
             }
             else
             {
@@ -2692,7 +2688,7 @@ namespace EvteTia
                 Vector3d s = this.meshVertices3[id4];
 
 
-                Tao.OpenGl.Gl.glColor4ub(this.color.R, this.color.G, this.color.B, (byte)ss.opacity);
+                Tao.OpenGl.Gl.glColor4ub(this.color.R, this.color.G, this.color.B, ss.opacity);
                 // glNormal3dv sets the current normal, which then applies to all four vertices of
                 // the quad.
                 Tao.OpenGl.Gl.glBegin(Tao.OpenGl.Gl.GL_POLYGON);
@@ -2710,7 +2706,7 @@ namespace EvteTia
                 Tao.OpenGl.Gl.glDisable(Tao.OpenGl.Gl.GL_BLEND);
                 Tao.OpenGl.Gl.glDisable(Tao.OpenGl.Gl.GL_POLYGON_SMOOTH);
 
-                Tao.OpenGl.Gl.glDepthMask((byte)Tao.OpenGl.Gl.GL_TRUE);
+                Tao.OpenGl.Gl.glDepthMask(Tao.OpenGl.Gl.GL_TRUE);
             }
             else
             {
@@ -2780,7 +2776,7 @@ namespace EvteTia
 
                 // hints
                 Tao.OpenGl.Gl.glHint(Tao.OpenGl.Gl.GL_PERSPECTIVE_CORRECTION_HINT, Tao.OpenGl.Gl.GL_NICEST);
-                Tao.OpenGl.Gl.glDepthMask((byte)Tao.OpenGl.Gl.GL_FALSE);
+                Tao.OpenGl.Gl.glDepthMask(Tao.OpenGl.Gl.GL_FALSE);
                 Tao.OpenGl.Gl.glHint(Tao.OpenGl.Gl.GL_LINE_SMOOTH_HINT, Tao.OpenGl.Gl.GL_NICEST); //NICEST GL_FASTEST
                 Tao.OpenGl.Gl.glHint(Tao.OpenGl.Gl.GL_POINT_SMOOTH_HINT, Tao.OpenGl.Gl.GL_NICEST);
                 Tao.OpenGl.Gl.glHint(Tao.OpenGl.Gl.GL_POLYGON_SMOOTH_HINT, Tao.OpenGl.Gl.GL_NICEST);
@@ -2825,7 +2821,7 @@ namespace EvteTia
                 Vector3d r = this.meshVertices3[id3];
                 Vector3d s = this.meshVertices3[id4];
 
-                Tao.OpenGl.Gl.glColor4ub((byte)255, (byte)255, (byte)255, (byte)ss.opacity);
+                Tao.OpenGl.Gl.glColor4ub(255, 255, 255, ss.opacity);
                 Tao.OpenGl.Gl.glBegin(Tao.OpenGl.Gl.GL_POLYGON);
 
                 // normal must be defined before each vertex
@@ -2850,7 +2846,7 @@ namespace EvteTia
                 Tao.OpenGl.Gl.glDisable(Tao.OpenGl.Gl.GL_LINE_SMOOTH);
                 Tao.OpenGl.Gl.glDisable(Tao.OpenGl.Gl.GL_BLEND);
 
-                Tao.OpenGl.Gl.glDepthMask((byte)Tao.OpenGl.Gl.GL_TRUE);
+                Tao.OpenGl.Gl.glDepthMask(Tao.OpenGl.Gl.GL_TRUE);
             }
             else
             {
@@ -2876,7 +2872,7 @@ namespace EvteTia
                 Tao.OpenGl.Gl.glEnable(Tao.OpenGl.Gl.GL_BLEND);		// Enable Blendind
                 Tao.OpenGl.Gl.glBlendFunc(Tao.OpenGl.Gl.GL_SRC_ALPHA, Tao.OpenGl.Gl.GL_ONE_MINUS_SRC_ALPHA);
 
-                Tao.OpenGl.Gl.glDepthMask((byte)Tao.OpenGl.Gl.GL_FALSE);
+                Tao.OpenGl.Gl.glDepthMask(Tao.OpenGl.Gl.GL_FALSE);
                 Tao.OpenGl.Gl.glHint(Tao.OpenGl.Gl.GL_LINE_SMOOTH_HINT, Tao.OpenGl.Gl.GL_NICEST); //GL_FASTEST
                 Tao.OpenGl.Gl.glHint(Tao.OpenGl.Gl.GL_POINT_SMOOTH_HINT, Tao.OpenGl.Gl.GL_NICEST);
                 Tao.OpenGl.Gl.glHint(Tao.OpenGl.Gl.GL_POLYGON_SMOOTH_HINT, Tao.OpenGl.Gl.GL_NICEST); //NICEST GL_FASTEST
@@ -2918,7 +2914,7 @@ namespace EvteTia
                 Tao.OpenGl.Gl.glDisable(Tao.OpenGl.Gl.GL_POINT_SMOOTH);
                 Tao.OpenGl.Gl.glDisable(Tao.OpenGl.Gl.GL_LINE_SMOOTH);
                 Tao.OpenGl.Gl.glDisable(Tao.OpenGl.Gl.GL_BLEND);
-                Tao.OpenGl.Gl.glDepthMask((byte)Tao.OpenGl.Gl.GL_TRUE);
+                Tao.OpenGl.Gl.glDepthMask(Tao.OpenGl.Gl.GL_TRUE);
             }
             else
             {
@@ -2964,7 +2960,7 @@ namespace EvteTia
 
         public void Draw3DLine(System.Drawing.Color c, float size = 2.0f)
         {
-            Tao.OpenGl.Gl.glColor4ub(c.R, c.G, c.B, (byte)192);
+            Tao.OpenGl.Gl.glColor4ub(c.R, c.G, c.B, 192);
 
             int n = this.strokePoints.Count;
             if (n < 1)
@@ -2981,7 +2977,7 @@ namespace EvteTia
             Tao.OpenGl.Gl.glVertex3d(last.x, last.y, last.z);
             Tao.OpenGl.Gl.glEnd();
 
-            Tao.OpenGl.Gl.glColor4ub(c.R, c.G, c.B, (byte)255);
+            Tao.OpenGl.Gl.glColor4ub(c.R, c.G, c.B, 255);
 
             Tao.OpenGl.Gl.glLineWidth(size2);
 
@@ -3002,7 +2998,7 @@ namespace EvteTia
 
         public void DrawSuggestionLine(System.Drawing.Color c, float size = 2.0f)
         {
-            Tao.OpenGl.Gl.glColor4ub(c.R, c.G, c.B, (byte)192);
+            Tao.OpenGl.Gl.glColor4ub(c.R, c.G, c.B, 192);
 
             int n = this.strokePoints.Count;
             if (n < 1)
@@ -3021,7 +3017,7 @@ namespace EvteTia
             Tao.OpenGl.Gl.glVertex3d(last.x, last.y, last.z);
             Tao.OpenGl.Gl.glEnd();
 
-            Tao.OpenGl.Gl.glColor4ub(c.R, c.G, c.B, (byte)255);
+            Tao.OpenGl.Gl.glColor4ub(c.R, c.G, c.B, 255);
 
             Tao.OpenGl.Gl.glLineWidth(size);
 
@@ -3043,7 +3039,7 @@ namespace EvteTia
         public void Draw2DWireframe()
         {
             System.Drawing.Color c = System.Drawing.Color.Black;
-            Tao.OpenGl.Gl.glColor4ub(c.R, c.G, c.B, (byte)64);
+            Tao.OpenGl.Gl.glColor4ub(c.R, c.G, c.B, 64);
 
             Tao.OpenGl.Gl.glEnable(Tao.OpenGl.Gl.GL_BLEND);
             Tao.OpenGl.Gl.glBlendFunc(Tao.OpenGl.Gl.GL_SRC_ALPHA, Tao.OpenGl.Gl.GL_ONE_MINUS_SRC_ALPHA);
@@ -3093,7 +3089,7 @@ namespace EvteTia
                 Tao.OpenGl.Gl.glEnable(Tao.OpenGl.Gl.GL_BLEND);		// Enable Blendind
                 Tao.OpenGl.Gl.glBlendFunc(Tao.OpenGl.Gl.GL_SRC_ALPHA, Tao.OpenGl.Gl.GL_ONE_MINUS_SRC_ALPHA);
 
-                Tao.OpenGl.Gl.glDepthMask((byte)Tao.OpenGl.Gl.GL_FALSE);
+                Tao.OpenGl.Gl.glDepthMask(Tao.OpenGl.Gl.GL_FALSE);
                 Tao.OpenGl.Gl.glHint(Tao.OpenGl.Gl.GL_LINE_SMOOTH_HINT, Tao.OpenGl.Gl.GL_NICEST); //GL_FASTEST
                 Tao.OpenGl.Gl.glHint(Tao.OpenGl.Gl.GL_POINT_SMOOTH_HINT, Tao.OpenGl.Gl.GL_NICEST);
                 Tao.OpenGl.Gl.glHint(Tao.OpenGl.Gl.GL_POLYGON_SMOOTH_HINT, Tao.OpenGl.Gl.GL_NICEST); //NICEST GL_FASTEST
@@ -3138,7 +3134,7 @@ namespace EvteTia
                 Tao.OpenGl.Gl.glDisable(Tao.OpenGl.Gl.GL_POINT_SMOOTH);
                 Tao.OpenGl.Gl.glDisable(Tao.OpenGl.Gl.GL_LINE_SMOOTH);
                 Tao.OpenGl.Gl.glDisable(Tao.OpenGl.Gl.GL_BLEND);
-                Tao.OpenGl.Gl.glDepthMask((byte)Tao.OpenGl.Gl.GL_TRUE);
+                Tao.OpenGl.Gl.glDepthMask(Tao.OpenGl.Gl.GL_TRUE);
             }
             else
             {
