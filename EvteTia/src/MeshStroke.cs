@@ -239,8 +239,7 @@ namespace EvteTia
             double current = 1.0;
             for (int i = 0; i < interval; i++)
             {
-                double gc = current - i * iv;
-                gradientChanges.Add(gc);
+                gradientChanges.Add(current - i * iv);
             }//for
             for (int i = interval; i < numOfPoint - interval - 1; i++)
             {
@@ -250,8 +249,7 @@ namespace EvteTia
             for (int i = numOfPoint - interval - 1; i < numOfPoint; i++)
             {
                 int j = i - (numOfPoint - interval - 1);
-                double gc = current + j * iv;
-                gradientChanges.Add(gc);
+                gradientChanges.Add(current + j * iv);
             }
         }
 
@@ -290,7 +288,7 @@ namespace EvteTia
         public void ChangeStrokeStyle(int tag = 0)
         {
             int n = this.strokePoints.Count;
-            float numOfVertices = n;
+            float numOfPoints = n;
 
             // Filled only when empty. A speedRatios list from a different point count is kept as
             // is.
@@ -347,8 +345,7 @@ namespace EvteTia
                 {
                     case 0:
                         {
-                            double speed = current.speed;
-                            double ratio = speed;
+                            double ratio = current.speed;
                             // Speed ratio is capped at 1, and values below Utils.thresh become
                             // 0.1. So a fast stroke thins to a tenth of its width instead of
                             // collapsing to zero.
@@ -383,8 +380,8 @@ namespace EvteTia
                         {
                             // Linear taper from thin to full. With 4 points the widths are 0.25,
                             // 0.5, 0.75 and 1.0 times size2.
-                            theSize = (i + 1) / numOfVertices * this.size2;
-                            theSize3 = (i + 1) / numOfVertices * this.size3;
+                            theSize = (i + 1) / numOfPoints * this.size2;
+                            theSize3 = (i + 1) / numOfPoints * this.size3;
                             opacity = 255;
                         }
                         break;
@@ -392,10 +389,10 @@ namespace EvteTia
                     case 4:
                     case 9:
                         {
-                            double speed = this.gradientChanges[i];
+                            double weight = this.gradientChanges[i];
                             // Maps the end weights to opacity 100..255. The ends (weight 1) get
                             // 255 and the middle (weight 0) gets 100.
-                            opacity = (int)(speed * 155);
+                            opacity = (int)(weight * 155);
 
                             opacity = opacity + 100;
                             if (opacity > 255)
@@ -412,12 +409,12 @@ namespace EvteTia
                             // exp(-t²/10) then gives 1.0 at the middle and about 0.20 at the ends.
                             // Opacity is (0.2 + 0.1) × 255 ≈ 77 at the ends, and it reaches the
                             // 255 cap near the middle.
-                            double temp = (i - (numOfVertices / 2f)) / numOfVertices * 8f;
-                            temp = Math.Pow(Math.E, -(temp * temp) / 10);
-                            theSize = temp * this.size2;
-                            theSize3 = temp * this.size3;
+                            double weight = (i - (numOfPoints / 2f)) / numOfPoints * 8f;
+                            weight = Math.Pow(Math.E, -(weight * weight) / 10);
+                            theSize = weight * this.size2;
+                            theSize3 = weight * this.size3;
 
-                            opacity = (int)((temp + 0.1) * 255);
+                            opacity = (int)((weight + 0.1) * 255);
                             if (opacity > 255)
                                 opacity = 255;
                         }
@@ -425,29 +422,29 @@ namespace EvteTia
 
                     case 7:
                         {
-                            double temp = (i - (numOfVertices / 2f)) / numOfVertices * 8f;
-                            temp = Math.Pow(Math.E, -(temp * temp) / 10);
+                            double weight = (i - (numOfPoints / 2f)) / numOfPoints * 8f;
+                            weight = Math.Pow(Math.E, -(weight * weight) / 10);
 
-                            // temp is at most 1 here, so this inverts the Gaussian. Adding 0.2
+                            // weight is at most 1 here, so this inverts the Gaussian. Adding 0.2
                             // then gives width and opacity of about 0.2 at the middle and about
                             // 1.0 at the ends: a stroke that is heavier at its ends.
-                            if (temp < 1)
+                            if (weight < 1)
                             {
-                                temp = 1 - temp;
+                                weight = 1 - weight;
                             }
                             else
                             {
-                                temp = temp - 1;
+                                weight = weight - 1;
                             }
-                            temp = temp + 0.2;
-                            if (temp > 1.0)
+                            weight = weight + 0.2;
+                            if (weight > 1.0)
                             {
-                                temp = 1.0;
+                                weight = 1.0;
                             }//
-                            theSize = temp * this.size2;
-                            theSize3 = temp * this.size3;
+                            theSize = weight * this.size2;
+                            theSize3 = weight * this.size3;
 
-                            opacity = (int)(temp * 255);
+                            opacity = (int)(weight * 255);
                         }
                         break;
                 }
@@ -1060,7 +1057,7 @@ namespace EvteTia
         /// </summary>
         public void AddPoint_tri(Vector2d v)
         {
-            int num = this.meshVertices2.Count;
+            int nv = this.meshVertices2.Count;
             if (this.strokePoints.Count == 0)
             {
                 this.strokePoints.Add(new StrokePoint(v));
@@ -1073,49 +1070,49 @@ namespace EvteTia
                 Vector2d tan = (v - last).Normalize();
                 // (y, -x) is the clockwise normal, the mirror of the constructors' (-y, x). So
                 // here vertex 2i is on the right side.
-                Vector2d tan2d = new Vector2d(tan.y, -tan.x);
+                Vector2d biTan = new Vector2d(tan.y, -tan.x);
 
-                Vector2d last1 = last + tan2d * size2;
-                Vector2d last2 = last - tan2d * size2;
+                Vector2d last1 = last + biTan * size2;
+                Vector2d last2 = last - biTan * size2;
 
-                Vector2d curr1 = v + tan2d * size2;
-                Vector2d curr2 = v - tan2d * size2;
+                Vector2d curr1 = v + biTan * size2;
+                Vector2d curr2 = v - biTan * size2;
 
                 this.meshVertices2.Add(last1);
                 this.meshVertices2.Add(last2);
                 this.meshVertices2.Add(curr1);
                 this.meshVertices2.Add(curr2);
 
-                this.meshFaceIndex.Add(num);
-                this.meshFaceIndex.Add(num + 1);
-                this.meshFaceIndex.Add(num + 3);
-                this.meshFaceIndex.Add(num);
-                this.meshFaceIndex.Add(num + 3);
-                this.meshFaceIndex.Add(num + 2);
+                this.meshFaceIndex.Add(nv);
+                this.meshFaceIndex.Add(nv + 1);
+                this.meshFaceIndex.Add(nv + 3);
+                this.meshFaceIndex.Add(nv);
+                this.meshFaceIndex.Add(nv + 3);
+                this.meshFaceIndex.Add(nv + 2);
             }
             else
             {
                 Vector2d last = this.strokePoints[this.strokePoints.Count - 1].pos2;
                 Vector2d tan = (v - last).Normalize();
-                Vector2d tan2d = new Vector2d(tan.y, -tan.x);
+                Vector2d biTan = new Vector2d(tan.y, -tan.x);
 
-                Vector2d lastLast = this.meshVertices2[num - 2];
-                Vector2d lastCurr = this.meshVertices2[num - 1];
+                Vector2d lastLast = this.meshVertices2[nv - 2];
+                Vector2d lastCurr = this.meshVertices2[nv - 1];
 
-                Vector2d curr1 = v + tan2d * size2;
-                Vector2d curr2 = v - tan2d * size2;
+                Vector2d curr1 = v + biTan * size2;
+                Vector2d curr2 = v - biTan * size2;
 
                 this.meshVertices2.Add(curr1);
                 this.meshVertices2.Add(curr2);
 
-                // Joins the new pair (num, num+1) to the previous pair (num-2, num-1), using the
+                // Joins the new pair (nv, nv+1) to the previous pair (nv-2, nv-1), using the
                 // same two-triangle pattern as the full builders.
-                this.meshFaceIndex.Add(num - 2);
-                this.meshFaceIndex.Add(num - 1);
-                this.meshFaceIndex.Add(num + 1);
-                this.meshFaceIndex.Add(num - 2);
-                this.meshFaceIndex.Add(num + 1);
-                this.meshFaceIndex.Add(num);
+                this.meshFaceIndex.Add(nv - 2);
+                this.meshFaceIndex.Add(nv - 1);
+                this.meshFaceIndex.Add(nv + 1);
+                this.meshFaceIndex.Add(nv - 2);
+                this.meshFaceIndex.Add(nv + 1);
+                this.meshFaceIndex.Add(nv);
             }
 
             this.strokePoints.Add(new StrokePoint(v));
@@ -1126,7 +1123,7 @@ namespace EvteTia
         /// </summary>
         public void AddPoint(Vector2d v)
         {
-            int num = this.meshVertices2.Count;
+            int nv = this.meshVertices2.Count;
             // before add any point, return
             if (this.strokePoints.Count == 0)
             {
@@ -1138,43 +1135,43 @@ namespace EvteTia
             {
                 Vector2d last = this.strokePoints[0].pos2;
                 Vector2d tan = (v - last).Normalize();
-                Vector2d tan2d = new Vector2d(tan.y, -tan.x);
+                Vector2d biTan = new Vector2d(tan.y, -tan.x);
 
-                Vector2d last1 = last + tan2d * this.size2;
-                Vector2d last2 = last - tan2d * this.size2;
+                Vector2d last1 = last + biTan * this.size2;
+                Vector2d last2 = last - biTan * this.size2;
 
-                Vector2d curr1 = v + tan2d * this.size2;
-                Vector2d curr2 = v - tan2d * this.size2;
+                Vector2d curr1 = v + biTan * this.size2;
+                Vector2d curr2 = v - biTan * this.size2;
 
                 this.meshVertices2.Add(last1);
                 this.meshVertices2.Add(last2);
                 this.meshVertices2.Add(curr1);
                 this.meshVertices2.Add(curr2);
 
-                this.meshFaceIndex.Add(num);
-                this.meshFaceIndex.Add(num + 1);
-                this.meshFaceIndex.Add(num + 3);
-                this.meshFaceIndex.Add(num + 2);
+                this.meshFaceIndex.Add(nv);
+                this.meshFaceIndex.Add(nv + 1);
+                this.meshFaceIndex.Add(nv + 3);
+                this.meshFaceIndex.Add(nv + 2);
             }
             else
             {
                 Vector2d last = this.strokePoints[this.strokePoints.Count - 1].pos2;
                 Vector2d tan = (v - last).Normalize();
-                Vector2d tan2d = new Vector2d(tan.y, -tan.x);
+                Vector2d biTan = new Vector2d(tan.y, -tan.x);
 
-                Vector2d lastLast = this.meshVertices2[num - 2];
-                Vector2d lastCurr = this.meshVertices2[num - 1];
+                Vector2d lastLast = this.meshVertices2[nv - 2];
+                Vector2d lastCurr = this.meshVertices2[nv - 1];
 
-                Vector2d curr1 = v + tan2d * this.size2;
-                Vector2d curr2 = v - tan2d * this.size2;
+                Vector2d curr1 = v + biTan * this.size2;
+                Vector2d curr2 = v - biTan * this.size2;
 
                 this.meshVertices2.Add(curr1);
                 this.meshVertices2.Add(curr2);
 
-                this.meshFaceIndex.Add(num - 2);
-                this.meshFaceIndex.Add(num - 1);
-                this.meshFaceIndex.Add(num + 1);
-                this.meshFaceIndex.Add(num);
+                this.meshFaceIndex.Add(nv - 2);
+                this.meshFaceIndex.Add(nv - 1);
+                this.meshFaceIndex.Add(nv + 1);
+                this.meshFaceIndex.Add(nv);
             }
 
             this.strokePoints.Add(new StrokePoint(v));
@@ -1325,12 +1322,12 @@ namespace EvteTia
             pc = pc + dc;
             Vector2d dxy = new Vector2d(sx0, sx1);
 
-            Matrix2d m23 = new Matrix2d(e0, e1);
+            Matrix2d axes = new Matrix2d(e0, e1);
 
-            Vector2d a0 = pc + m23 * new Vector2d(-sx0, -sx1);
-            Vector2d b0 = pc + m23 * new Vector2d(sx0, -sx1);
-            Vector2d c0 = pc + m23 * new Vector2d(sx0, sx1);
-            Vector2d d0 = pc + m23 * new Vector2d(-sx0, sx1);
+            Vector2d a0 = pc + axes * new Vector2d(-sx0, -sx1);
+            Vector2d b0 = pc + axes * new Vector2d(sx0, -sx1);
+            Vector2d c0 = pc + axes * new Vector2d(sx0, sx1);
+            Vector2d d0 = pc + axes * new Vector2d(-sx0, sx1);
 
             pcaBoundRect = new Quad2D(new Point2(a0), new Point2(b0), new Point2(c0), new Point2(d0));
         }
@@ -1419,17 +1416,17 @@ namespace EvteTia
                 Vector2d p3 = new Vector2d();
                 foreach (StrokePoint sp in strokePoints)
                 {
-                    double xx = (sp.pos2 - cp).Dot(dir);
-                    if (xx > d1)
+                    double t = (sp.pos2 - cp).Dot(dir);
+                    if (t > d1)
                     {
-                        d1 = xx;
-                        p2 = cp + dir * xx;
+                        d1 = t;
+                        p2 = cp + dir * t;
                     }
 
-                    if (xx < d0)
+                    if (t < d0)
                     {
-                        d0 = xx;
-                        p3 = cp + dir * xx;
+                        d0 = t;
+                        p3 = cp + dir * t;
                     }
                 }
 
@@ -1452,14 +1449,14 @@ namespace EvteTia
             regressLine = new LineSegment2(new Point2(strokePoints[0].pos2), new Point2(strokePoints[strokePoints.Count - 1].pos2));
 
             {
-                double abs_ = 0;
+                double errorSum = 0;
 
                 foreach (StrokePoint sp in strokePoints)
                 {
                     Vector2d foot = Utils.FindPointTolineFootPrint(sp.pos2, regressLine.u.pos, regressLine.v.pos);
-                    abs_ += (foot - sp.pos2).Length();
+                    errorSum += (foot - sp.pos2).Length();
                 }
-                return abs_;
+                return errorSum;
             }
         }
 
@@ -1679,17 +1676,17 @@ namespace EvteTia
 
             foreach (StrokePoint sp in strokePoints)
             {
-                double xx = (sp.pos2 - cp).Dot(dir);
-                if (xx > d1)
+                double t = (sp.pos2 - cp).Dot(dir);
+                if (t > d1)
                 {
-                    d1 = xx;
-                    p2 = cp + dir * xx;
+                    d1 = t;
+                    p2 = cp + dir * t;
                 }
 
-                if (xx < d0)
+                if (t < d0)
                 {
-                    d0 = xx;
-                    p3 = cp + dir * xx;
+                    d0 = t;
+                    p3 = cp + dir * t;
                 }
             }
 
