@@ -48,12 +48,12 @@ namespace EvteTia
         /// Registers with every non-null sketch and stroke; strokes may be null when only the
         /// sketch pair is known.
         /// </summary>
-        public SketchContact(MeshSketchObject s1, MeshSketchObject s2, MeshStroke k1, MeshStroke k2, MyGeometry.Vector2d p2)
+        public SketchContact(MeshSketchObject s1, MeshSketchObject s2, MeshStroke stroke1, MeshStroke stroke2, MyGeometry.Vector2d p2)
         {
             this.sketch1 = s1;
             this.sketch2 = s2;
-            this.stroke1 = k1;
-            this.stroke2 = k2;
+            this.stroke1 = stroke1;
+            this.stroke2 = stroke2;
             if (s1 != null)
             {
                 s1.AddContacts(this);
@@ -62,13 +62,13 @@ namespace EvteTia
             {
                 s2.AddContacts(this);
             }
-            if(k1 != null)
+            if(stroke1 != null)
             {
-                k1.AddContacts(this);
+                stroke1.AddContacts(this);
             }
-            if(k2 != null)
+            if(stroke2 != null)
             {
-                k2.AddContacts(this);
+                stroke2.AddContacts(this);
             }
 
             this.pos2 = p2;
@@ -132,8 +132,7 @@ namespace EvteTia
             }
             for (int i = 0; i < this.pos3.Length; ++i)
             {
-                MyGeometry.Vector3d p1 = (T * new MyGeometry.Vector4d(this.pos3[i])).XYZ();
-                this.pos3[i] = p1;
+                this.pos3[i] = (T * new MyGeometry.Vector4d(this.pos3[i])).XYZ();
             }
         }
 
@@ -145,8 +144,7 @@ namespace EvteTia
         {
             for (int i = 0; i < this.pos3.Length; ++i)
             {
-                MyGeometry.Vector3d p1 = (T * new MyGeometry.Vector4d(this.pos3_origin[i])).XYZ();
-                this.pos3[i] = p1;
+                this.pos3[i] = (T * new MyGeometry.Vector4d(this.pos3_origin[i])).XYZ();
             }
         }
 
@@ -162,8 +160,7 @@ namespace EvteTia
             }
             for (int i = 0; i < this.pos3.Length; ++i)
             {
-                MyGeometry.Vector3d p1 = (T * new MyGeometry.Vector4d(this.pos3[i])).XYZ();
-                this.pos3_origin[i] = p1;
+                this.pos3_origin[i] = (T * new MyGeometry.Vector4d(this.pos3[i])).XYZ();
             }
         }
 
