@@ -285,12 +285,12 @@ namespace EvteTia
     public void EvaluateWithGroundTruth()
     {
       {
-        int dddd = 0;
+        int strokeCount = 0;
         foreach (var sketchObject in this.meshSketchObjects)
         {
-          dddd += sketchObject.strokes.Count;
+          strokeCount += sketchObject.strokes.Count;
         }
-        System.Console.WriteLine("#strokes: " + dddd);
+        System.Console.WriteLine("#strokes: " + strokeCount);
         System.Console.WriteLine("#connectors: " + this.sketchContacts.Count);
         System.Console.WriteLine("#annotations: " + this.sketchHingleRelations.Count);
       }
@@ -302,7 +302,7 @@ namespace EvteTia
       double error = 0;
       // This is the angular tolerance in radians, about 28.6 degrees, between a host-plane normal
       // and a face normal for that face to count as a candidate.
-      double conor = 0.5;
+      double angleTolerance = 0.5;
       foreach (var sketchObject in this.meshSketchObjects)
       {
          if (sketchObject.hostPlane != null)
@@ -328,7 +328,7 @@ namespace EvteTia
             // the orientation of a face does not matter.
             double dif = Math.Acos(Math.Abs(sketchNormal.Dot(meshPlaneNormal)));
 
-            if (dif < conor)
+            if (dif < angleTolerance)
             {
               MyGeometry.Vector3d meshPlanePoint = new MyGeometry.Vector3d(this.mesh.VertexPos, 3 * this.mesh.FaceIndex[j]);
               // Entries are stored in pairs, normal first and then point, so entry 2k is a normal
@@ -346,9 +346,7 @@ namespace EvteTia
             double totalError = 0;
             foreach (var point in strokePoints)
             {
-                double val = Math.Abs((point - prPoint).Dot(prNormal));
-
-              totalError += val;
+              totalError += Math.Abs((point - prPoint).Dot(prNormal));
             }
              // This is the mean absolute signed distance from the stroke points to the candidate
              // face plane. The smallest mean over all candidate faces is kept.
@@ -674,18 +672,18 @@ namespace EvteTia
         int selected_plane_sketchobject_index = -1;
 
         int maxPointCountInPlane = 0;
-        int strokecount = 0;
+        int strokePointCount = 0;
         double currPlaneDepth = double.MaxValue;
         CalculateDepth();
 
         foreach (var s in new_sketch.strokes)
         {
-          strokecount += s.strokePoints.Count;
+          strokePointCount += s.strokePoints.Count;
         }
 
         // For example, 50 stroke points give a threshold of 40, so at least 41 points must fall
         // inside the plane.
-        int mincriclevel = (int)(0.8 * strokecount);
+        int mincriclevel = (int)(0.8 * strokePointCount);
 
         for (int i = 0; i < this.meshSketchObjects.Count; i++)
         {
@@ -1276,8 +1274,7 @@ namespace EvteTia
 
               Utils.ComputeVanishingColor(candidatePlane);
               
-              bool pass = TryBindPlaneToSketch(candidatePlane, sketch_object);
-              if (pass)
+              if (TryBindPlaneToSketch(candidatePlane, sketch_object))
               {
                 candid_plane.Add(candidatePlane);
               }
