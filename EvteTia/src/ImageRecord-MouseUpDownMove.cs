@@ -26,7 +26,7 @@ namespace EvteTia
                 this.UpdateCameraBallMat();
                 return;
             }
-            PlanarShape3 plane3 = groundPlane as PlanarShape3;
+            PlanarShape3 plane3 = groundPlane;
             Vector3d center = plane3.center;
             Vector3d p1, p2;
             double d;
@@ -34,13 +34,13 @@ namespace EvteTia
             Camera.ProjectPointToPlane(
                 prevmousepos, plane3.center, plane3.normal, out p1, out d);
             Camera.ProjectPointToPlane(mousepos, plane3.center, plane3.normal, out p2, out d);
-            double deltaAngle;
+            double cosAngle;
             double radian;
             Vector3d axis;
             //cosine of the angle
-            deltaAngle = (p2 - center).Normalize().Dot((p1 - center).Normalize());
+            cosAngle = (p2 - center).Normalize().Dot((p1 - center).Normalize());
             //compute the angle
-            radian = Math.Acos(deltaAngle);
+            radian = Math.Acos(cosAngle);
             axis = (p2 - center).Cross(p1 - center).Normalize();
             Matrix4d rotation, tranback, tranorigin;//rotate around the center
             rotation = Matrix4d.IdentityMatrix();
@@ -102,14 +102,14 @@ namespace EvteTia
             Camera.ProjectPointToPlane(
                  prevmousepos, plane3.center, plane3.normal, out p1, out d);
             Camera.ProjectPointToPlane(mousepos, plane3.center, plane3.normal, out p2, out d);
-            double deltaAngle;
+            double cosAngle;
             double radian;
             Vector3d raxis;
             Vector3d center = this.sketchCenter;
             //cosine of the angle
-            deltaAngle = (p2 - center).Normalize().Dot((p1 - center).Normalize());
+            cosAngle = (p2 - center).Normalize().Dot((p1 - center).Normalize());
             //compute the angle
-            radian = Math.Acos(deltaAngle);
+            radian = Math.Acos(cosAngle);
             raxis = (p1 - center).Cross(p2 - center).Normalize();
             //reset RadiationAngle
             radian = rotationAngle;
@@ -152,12 +152,12 @@ namespace EvteTia
                 axis[0] = 1;
             else
                 axis[2] = 1;
-            PlanarShape3 plane3 = this.viewRoomBox.GetBottomFace() as PlanarShape3;
+            PlanarShape3 plane3 = this.viewRoomBox.GetBottomFace();
             // The mouse is projected onto the bottom face for the x and y axes and onto one of the
             // x faces for z, because a ray almost parallel to the projection plane would give
             // unstable points.
             if (this.currTranslationAxis == 2)
-                plane3 = this.viewRoomBox.GetXPairFaces()[0] as PlanarShape3;
+                plane3 = this.viewRoomBox.GetXPairFaces()[0];
             axis = plane3.normal;
             Vector3d p1, p2;
             double d;
@@ -242,8 +242,7 @@ namespace EvteTia
                 this.CalculateVisibility();
             //rotating camera by computing rotation matrix
             //we can calculate the rotaton matrix directly from the ground plane
-            PlanarShape3 groundplane = groundPlane;
-            Vector3d normal = groundplane.normal;
+            Vector3d normal = groundPlane.normal;
             Matrix4d onlyRotation = Matrix4d.RotationMatrix(normal, drotate_angle);//rotation along the normal on the plane
             // The rotation is applied for this frame only, and identity is restored after
             // redrawing, so each tick adds one increment and does not compound into
@@ -284,8 +283,8 @@ namespace EvteTia
             GetActualGLPoint(ref actualpoint);
             this.selectedPoint2 = null;
             this.selectedSegment2 = null;
-            double dmin1 = double.MaxValue;
-            double dmin2 = double.MaxValue;
+            double minPointDist = double.MaxValue;
+            double minSegmentDist = double.MaxValue;
             double dis;
             Point2 point1 = null;
             LineSegment2 segment1 = null, segment2 = null;
@@ -293,53 +292,53 @@ namespace EvteTia
             {
                 //for the first pivotal point
                 dis = (ls.u.pos - actualpoint).Length();
-                if (dis < dmin1)
+                if (dis < minPointDist)
                 {
                     point1 = ls.u;
                     segment1 = ls;
-                    dmin1 = dis;
+                    minPointDist = dis;
                 }
                 //for the second pivotal point
                 dis = (ls.v.pos - actualpoint).Length();
-                if (dis < dmin1)
+                if (dis < minPointDist)
                 {
                     point1 = ls.v;
                     segment1 = ls;
-                    dmin1 = dis;
+                    minPointDist = dis;
                 }
                 // A segment body is tested separately, with its own minimum and segment. A nearby
                 // endpoint wins over a segment even when the segment is closer.
                 dis = Utils.PointTolineSegmentDistance2(actualpoint,ls.u.pos,ls.v.pos);
-                if (dis < dmin2)
+                if (dis < minSegmentDist)
                 {
                     segment2 = ls;
-                    dmin2 = dis;
+                    minSegmentDist = dis;
                 }
             }
-            if (dmin1 < Utils.pixel_thresh)
+            if (minPointDist < Utils.pixel_thresh)
             {
                 this.selectedPoint2 = point1;
             }
-            else if (dmin2 < Utils.pixel_thresh)
+            else if (minSegmentDist < Utils.pixel_thresh)
             {
                 this.selectedSegment2 = segment2;
             }
             //search the adjustable points
             this.isAdjustingRoom = false;
             Point2 nearestpoint = null;            
-            // dmin1 still holds the nearest endpoint distance, so a room point is chosen only when
+            // minPointDist still holds the nearest endpoint distance, so a room point is chosen only when
             // it is nearer than every calibrator endpoint. It then replaces any point or segment
             // selected above.
             foreach (Point2 ap in Camera.adjustablePoints)
             {
-                double disadpp = (ap.pos - actualpoint).Length();
-                if (disadpp < dmin1)
+                double dist = (ap.pos - actualpoint).Length();
+                if (dist < minPointDist)
                 {
-                    dmin1 = disadpp;
+                    minPointDist = dist;
                     nearestpoint = ap;
                 }
             }
-            if (nearestpoint != null && dmin1 < Utils.pixel_thresh)
+            if (nearestpoint != null && minPointDist < Utils.pixel_thresh)
             {
                 this.isAdjustingRoom = true;
                 this.selectedPoint2 = nearestpoint;
@@ -399,18 +398,18 @@ namespace EvteTia
             Vector2d actualpoint = mousepos;
             GetActualGLPoint(ref actualpoint);
             this.selectedPoint2 = null;
-            double dmin1 = double.MaxValue;
+            double minDist = double.MaxValue;
             Point2 nearestpoint = null;            
             foreach (Point2 ap in Camera.adjustablePoints)
             {
-                double disadpp = (ap.pos - actualpoint).Length();
-                if (disadpp < dmin1)
+                double dist = (ap.pos - actualpoint).Length();
+                if (dist < minDist)
                 {
-                    dmin1 = disadpp;
+                    minDist = dist;
                     nearestpoint = ap;
                 }
             }
-            if (dmin1 < Utils.pixel_thresh)
+            if (minDist < Utils.pixel_thresh)
             {
                 this.selectedPoint2 = nearestpoint;               
             }            
@@ -641,9 +640,9 @@ namespace EvteTia
                     // place.
                     if ((Control.ModifierKeys & Keys.Control) == Keys.Control)
                     {
-                        SketchContact ccontact = this.selectedContact.Clone() as SketchContact;
-                        sketchContacts.Add(ccontact);
-                        this.selectedContact = ccontact;
+                        SketchContact contactCopy = this.selectedContact.Clone() as SketchContact;
+                        sketchContacts.Add(contactCopy);
+                        this.selectedContact = contactCopy;
                     }
                     // The start position is pushed here. MouseUp pops this entry and pushes the
                     // end position, so a drag leaves one entry on the stack.
@@ -773,18 +772,18 @@ namespace EvteTia
                 || selectedSketchObjects.Count == 0
                 || rotateMetaphor==null)
                 return;
-            Vector3d v3d1 = Camera.ProjectPointToPlane(prevmousepos, groundPlane.center, groundPlane.normal);
-            Vector3d v3d2 = Camera.ProjectPointToPlane(currmousepos, groundPlane.center, groundPlane.normal);
-            Matrix4d velocityMatrix = rotateMetaphor.GetRotationMatrix(v3d1, v3d2);
+            Vector3d prevOnGround = Camera.ProjectPointToPlane(prevmousepos, groundPlane.center, groundPlane.normal);
+            Vector3d currOnGround = Camera.ProjectPointToPlane(currmousepos, groundPlane.center, groundPlane.normal);
+            Matrix4d rotationMatrix = rotateMetaphor.GetRotationMatrix(prevOnGround, currOnGround);
             // All selected sketches are transformed before any normals are corrected, so every
             // sketch is rectified against its moved plane.
             foreach (MeshSketchObject sketch in selectedSketchObjects)
             {
-                sketch.Transform(velocityMatrix);
+                sketch.Transform(rotationMatrix);
             }
             foreach (MeshSketchObject sketch in selectedSketchObjects)
             {
-                RectifyPlaneNormalsToEyepos(sketch.hostPlane as PlanarShape3);
+                RectifyPlaneNormalsToEyepos(sketch.hostPlane);
             }
         }
         public void RotateSketchObjectsMouseUp()
@@ -809,10 +808,10 @@ namespace EvteTia
                     {
                         foreach (SketchContact sc in s.contacts)
                         {
-                            MeshSketchObject o = sc.GetPartner(s);
+                            MeshSketchObject partner = sc.GetPartner(s);
                             // Only contacts where both sketches are selected move with the group,
                             // and each is taken once even though both ends list it.
-                            if (selectedSketchObjects.Contains(o))
+                            if (selectedSketchObjects.Contains(partner))
                                 if (!selectedconnectors.Contains(sc))
                                     selectedconnectors.Add(sc);
                         }
@@ -833,9 +832,9 @@ namespace EvteTia
             {
                 // Starting on an existing contact copies it as the second end of the hinge.
                 // Otherwise both ends start at the press point.
-                SketchContact rcontact = selectedContact.Clone() as SketchContact;
-                sketchContacts.Add(rcontact);
-                this.tempContact = rcontact;
+                SketchContact contactCopy = selectedContact.Clone() as SketchContact;
+                sketchContacts.Add(contactCopy);
+                this.tempContact = contactCopy;
                 return;
             }
             this.selectedContact = new SketchContact((MeshSketchObject)null, (MeshSketchObject)null, mousedpos);
@@ -864,10 +863,10 @@ namespace EvteTia
         {
             if (this.selectedContact != null && this.tempContact != null)
             {                
-                SketchHingleType sht = (isHingleRotatable ?
+                SketchHingleType hingeType = (isHingleRotatable ?
                     SketchHingleType.Rotatable : SketchHingleType.Static);
                 SketchHinge relation = new SketchHinge(selectedContact,
-                    tempContact, sht);
+                    tempContact, hingeType);
                 sketchHingleRelations.Add(relation);
                 this.UpdateCandidatePlanes(relation);
             }           
@@ -906,7 +905,7 @@ namespace EvteTia
             // This fallback builds a circle on the ground plane when the selection did not give a
             // metaphor.
             if (this.rotateMetaphor == null)
-                this.rotateMetaphor = new RotationalCircleMetaphor(groundPlane as PlanarShape3,
+                this.rotateMetaphor = new RotationalCircleMetaphor(groundPlane,
                     100);
         }
         /// <summary>
@@ -931,7 +930,7 @@ namespace EvteTia
                 (p1s - p2s).Length()*0.5, 100);
             // The metaphor has just been assigned, so this check does not take effect.
             if (this.rotateMetaphor == null)
-                this.rotateMetaphor = new RotationalCircleMetaphor(groundPlane as PlanarShape3,
+                this.rotateMetaphor = new RotationalCircleMetaphor(groundPlane,
                     100);
         }
         #endregion
@@ -942,14 +941,14 @@ namespace EvteTia
         {
             if (selectedSketchObjects.Count == 0)
                 return;
-            List<Vector3d> vs = new List<Vector3d>();
+            List<Vector3d> cornerPositions = new List<Vector3d>();
             foreach (MeshSketchObject s in this.selectedSketchObjects)
             {
-                List<Vector3d> sv = new List<Vector3d>(Array.ConvertAll<Point3, Vector3d>(s.hostPlane.points, new Converter<Point3, Vector3d>(delegate(Point3 p3) {return p3.pos; })));
-                vs.AddRange(sv);
+                List<Vector3d> planeCorners = new List<Vector3d>(Array.ConvertAll<Point3, Vector3d>(s.hostPlane.points, new Converter<Point3, Vector3d>(delegate(Point3 p3) {return p3.pos; })));
+                cornerPositions.AddRange(planeCorners);
             }
-            Cuboid c = Utils.FindBoundingBox(vs);
-            PlanarShape3 planar = c.GetBottomFace() as PlanarShape3;
+            Cuboid boundingBox = Utils.FindBoundingBox(cornerPositions);
+            PlanarShape3 planar = boundingBox.GetBottomFace();
             //transform to origin
             Matrix4d transtorigin = Matrix4d.TranslationMatrix(planar.center) * resetMatrix *
                 Matrix4d.TranslationMatrix(new Vector3d() - planar.center);                      
