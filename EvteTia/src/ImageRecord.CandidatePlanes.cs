@@ -110,8 +110,7 @@ namespace EvteTia
 						raysProcFaces.Add(fpair[0]);
 						// Planes are swept from the first face of the pair toward its opposite
 						// face, covering the room's full extent along that axis.
-						Vector3d dir = (fpair[1].center - fpair[0].center).Normalize();
-						raysProcTrans.Add(dir);
+						raysProcTrans.Add((fpair[1].center - fpair[0].center).Normalize());
 						raysLens.Add((fpair[1].center - fpair[0].center).Length());
 						break;
 					}
@@ -130,8 +129,6 @@ namespace EvteTia
 			sketch_object.candidatePlanes.Clear();
 			sketch_object.candidatePlaneGroups.Clear();
 
-			double thresh = 0.6;
-
 			List<List<Plane>> canvasGroup = new List<List<Plane>>();
 
 			for (int ii = 0; ii < raysProcFaces.Count; ii++)
@@ -148,13 +145,13 @@ namespace EvteTia
 
 				for (int j = 0; j < SAMPLE_COUNT; j++)
 				{
-					double d = raylen / ((double)SAMPLE_COUNT);
+					double d = raylen / SAMPLE_COUNT;
 					rdir = d * raysProcTrans[ii];
 
 					// Example: a room depth of 30 split into 15 samples moves the face by 2 per
 					// step; at j = 3 the ray tail sits 6 units from the starting face, while the
 					// face itself has already been shifted four times.
-					ray_tail = quad_center + (((double)j) * rdir);
+					ray_tail = quad_center + (j * rdir);
 					Matrix4d T = Matrix4d.TranslationMatrix(rdir);
 					// The face is moved in place by one step each pass, so its position adds up
 					// over the loop; it must be moved back after the loop.
@@ -238,8 +235,7 @@ namespace EvteTia
 
 				if (host.hostPlane != null)
 				{
-					Vector3d proj_pos = Camera.ProjectPointToPlane(contact.pos2, host.hostPlane.center, host.hostPlane.normal);
-					proj_points.Add(proj_pos);
+					proj_points.Add(Camera.ProjectPointToPlane(contact.pos2, host.hostPlane.center, host.hostPlane.normal));
 					cont_points.Add(contact.pos2);
 					if (!proj_hosts.Contains(host))
 					{
@@ -252,19 +248,19 @@ namespace EvteTia
 			if (proj_hosts.Count < 2)
 				return false;
 
-			int plane_num = proj_points.Count;
-			if (plane_num < 2)
+			int point_num = proj_points.Count;
+			if (point_num < 2)
 				return false;
 
 			int contact_triggered = 0;
 
 			List<Plane> cand_planes = new List<Plane>();
 
-			for (int i = 0; i < plane_num - 1; i++)
+			for (int i = 0; i < point_num - 1; i++)
 			{
 				Vector3d u = proj_points[i];
 				Vector2d up = cont_points[i];
-				for (int j = i + 1; j < plane_num; j++)
+				for (int j = i + 1; j < point_num; j++)
 				{
 					Vector3d v = proj_points[j];
 					Vector2d vp = cont_points[j];
@@ -273,7 +269,6 @@ namespace EvteTia
 					if ((up - vp).Length() < Utils.pixel_thresh / 2) 
 						continue;
 
-					Vector3d linedir = (v - u);
 					Vector3d linenorm = (v - u).Normalize();
 					Vector3d linecenter = (v + u) * 0.5;
 					// A zero-length segment normalizes to NaN; such pairs give no line direction.
@@ -288,7 +283,7 @@ namespace EvteTia
 						// when the axis is parallel to the line the cross product is zero and
 						// normalizes to NaN.
 						Vector3d cand_planeNorm = linenorm.Cross(world_norm).Normalize();
-						if (double.IsNaN(cand_planeNorm.x) == false)
+						if (!double.IsNaN(cand_planeNorm.x))
 						{
 							Plane cand_plane = new Plane(linecenter, cand_planeNorm);
 							// sometimes maybe bad sketch 3d strokes
@@ -417,7 +412,7 @@ namespace EvteTia
 
 		bool IsSketch3DConsistentWith2D(MeshSketchObject sketch)
 		{
-			if (sketch.has3d == false)
+			if (!sketch.has3d)
 				return false;
 
 			foreach (MeshStroke stk in sketch.strokes)
@@ -445,11 +440,11 @@ namespace EvteTia
 
 		bool IsSketchStrokeInReasonableLength(MeshSketchObject sketch)
 		{
-			double ptlength = groundPlane.GetPerimeter();
+			double groundPerimeter = groundPlane.GetPerimeter();
 			foreach (MeshStroke stk in sketch.strokes)
 			{
 				double length = stk.Get3DLength();
-				if (length > ptlength)
+				if (length > groundPerimeter)
 				{
 					return false;
 				}
@@ -466,15 +461,15 @@ namespace EvteTia
 		{
 			for (int i = 0; i < meshSketchObjects.Count; i++)
 			{
-				int cc = 0;
+				int pointCount = 0;
 				MeshSketchObject sketch = meshSketchObjects[i];
 				foreach (MeshStroke stk in sketch.strokes)
 				{
-					cc += stk.strokePoints.Count;
+					pointCount += stk.strokePoints.Count;
 				}
 				// Sketches with fewer than three points in all are deleted; the index steps back
 				// so the element moved into this slot is not skipped.
-				if (cc < 3)
+				if (pointCount < 3)
 				{
 					DeleteSketchObject(sketch);
 					i--;
@@ -678,10 +673,9 @@ namespace EvteTia
 				if (s.fixePointPlane != null && s.fixedPoint != null)
 				{
 					s.fixePointPlane.Transform_to_origin(T);
-					Vector2d pt2 = s.fixedPoint.pos2;
 					// The fixed point is lifted again from its 2D position onto its plane before
 					// being moved back, so its 3D place agrees with what is shown.
-					s.fixedPoint.pos3 = ProjectPointToPlane(pt2, s.fixePointPlane.center, s.fixePointPlane.normal);
+					s.fixedPoint.pos3 = ProjectPointToPlane(s.fixedPoint.pos2, s.fixePointPlane.center, s.fixePointPlane.normal);
 					s.fixedPoint.Transform_to_origin(T);
 				}
 
@@ -809,14 +803,14 @@ namespace EvteTia
 			// Depth is normalized to [0, 1], with 1 for the nearest point. Example: distances from
 			// 4 to 12 give a range of 8, and a point at 6 gets 1 − 2/8 = 0.75. If every point lies
 			// at the same distance the range is zero and the result is NaN.
-			double thresh = (mx - mn);
+			double range = (mx - mn);
 
 			foreach (MeshStroke stk in recordedStrks)
 			{
 				foreach (StrokePoint sp in stk.strokePoints)
 				{
 					double val = (eyepos - sp.pos3).Length();
-					sp.depth = 1 - (val - mn) / thresh;
+					sp.depth = 1 - (val - mn) / range;
 				}
 			}
 
@@ -826,15 +820,14 @@ namespace EvteTia
 				if (p == null)
 					continue;
 				int i_len = p.points.Length;
-				double av_value = 0;
+				double distSum = 0;
 				for (int i = 0; i < i_len; i++)
 				{
-					double kk = (eyepos - p.points[i].pos).Length();
-					av_value += kk;
+					distSum += (eyepos - p.points[i].pos).Length();
 				}
 				// The depth of a plane is its mean corner distance from the eye, without
 				// normalizing, so it is compared only with other planes.
-				p.depth = av_value / i_len;
+				p.depth = distSum / i_len;
 			}
 
 
@@ -857,8 +850,7 @@ namespace EvteTia
 				cvhull.points2 = new Point2[len];
 				for (int i = 0; i < len; i++)
 				{
-					Vector3d ProjPt = Camera.Project(cvhull.points[i].pos.x, cvhull.points[i].pos.y, cvhull.points[i].pos.z);
-					Vector2d pt2d = ProjPt.XY();
+					Vector2d pt2d = Camera.Project(cvhull.points[i].pos.x, cvhull.points[i].pos.y, cvhull.points[i].pos.z).XY();
 					cvhull.points2[i] = new Point2(pt2d);
 				}
 			}
@@ -896,7 +888,6 @@ namespace EvteTia
 							// transform strokes
 							foreach (StrokePoint sp in stk.strokePoints)
 							{
-							    Vector3d sppos = sp.pos3;
 								// Points start visible (depth 1) and are set to 0 when another
 								// canvas nearer the eye covers them on screen.
 								sp.depth = 1;
@@ -904,7 +895,7 @@ namespace EvteTia
 								if (IsIntersectHostingPlane2D(sp.pos2, hostplane))
 								{
 									sp.depth = 0.0;
-									testLines.Add(sppos);
+									testLines.Add(sp.pos3);
 								}
 
 							}
@@ -1074,23 +1065,23 @@ namespace EvteTia
 
 			stroke.vanishingDirPoints = new List<StrokePoint>();
 
-			bool isNaNflgs = false;
+			bool hasNaN = false;
 
-			List<StrokePoint> tmp = new List<StrokePoint>();
-			double tensss = 0;
+			List<StrokePoint> footPoints = new List<StrokePoint>();
+			double footDistSum = 0;
 			foreach (StrokePoint sp in stroke.strokePoints)
 			{
 				Vector2d fpt = Utils.FindPointTolineFootPrint(sp.pos2, p1x, p2x);
-				tmp.Add(new StrokePoint(fpt));
-				tensss += (fpt - sp.pos2).Length();
+				footPoints.Add(new StrokePoint(fpt));
+				footDistSum += (fpt - sp.pos2).Length();
 
 				if (double.IsNaN(fpt.x) || double.IsNaN(fpt.y))
-					isNaNflgs = true;
+					hasNaN = true;
 			}
 
 			// this is because the sketch infomation is unrelizable! 
-			if (tensss / stroke.strokePoints.Count < 5)
-				stroke.vanishingDirPoints.AddRange(tmp);
+			if (footDistSum / stroke.strokePoints.Count < 5)
+				stroke.vanishingDirPoints.AddRange(footPoints);
 
 			// get corresponding 3d points
 			foreach (StrokePoint p3 in stroke.vanishingDirPoints)
@@ -1098,7 +1089,7 @@ namespace EvteTia
 				p3.pos3 = Camera.ProjectPointToPlane(p3.pos2, hostshape.center, hostshape.normal);
 			}
 
-			if (isNaNflgs)
+			if (hasNaN)
 			{
 				Console.WriteLine("NaN in @GetStrokeVanihingdirPoints" + stroke.hostSketchObject.index);
 			}
