@@ -97,9 +97,9 @@ namespace EvteTia
             rotationAxisCoords = new double[nDivisions, 2];
             for (int i = 0; i < nDivisions; i++)
             {
-                double x = (double)i * theta;
-                rotationAxisCoords[i, 0] = axisLen * Math.Cos(x);
-                rotationAxisCoords[i, 1] = axisLen * Math.Sin(x);
+                double angle = i * theta;
+                rotationAxisCoords[i, 0] = axisLen * Math.Cos(angle);
+                rotationAxisCoords[i, 1] = axisLen * Math.Sin(angle);
             }
             // Each axis uses six rows. Row 0 is the negative end and rows 1, 3 and 5 are the
             // positive tip. Rows 2 and 4 sit cubeLen back from the tip, one on each side, so rows
@@ -191,10 +191,9 @@ namespace EvteTia
             for (int i = 0; i < 6; i++)
                 for (int j = 0; j < 3; j++)
                 {
-                    Vector3d pos = sceneAxis[i, j];
                     // The point is given w = 1 so that the translation part of T applies, not only
                     // its rotation.
-                    sceneAxis[i, j] = (T * new Vector4d(pos, 1)).XYZ();
+                    sceneAxis[i, j] = (T * new Vector4d(sceneAxis[i, j], 1)).XYZ();
                 }
         }
 
@@ -310,15 +309,15 @@ namespace EvteTia
             Point3[] cubePoints = new Point3[8];
             // This is the half-extent in world units, so the slider cube is 0.02 on a side
             // whatever the scene scale.
-            double ratio1 = 0.01;
-            cubePoints[0] = new Point3(minPoint + dir * ratio1 + v1 * ratio1 - n * ratio1);
-            cubePoints[1] = new Point3(minPoint + dir * ratio1 - v1 * ratio1 - n * ratio1);
-            cubePoints[2] = new Point3(minPoint - dir * ratio1 - v1 * ratio1 - n * ratio1);
-            cubePoints[3] = new Point3(minPoint - dir * ratio1 + v1 * ratio1 - n * ratio1);
-            // The top four corners are the bottom four moved 2 * ratio1 along n, which closes the
+            double halfExtent = 0.01;
+            cubePoints[0] = new Point3(minPoint + dir * halfExtent + v1 * halfExtent - n * halfExtent);
+            cubePoints[1] = new Point3(minPoint + dir * halfExtent - v1 * halfExtent - n * halfExtent);
+            cubePoints[2] = new Point3(minPoint - dir * halfExtent - v1 * halfExtent - n * halfExtent);
+            cubePoints[3] = new Point3(minPoint - dir * halfExtent + v1 * halfExtent - n * halfExtent);
+            // The top four corners are the bottom four moved 2 * halfExtent along n, which closes the
             // box.
             for (int i = 4; i < 8; i++)
-                cubePoints[i] = new Point3(cubePoints[i - 4].pos + n * ratio1 * 2);
+                cubePoints[i] = new Point3(cubePoints[i - 4].pos + n * halfExtent * 2);
 
             slideCube = new Cuboid(cubePoints);
 
@@ -340,8 +339,7 @@ namespace EvteTia
             Vector3d u3 = u2.Cross(v2);
             // The sign comes from the turning direction. If u2 × v2 points against the rotation
             // axis n, theta is above 90 degrees and the angle is negated.
-            double tmp = u3.Dot(n);
-            double theta = Math.Acos(tmp);
+            double theta = Math.Acos(u3.Dot(n));
             if (theta > Math.PI / 2)
                 rotationAngle *= -1;
 
@@ -404,8 +402,8 @@ namespace EvteTia
                     continue;
                 foreach (SketchContact c in sketchingStroke.contacts)
                 {
-                    MeshStroke s = c.GetPartner(sketchingStroke);
-                    MeshSketchObject msPartner = s.hostSketchObject;
+                    MeshStroke partnerStroke = c.GetPartner(sketchingStroke);
+                    MeshSketchObject msPartner = partnerStroke.hostSketchObject;
                     // A hinge joins a hingeable sketch to a partner that is not hingeable itself.
                     if (IsHingeable(msPartner) != null)
                         continue;
@@ -425,8 +423,8 @@ namespace EvteTia
                     SketchHingleType hingleType = SketchHingleType.Rotatable;
                     ms.isHingeSketch = true;
 
-                    SketchContact contact1 = new SketchContact(ms, msPartner, sketchingStroke, s, startPoint);
-                    SketchContact contact2 = new SketchContact(ms, msPartner, sketchingStroke, s, endPoint);
+                    SketchContact contact1 = new SketchContact(ms, msPartner, sketchingStroke, partnerStroke, startPoint);
+                    SketchContact contact2 = new SketchContact(ms, msPartner, sketchingStroke, partnerStroke, endPoint);
 
                     sketchContacts.Add(contact1);
                     sketchContacts.Add(contact2);
@@ -507,10 +505,10 @@ namespace EvteTia
                         Vector2d l1 = (v1 - u1).Normalize();
                         Vector2d l2 = (v2 - u2).Normalize();
 
-                        double tmpAngle = Math.Acos(l1.Dot(l2));
-                        if (tmpAngle < minAngle)
+                        double angle = Math.Acos(l1.Dot(l2));
+                        if (angle < minAngle)
                         {
-                            minAngle = tmpAngle;
+                            minAngle = angle;
                             startPoint = u1; endPoint = v1;
                             isValidHinge = true;
                             tmpPoints.Add(u1);
@@ -796,8 +794,7 @@ namespace EvteTia
                 {
                     // The planes are copied because the next combination overwrites each sketch's
                     // hostPlane.
-                    Plane plane = ms.hostPlane.Copy();
-                    planes.Add(plane);
+                    planes.Add(ms.hostPlane.Copy());
                 }
 
                 #region Save planes.
@@ -871,8 +868,7 @@ namespace EvteTia
                 {
                     // Strokes are cloned in order, so an index into ms.strokes also points at the
                     // matching clone.
-                    MeshStroke ori_s = s.Clone() as MeshStroke;
-                    ori_strokes.Add(ori_s);
+                    ori_strokes.Add(s.Clone() as MeshStroke);
                 }
                 MeshSketchObject tmpMs = new MeshSketchObject(ori_strokes);
                 if (ms.fixedPoint != null && ms.fixePointPlane != null)
