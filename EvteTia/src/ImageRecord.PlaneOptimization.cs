@@ -159,9 +159,9 @@ namespace EvteTia
             double scale = GetScaleOfEnergy(max);
             foreach (double d in energies)
             {
-                sum += (double)d* scale;
+                sum += d* scale;
             }
-            sum /= (double)energies.Count;
+            sum /= energies.Count;
             return sum;
         }
         /// <summary>
@@ -193,9 +193,9 @@ namespace EvteTia
                 // apart the planes are at the contact.
                 mc.pos3 = new Vector3d[2] { Camera.ProjectPointToPlane(mc.pos2, mc.sketch1.hostPlane.center, mc.sketch1.hostPlane.normal),
                                              Camera.ProjectPointToPlane(mc.pos2, mc.sketch2.hostPlane.center, mc.sketch2.hostPlane.normal) };
-                double sque_dist = (mc.pos3[0] - mc.pos3[1]).Length();
-                ener_plane.Add(sque_dist);
-                e_plane += sque_dist;
+                double gap = (mc.pos3[0] - mc.pos3[1]).Length();
+                ener_plane.Add(gap);
+                e_plane += gap;
                 
                 // The absolute cosine between the two normals is 1 for parallel planes and 0 for
                 // perpendicular ones.
@@ -206,7 +206,7 @@ namespace EvteTia
                 // Only the first contact between a given pair of sketches is kept as unique. Every
                 // later contact between the same pair is stored next to that first one, so
                 // ex_concontacts always holds an even number of entries in consecutive pairs.
-                bool bFind = true;
+                bool bNewPair = true;
                 for (int i = 0; i < objPairs.Count; ++i)
                 {
                     Pair<MeshSketchObject, MeshSketchObject> pair = objPairs[i];
@@ -215,11 +215,11 @@ namespace EvteTia
                         ex_concontacts.Add(uniqueContacts[i]);
 
                         ex_concontacts.Add(mc);
-                        bFind = false;
+                        bNewPair = false;
                         break;
                     }
                 }
-                if (bFind)
+                if (bNewPair)
                 {
                     objPairs.Add(new Pair<MeshSketchObject, MeshSketchObject>(sketch1, sketch2));
                     uniqueContacts.Add(mc);
@@ -243,15 +243,15 @@ namespace EvteTia
                 // There are ten equal steps starting at pos2_1. Because iseg stops at 9, pos2_2
                 // itself is not sampled; for example, a segment 50 units long is sampled every 5
                 // units from 0 to 45.
-                double step = dist_process / (double)pair_curve_nseg;
+                double step = dist_process / pair_curve_nseg;
                 Vector2d dir = (pos2_2 - pos2_1).Normalize();
                 for (int iseg = 0; iseg < pair_curve_nseg; iseg++)
                 {
                     Vector2d pos_now = pos2_1 + dir * step * (double)(iseg);
                     Vector3d pos_scene_plane1 = Camera.ProjectPointToPlane(pos_now, p1.center, p1.normal);
                     Vector3d pos_scene_plane2 = Camera.ProjectPointToPlane(pos_now, p2.center, p2.normal);
-                    double sque_dist = (pos_scene_plane1 - pos_scene_plane2).Length();
-                    ener_pairCurve.Add(sque_dist);
+                    double gap = (pos_scene_plane1 - pos_scene_plane2).Length();
+                    ener_pairCurve.Add(gap);
                 }
             }
 
@@ -260,7 +260,7 @@ namespace EvteTia
             double smo_pc = ScaleEnergy(ener_pairCurve);
             // Multiplying by the segment count turns the mean over samples back into a size
             // comparable to a sum over each segment.
-            smo_pc *= (double)pair_curve_nseg;
+            smo_pc *= pair_curve_nseg;
 
             double intersection_loss = 0.0;
             double penalty_strenght = 0.2;
@@ -289,8 +289,7 @@ namespace EvteTia
             }
 
             // Only the pair-curve gap and the contact gap make up the returned score.
-            double e = scale_contact * smo_pc + scale_plane * e_plane;
-            return e;
+            return scale_contact * smo_pc + scale_plane * e_plane;
         }
         private void AxisAlignedPlaneOptimization(List<MeshSketchObject> all_sketches, bool useMRFOptimization=true)
         {
@@ -516,12 +515,12 @@ namespace EvteTia
             Vector3d dir2 = refPlane.points[1].pos - refPlane.points[0].pos;
             Vector3d dir3 = refPlane.points[2].pos - refPlane.points[1].pos;
 
-            double d = Math.Abs(dir2.Normalize().Dot(dir1.Normalize()));
-            double d2 = Math.Abs(dir3.Normalize().Dot(dir1.Normalize()));
+            double align2 = Math.Abs(dir2.Normalize().Dot(dir1.Normalize()));
+            double align3 = Math.Abs(dir3.Normalize().Dot(dir1.Normalize()));
 
             // Of the two plane edge directions, the one more aligned with the hinge is picked, so
             // the rotation that follows is the smaller one.
-            Vector3d edir = d > d2 ? dir2 : dir3;
+            Vector3d edir = align2 > align3 ? dir2 : dir3;
 
             Vector3d scale_dir = edir.Cross(dir1);
             scale_dir.Normalize();
@@ -990,7 +989,7 @@ namespace EvteTia
             int match_idx = -1;
             for (int i = 0; i < candidate_planes.Count; ++i)
             {
-                Plane cp = candidate_planes[i] as Plane;
+                Plane cp = candidate_planes[i];
                 double acos = Math.Acos(cp.normal.Dot(hostPlane.normal));
                 if (Math.Abs(acos) > Utils.thresh)
                 {
