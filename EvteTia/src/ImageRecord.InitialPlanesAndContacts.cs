@@ -530,9 +530,9 @@ namespace EvteTia
             }
 
             // b. compute the data constrction
-            int nlabels = sketches.Count;
-            double[] data_constraints = new double[nlabels * labels];
-            for (int row = 0; row < nlabels; row++)
+            int nnodes = sketches.Count;
+            double[] data_constraints = new double[nnodes * labels];
+            for (int row = 0; row < nnodes; row++)
             {
                 MeshSketchObject current_sketch = sketches[row];
                 for (int col = 0; col < labels; col++)
@@ -611,7 +611,7 @@ namespace EvteTia
             // first search all possible initial results to find a good one
             int iterations = 100;
             // Starts at zero. The solver writes the labelling here.
-            int[] results = new int[nlabels];
+            int[] results = new int[nnodes];
             int[] initial_guess = null;
             double min_init_energy = double.MaxValue;
             List<int[]> initial_guesses = GuessInitialPlanes(sketches, all_candidate_planes);
@@ -619,7 +619,7 @@ namespace EvteTia
             {
                 double cur_init_energy = this.ComputeMRFEnergy(cur_initial_guess, data_constraints, smoothness_energy,
                                                         pair_contacts, npairs, labels,
-                                                        nlabels);
+                                                        nnodes);
                 if (cur_init_energy < min_init_energy)
                 {
                     min_init_energy = cur_init_energy;
@@ -634,7 +634,7 @@ namespace EvteTia
             {
                 double initial_energy = ComputeMRFEnergy(initial_guess, data_constraints, smoothness_energy,
                                                         pair_contacts, npairs, labels,
-                                                        nlabels);
+                                                        nnodes);
                 Console.WriteLine("----------------------------------------------------------------");
                 Console.WriteLine("initial MRF energy: " + initial_energy, true);
                 MarkovRandomField mrf = new MarkovRandomField();
@@ -646,7 +646,7 @@ namespace EvteTia
                     {
                         fixed (double* d_constrs = data_constraints, sm_energy = smoothness_energy, pair_ws = pair_weights)
                         {
-                            finalEnergy = mrf.run(nlabels, labels,
+                            finalEnergy = mrf.run(nnodes, labels,
                                 d_constrs, npairs, con_contacts,
                                 sm_energy, iterations, pair_ws, init_guess_results, results_results);
                         }
@@ -656,14 +656,14 @@ namespace EvteTia
                 // Energy is recomputed on the returned labels with the managed routine, so the
                 // value returned matches the one used to score the guesses.
                 discrete_energy = ComputeMRFEnergy(results, data_constraints, smoothness_energy,
-                    pair_contacts, npairs, labels, nlabels);
+                    pair_contacts, npairs, labels, nnodes);
                 Console.WriteLine("final MRF energy: " + discrete_energy, true);
                 Console.WriteLine("----------------------------------------------------------------");
             }
 
             // 3. analyze the result accordingly
             // ------------------------
-            for (int sketch_index = 0; sketch_index < nlabels; sketch_index++)
+            for (int sketch_index = 0; sketch_index < nnodes; sketch_index++)
             {
                 int plane_index = results[sketch_index];
                 Plane host_plane = all_candidate_planes[plane_index];
@@ -1061,10 +1061,10 @@ namespace EvteTia
                     {
                         continue;
                     }
-                    double angle = stroke.regressLine.Dir().Dot(cur_mstroke.regressLine.Dir());
+                    double cos_angle = stroke.regressLine.Dir().Dot(cur_mstroke.regressLine.Dir());
                     // The absolute dot product ignores drawing direction, so a stroke drawn
                     // backwards still matches. The limit is 30 degrees.
-                    double rad = Math.Acos(Math.Abs(angle));
+                    double rad = Math.Acos(Math.Abs(cos_angle));
                     if (rad > Math.PI / 6)
                     {
                         continue;
@@ -1077,10 +1077,10 @@ namespace EvteTia
                         // strokes are not penalised.
                         dist += Utils.PointTolineSegmentDistance2(sp.pos2, cur_mstroke.regressLine.u.pos, cur_mstroke.regressLine.v.pos);
                     }
-                    double val = dist / stroke.strokePoints.Count;
-                    if (val < min_dist)
+                    double mean_dist = dist / stroke.strokePoints.Count;
+                    if (mean_dist < min_dist)
                     {
-                        min_dist = val;
+                        min_dist = mean_dist;
                         matching_sketch_ind = i;
                         matching_stroke_ind = j;
                     }

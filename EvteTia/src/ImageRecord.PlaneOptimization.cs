@@ -247,7 +247,7 @@ namespace EvteTia
                 Vector2d dir = (pos2_2 - pos2_1).Normalize();
                 for (int iseg = 0; iseg < pair_curve_nseg; iseg++)
                 {
-                    Vector2d pos_now = pos2_1 + dir * step * (double)(iseg);
+                    Vector2d pos_now = pos2_1 + dir * step * iseg;
                     Vector3d pos_scene_plane1 = Camera.ProjectPointToPlane(pos_now, p1.center, p1.normal);
                     Vector3d pos_scene_plane2 = Camera.ProjectPointToPlane(pos_now, p2.center, p2.normal);
                     double gap = (pos_scene_plane1 - pos_scene_plane2).Length();
