@@ -198,12 +198,12 @@ namespace EvteTia
                 System.Windows.Forms.MessageBox.Show("Please select only two stroke groups.");
                 return;
             }
-            MeshSketchObject obj1 = selectedSketchObjects[0];
-            MeshSketchObject obj2 = selectedSketchObjects[1];
+            MeshSketchObject sketch1 = selectedSketchObjects[0];
+            MeshSketchObject sketch2 = selectedSketchObjects[1];
             MeshStroke stroke1, stroke2;
             // Unthresholded, so the nearest pair of strokes is taken however far apart they are.
-            Point2 contact_pos = FindSketchObjectIntersectingPoint(obj1, obj2, out stroke1, out stroke2, false);
-            SketchContact sc = new SketchContact(obj1, obj2, stroke1, stroke2, contact_pos.pos);
+            Point2 contact_pos = FindSketchObjectIntersectingPoint(sketch1, sketch2, out stroke1, out stroke2, false);
+            SketchContact sc = new SketchContact(sketch1, sketch2, stroke1, stroke2, contact_pos.pos);
             sketchContacts.Add(sc);
             Console.WriteLine("Add a contact.");
         }
@@ -236,9 +236,9 @@ namespace EvteTia
 
         double ComputePlanesMRFPairwiseDistance(Plane plane1, Plane plane2)
         {
-            MeshSketchObject obj1 = plane1.hostSketch;
-            MeshSketchObject obj2 = plane2.hostSketch;
-            SketchContact contact_p = FindContact(obj1, obj2);
+            MeshSketchObject sketch1 = plane1.hostSketch;
+            MeshSketchObject sketch2 = plane2.hostSketch;
+            SketchContact contact_p = FindContact(sketch1, sketch2);
             if (contact_p != null)
             {
                 // The same 2D contact point is cast onto both candidate planes. The 3D gap between
@@ -260,8 +260,7 @@ namespace EvteTia
                 int label = labels[i];
                 // labelCost is laid out row per node: node i's cost for label l sits at i *
                 // numlabels + l. For example, 3 labels, node 2, label 1 gives index 7.
-                int l1 = i * numlabels + label;
-                total_energy += labelCost[l1];
+                total_energy += labelCost[i * numlabels + label];
             }
             int count = 0;
             int idx = 0;
@@ -269,11 +268,9 @@ namespace EvteTia
             // is looked up in a numlabels by numlabels table indexed by the two nodes' labels.
             while (count < npairs)
             {
-                int p1 = labels[pairs[idx]];
-                int p2 = labels[pairs[idx + 1]];
-                int c = p1 * numlabels + p2;
-                double pair_dis = labelDist[c];
-                total_energy += pair_dis;
+                int label1 = labels[pairs[idx]];
+                int label2 = labels[pairs[idx + 1]];
+                total_energy += labelDist[label1 * numlabels + label2];
                 count++;
                 idx += 2;
             }
@@ -432,17 +429,17 @@ namespace EvteTia
 
         Vector3d GetPlaneNormalWrtVanishingDirs(int vanishing_dir_1, int vanishing_dir_2)
         {
-            Vector3d[] dir1 = new Vector3d[] { new Vector3d(1, 0, 0), new Vector3d(0, 1, 0), new Vector3d(0, 0, 1) };
+            Vector3d[] axes = new Vector3d[] { new Vector3d(1, 0, 0), new Vector3d(0, 1, 0), new Vector3d(0, 0, 1) };
             for(int i = 0; i < 3; ++i)
             {
                 // The returned normal is the first axis different from both given directions. If
                 // the two indices are equal, this is the first other axis.
                 if(i != vanishing_dir_1 && i != vanishing_dir_2)
                 {
-                    return dir1[i];
+                    return axes[i];
                 }
             }
-            return dir1[0];
+            return axes[0];
         }
 
         void AssignSketchIndex()
@@ -679,8 +676,7 @@ namespace EvteTia
             // yields at most four pieces.
             if (end - start < nepsilon  || level >= 2)
             {
-                List<int> indices = new List<int>();
-                return indices;
+                return new List<int>();
             }
             else
             {
@@ -807,8 +803,8 @@ namespace EvteTia
             double epsilon = (max_point - min_point).Length() / st_split_threshold;
             // The minimum span is a quarter of the point count, using integer division, capped at
             // 5. Twelve points give 3.
-            int newepsilon = (int)Math.Min(points2d.Count / 4, 5);
-            List<int> splitpoints = FitPolyLines(points2d, epsilon, newepsilon, 0, points2d.Count - 1, 0);
+            int nepsilon = Math.Min(points2d.Count / 4, 5);
+            List<int> splitpoints = FitPolyLines(points2d, epsilon, nepsilon, 0, points2d.Count - 1, 0);
             
             // No split was found, so the whole stroke becomes a single child.
             if(splitpoints.Count == 0)
@@ -816,9 +812,9 @@ namespace EvteTia
                 splitpoints.Add(0);
                 splitpoints.Add(points2d.Count - 1);
             }
-            int t = splitpoints.Count - 1;
+            int nsections = splitpoints.Count - 1;
             List<MeshStroke> children = new List<MeshStroke>();
-            for (int i = 0; i < t; i++)
+            for (int i = 0; i < nsections; i++)
             {
                 int index_st = splitpoints[i];
                 int index_ed = splitpoints[i + 1];
