@@ -76,28 +76,28 @@ namespace EvteTia
                 Vector2d p = cbs.sampledPoints_[i];
                 double newy = 0;
                 double newx = 0;
-                double dydx = 0;
-                double dxdy = 0;
+                double dx = 0;
+                double dy = 0;
 
                 if (xyswitched)
                 {
-                    newx = p.y;
+                    newy = p.y;
                     // The fitted curve is (x(y), y), so the tangent's y part is 1.
-                    dxdy = 1;
-                    alglib.barycentricdiff1(p1, newx, out newy, out dydx);
+                    dy = 1;
+                    alglib.barycentricdiff1(p1, newy, out newx, out dx);
                 }
                 else
                 {
-                    newy = p.x;
+                    newx = p.x;
                     // The fitted curve is (x, y(x)), so the tangent's x part is 1.
-                    dydx = 1;
-                    alglib.barycentricdiff1(p1, newy, out newx, out dxdy);
+                    dx = 1;
+                    alglib.barycentricdiff1(p1, newx, out newy, out dy);
                 }
                 // The fitted curve's abscissa and ordinate are stored back in x,y order whichever
                 // axis was independent, so the stroke keeps its screen orientation after
                 // smoothing.
-                cbs.sampledPoints_[i] = new Vector2d(newy, newx);
-                cbs.sampledPointsTangents_[i] = new Vector2d(dydx, dxdy);
+                cbs.sampledPoints_[i] = new Vector2d(newx, newy);
+                cbs.sampledPointsTangents_[i] = new Vector2d(dx, dy);
             }
             cbs.GetSamplePointsNormals();
             mstroke = null;
@@ -767,15 +767,15 @@ namespace EvteTia
         /// <returns></returns>
         private Vector3d GetLiftingPointPos(Vector2d point2, Vector3d u, Vector3d v, Vector3d normal)
         {
-            Vector3d temp;
+            Vector3d viewPlanePos;
             double scale;
             Vector3d yAxis = v - u;
             yAxis.Normalize();
             Vector3d camDir = Camera.GetDirection();
-            Camera.ProjectPointToPlane(point2, v, camDir, out temp, out scale);
+            Camera.ProjectPointToPlane(point2, v, camDir, out viewPlanePos, out scale);
             // The cursor ray is intersected with a plane through v facing the camera, then only
             // the component along normal is kept, so the point moves along normal from v.
-            return v + (temp - v).Dot(normal) * normal;
+            return v + (viewPlanePos - v).Dot(normal) * normal;
         }
 
         /// <summary>
@@ -845,7 +845,7 @@ namespace EvteTia
             {
                 bool in_one_poly = false;
                 Vector3d nearest3d = new Vector3d(0, 0, double.MaxValue);
-                double dist_thresh = double.MaxValue;
+                double min_scale = double.MaxValue;
                 foreach (PlanarShape3 ps in RoomBox.planarElements)
                 {
                     if (!Utils.PointInPoly(pt.pos2, ps.points2))
@@ -858,9 +858,9 @@ namespace EvteTia
                     Camera.ProjectPointToPlane(pt.pos2, ps.center, ps.normal, out temppos, out tempscale);
                     // When a pixel falls inside several projected faces, the hit with the smallest
                     // projection scale is kept.
-                    if (dist_thresh > tempscale)
+                    if (min_scale > tempscale)
                     {
-                        dist_thresh = tempscale;
+                        min_scale = tempscale;
                         nearest3d = temppos;
                     }
                 }
