@@ -63,16 +63,15 @@ namespace EvteTia
                         // fields are present, otherwise the stroke stays black.
                         if (subDatas.Length > 4)
                         {
-                            byte colorR = byte.Parse(subDatas[1]);
-                            byte colorG = byte.Parse(subDatas[2]);
-                            byte colorB = byte.Parse(subDatas[3]);
-                            byte colorA = byte.Parse(subDatas[4]);
+                            byte colorA = byte.Parse(subDatas[1]);
+                            byte colorR = byte.Parse(subDatas[2]);
+                            byte colorG = byte.Parse(subDatas[3]);
+                            byte colorB = byte.Parse(subDatas[4]);
 
-                            // The savers write A R G B, the order Color.FromArgb takes, so the
-                            // fields named R, G, B and A here hold alpha, red, green and blue. For
+                            // The savers write A R G B, the order Color.FromArgb takes. For
                             // example, "0 255 0 0 128" gives alpha 255, red 0, green 0, blue 128.
-                            strokeColor = Color.FromArgb(colorR, colorG,
-                                    colorB, colorA);
+                            strokeColor = Color.FromArgb(colorA, colorR,
+                                    colorG, colorB);
                         }
 
                         int strokeStyle = 2;
@@ -95,15 +94,15 @@ namespace EvteTia
                             // Each point takes two lines: a 2D position, then a 3D position.
                             aline = reader.ReadLine();
                             subDatas = aline.Split(charSpliteS);
-                            double x = (double)double.Parse(subDatas[0]);
-                            double y = (double)double.Parse(subDatas[1]);
+                            double x = double.Parse(subDatas[0]);
+                            double y = double.Parse(subDatas[1]);
                             StrokePoint aPoint = new StrokePoint(new Vector2d(x, y));
 
                             aline = reader.ReadLine();
                             subDatas = aline.Split(charSpliteS);
-                            x = (double)double.Parse(subDatas[0]);
-                            y = (double)double.Parse(subDatas[1]);
-                            double z = (double)double.Parse(subDatas[2]);
+                            x = double.Parse(subDatas[0]);
+                            y = double.Parse(subDatas[1]);
+                            double z = double.Parse(subDatas[2]);
 
                             aPoint.pos3 = new Vector3d(x, y, z);
                             aPoint.Transform_to_origin(R_inverse);
@@ -119,7 +118,7 @@ namespace EvteTia
                             {
                                 aline = reader.ReadLine();
                                 subDatas = aline.Split(charSpliteS);
-                                double speed = (double)double.Parse(subDatas[0]);
+                                double speed = double.Parse(subDatas[0]);
                                 speedRatio.Add(speed);
                                 // points was filled with exactly nPts entries above, so this index
                                 // stays in range.
@@ -143,15 +142,15 @@ namespace EvteTia
                         {
                             aline = reader.ReadLine();
                             subDatas = aline.Split(charSpliteS);
-                            double x = (double)double.Parse(subDatas[0]);
-                            double y = (double)double.Parse(subDatas[1]);
+                            double x = double.Parse(subDatas[0]);
+                            double y = double.Parse(subDatas[1]);
                             meshVertices2.Add(new Vector2d(x, y));
 
                             aline = reader.ReadLine();
                             subDatas = aline.Split(charSpliteS);
-                            x = (double)double.Parse(subDatas[0]);
-                            y = (double)double.Parse(subDatas[1]);
-                            double z = (double)double.Parse(subDatas[2]);
+                            x = double.Parse(subDatas[0]);
+                            y = double.Parse(subDatas[1]);
+                            double z = double.Parse(subDatas[2]);
                             meshVertices3.Add(new Vector3d(x, y, z));
                         }
 
@@ -532,15 +531,15 @@ namespace EvteTia
                         Color strokeColor = Color.Black;
                         if (subDatas.Length > 4)
                         {
-                            byte colorR = byte.Parse(subDatas[1]);
-                            byte colorG = byte.Parse(subDatas[2]);
-                            byte colorB = byte.Parse(subDatas[3]);
-                            byte colorA = byte.Parse(subDatas[4]);
+                            byte colorA = byte.Parse(subDatas[1]);
+                            byte colorR = byte.Parse(subDatas[2]);
+                            byte colorG = byte.Parse(subDatas[3]);
+                            byte colorB = byte.Parse(subDatas[4]);
 
                             // The file order is A R G B, as the savers write it, so field 1 is
                             // alpha.
-                            strokeColor = Color.FromArgb(colorR, colorG,
-                                    colorB, colorA);
+                            strokeColor = Color.FromArgb(colorA, colorR,
+                                    colorG, colorB);
                         }
 
                         aline = reader.ReadLine();
@@ -552,15 +551,15 @@ namespace EvteTia
                         {
                             aline = reader.ReadLine();
                             subDatas = aline.Split(charSpliteS);
-                            double x = (double)double.Parse(subDatas[0]);
-                            double y = (double)double.Parse(subDatas[1]);
+                            double x = double.Parse(subDatas[0]);
+                            double y = double.Parse(subDatas[1]);
                             StrokePoint aPoint = new StrokePoint(new Vector2d(x, y));
 
                             aline = reader.ReadLine();
                             subDatas = aline.Split(charSpliteS);
-                            x = (double)double.Parse(subDatas[0]);
-                            y = (double)double.Parse(subDatas[1]);
-                            double z = (double)double.Parse(subDatas[2]);
+                            x = double.Parse(subDatas[0]);
+                            y = double.Parse(subDatas[1]);
+                            double z = double.Parse(subDatas[2]);
 
                             aPoint.pos3 = new Vector3d(x, y, z);
                             aPoint.Transform_to_origin(R_inverse);
@@ -578,7 +577,7 @@ namespace EvteTia
                             {
                                 aline = reader.ReadLine();
                                 subDatas = aline.Split(charSpliteS);
-                                double speed = (double)double.Parse(subDatas[0]);
+                                double speed = double.Parse(subDatas[0]);
                                 speedRatio.Add(speed);
                                 points[poinCnt].speed = speed;
                             }
@@ -595,15 +594,15 @@ namespace EvteTia
                         {
                             aline = reader.ReadLine();
                             subDatas = aline.Split(charSpliteS);
-                            double x = (double)double.Parse(subDatas[0]);
-                            double y = (double)double.Parse(subDatas[1]);
+                            double x = double.Parse(subDatas[0]);
+                            double y = double.Parse(subDatas[1]);
                             meshVertices2.Add(new Vector2d(x, y));
 
                             aline = reader.ReadLine();
                             subDatas = aline.Split(charSpliteS);
-                            x = (double)double.Parse(subDatas[0]);
-                            y = (double)double.Parse(subDatas[1]);
-                            double z = (double)double.Parse(subDatas[2]);
+                            x = double.Parse(subDatas[0]);
+                            y = double.Parse(subDatas[1]);
+                            double z = double.Parse(subDatas[2]);
                             meshVertices3.Add(new Vector3d(x, y, z));
                         }
 
