@@ -541,12 +541,12 @@ namespace EvteTia
                     (hinglegType == 0) ? SketchHingleType.FixedHingle : SketchHingleType.Attachable);
                 // The hinge is built from its two contacts only. The mesh indices that were read
                 // are used only to set the isHingeSketch flags.
-                var foo = new SketchHinge(sketchContacts[contactIndex1],
+                var hinge = new SketchHinge(sketchContacts[contactIndex1],
                     sketchContacts[contactIndex2], hingleType);
                 meshSketchObjects[meshIndex1].isHingeSketch = isHingleSketch1 == 1;
                 meshSketchObjects[meshIndex2].isHingeSketch = isHingleSketch2 == 1;
-                sketchHingleRelations.Add(foo);
-                UpdateCandidatePlanes(foo);
+                sketchHingleRelations.Add(hinge);
+                UpdateCandidatePlanes(hinge);
             }
 
             // This runs after the hinges are loaded. Hinges cannot refer to any contact when the

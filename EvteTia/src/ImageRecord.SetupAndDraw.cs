@@ -667,17 +667,17 @@ namespace EvteTia
         {
             // enable is filled but not read afterwards.
             int enable = 0;
-            int stencilBit = 0;
+            int samples = 0;
             // Only color-buffer state (blend enable and blend function) is restored by the pop.
             // The depth state is reset by hand below.
             Gl.glPushAttrib(Gl.GL_COLOR_BUFFER_BIT);
 
             Gl.glGetIntegerv(Gl.GL_SAMPLE_BUFFERS, out enable);
-            Gl.glGetIntegerv(Gl.GL_SAMPLES, out stencilBit);
+            Gl.glGetIntegerv(Gl.GL_SAMPLES, out samples);
 
-            // stencilBit holds the GL_SAMPLES count. Zero means no multisample buffer, so polygon
+            // Zero samples means no multisample buffer, so polygon
             // smoothing with blending is used instead.
-            if (stencilBit == 0)
+            if (samples == 0)
             {
                 Gl.glEnable(Gl.GL_DEPTH_TEST);
                 Gl.glPolygonMode(Gl.GL_FRONT_AND_BACK, Gl.GL_FILL);
@@ -708,7 +708,7 @@ namespace EvteTia
                 V3 v1 = new V3(mesh.VertexPos[s * 3], mesh.VertexPos[s * 3 + 1], mesh.VertexPos[s * 3 + 2]);
                 V3 v2 = new V3(mesh.VertexPos[t * 3], mesh.VertexPos[t * 3 + 1], mesh.VertexPos[t * 3 + 2]);
                 V3 v3 = new V3(mesh.VertexPos[u * 3], mesh.VertexPos[u * 3 + 1], mesh.VertexPos[u * 3 + 2]);
-                Gl.glColor4ub(c.R, c.G, c.B, (byte)255);
+                Gl.glColor4ub(c.R, c.G, c.B, 255);
                 Gl.glBegin(Gl.GL_POLYGON);
                 Gl.glVertex3d(v1.x, v1.y, v1.z);
                 Gl.glVertex3d(v2.x, v2.y, v2.z);
@@ -738,7 +738,7 @@ namespace EvteTia
             }
             Gl.glEnd();
 
-            if (stencilBit == 0)
+            if (samples == 0)
             {
                 Gl.glDisable(Gl.GL_BLEND);
                 Gl.glDisable(Gl.GL_POLYGON_SMOOTH);

@@ -60,7 +60,7 @@ namespace EvteTia
                             byte r = byte.Parse(buffers[2]);
                             byte g = byte.Parse(buffers[3]);
                             byte b = byte.Parse(buffers[4]);
-                            c = Color.FromArgb((int)a, (int)r, (int)g, (int)b);
+                            c = Color.FromArgb(a, r, g, b);
                         }
                         // Style 2 and the view's default stroke size apply when the line has no
                         // style and second size fields, which needs at least seven fields.
