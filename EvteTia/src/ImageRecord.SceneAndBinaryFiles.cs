@@ -141,9 +141,9 @@ namespace EvteTia
                         viewRoomBox = new Cuboid(pPrime);
                         break;
                     case "geometry":
-                        int num = int.Parse(items[1]);
-                        int proNum = 0;
-                        while (proNum < num)
+                        int geometryCount = int.Parse(items[1]);
+                        int geometryCounter = 0;
+                        while (geometryCounter < geometryCount)
                         {
                             line = sr.ReadLine();
                             items = line.Split(delimiterChars);
@@ -179,7 +179,7 @@ namespace EvteTia
                             // relation_edges section, read later, refers to nodes by index, so it
                             // must follow the geometry section in the file.
                             AddGeometry(geo);
-                            proNum++;
+                            geometryCounter++;
                         }
                         break;
                     case "relation_edges":
@@ -444,8 +444,7 @@ namespace EvteTia
                     var meshFaceIndexList = new List<int>();
                     for (int j = 0; j < meshFaceCount; j++)
                     {
-                        int num = reader.ReadInt32();
-                        meshFaceIndexList.Add(num);
+                        meshFaceIndexList.Add(reader.ReadInt32());
                     }
 
                     // Only stroke points, width and color reach the new MeshStroke. The stored

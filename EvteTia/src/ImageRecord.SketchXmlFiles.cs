@@ -465,13 +465,13 @@ namespace EvteTia
             // Sibling files share the name up to the last dot. For example, "a/b.sketch_xml" gives
             // "a/b.canvas" and "a/b.paint". With no dot, LastIndexOf returns -1, so the extension
             // is appended to an empty prefix.
-            int lastDirIdx = filename.LastIndexOf('.');
-            string host_file = filename.Substring(0, lastDirIdx + 1) + "canvas";
+            int lastDotIdx = filename.LastIndexOf('.');
+            string host_file = filename.Substring(0, lastDotIdx + 1) + "canvas";
             if (File.Exists(host_file))
             {
                 this.ReadHostingPlanesFromFile(host_file);
             }
-            string paint_file = filename.Substring(0, lastDirIdx + 1) + "paint";
+            string paint_file = filename.Substring(0, lastDotIdx + 1) + "paint";
             if (File.Exists(paint_file))
             {
                 this.ReadPaintingStrokes(paint_file);
@@ -813,8 +813,8 @@ namespace EvteTia
 
             needOptimForView = true;
             // The .canvas sibling takes the name up to the last dot.
-            int lastDirIdx = filename.LastIndexOf('.');
-            string host_file = filename.Substring(0, lastDirIdx + 1) + "canvas";
+            int lastDotIdx = filename.LastIndexOf('.');
+            string host_file = filename.Substring(0, lastDotIdx + 1) + "canvas";
             if (File.Exists(host_file))
             {
                 this.ReadHostingPlanesFromFile(host_file);
