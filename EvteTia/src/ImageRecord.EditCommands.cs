@@ -203,14 +203,14 @@ namespace EvteTia
         {
             double threshold = 10;
             var currShape=selectedSketchObjects[0];
-            int concave_shape_points = currShape.hostPlane.points.Length;
+            int outlinePointCount = currShape.hostPlane.points.Length;
             // The 2D outline is computed lazily before its points2 are read.
             if (currShape.hostPlane.points2 == null)
                 Compute2D(currShape.hostPlane);
             
             double min_distance = double.MaxValue;
             Vector3d selectedPoint = new Vector3d();
-            for (int i = 0; i < concave_shape_points; i++)
+            for (int i = 0; i < outlinePointCount; i++)
             {
                 var p = currShape.hostPlane.points2[i];
                 double dist = (p.pos - mousepos).Length();
@@ -221,10 +221,10 @@ namespace EvteTia
                 }
             }
 
-            for (int i = 0; i < concave_shape_points; i++)
+            for (int i = 0; i < outlinePointCount; i++)
             {
                 var u = currShape.hostPlane.points2[i];
-                var v = currShape.hostPlane.points2[(i + 1) % concave_shape_points];
+                var v = currShape.hostPlane.points2[(i + 1) % outlinePointCount];
                 double dist = Utils.PointTolineSegmentDistance2(mousepos, u.pos, v.pos);
                 var dirvector = (v.pos - u.pos).Normalize();
                 var pudir = mousepos - u.pos;
@@ -300,13 +300,13 @@ namespace EvteTia
 
                 for (int i = 0; i < pointcount; i++)
                 {
-                    var vertices = currSelectedPolygonVertices[i];
-                    surface3dpoints[i] = new Point3(vertices);
-                    allpoints[i] = new Point3(vertices);
+                    var vertex = currSelectedPolygonVertices[i];
+                    surface3dpoints[i] = new Point3(vertex);
+                    allpoints[i] = new Point3(vertex);
                     // The back face of the slab sits SketchView.offset behind the canvas, along
                     // its normal.
-                    var vertices2 = vertices - SketchView.offset * normal;
-                    allpoints[i + pointcount] = new Point3(vertices2);
+                    var backVertex = vertex - SketchView.offset * normal;
+                    allpoints[i + pointcount] = new Point3(backVertex);
                 }
                 currShape.hostPlane.drawingCanvas = new PlanarShape3(surface3dpoints);
                 // Triangulation has to run before the textures are bound, because binding uses the
@@ -516,16 +516,16 @@ namespace EvteTia
             selectedStrokes = new List<MeshStroke>();
             selectedStrokes.Add(stroke);
 
-            foreach(var stroke8 in selectedStrokes)
+            foreach(var tubeStroke in selectedStrokes)
             {
-                stroke8.geometry = new List<FoldingPlanar>();
-                int numberofpoints = stroke8.strokePoints.Count;
+                tubeStroke.geometry = new List<FoldingPlanar>();
+                int numberofpoints = tubeStroke.strokePoints.Count;
 
             // The step of 2 means a stroke with an even point count leaves out its last segment.
             for (int i = 0; i < numberofpoints - 2; i += 2)
             {
-                Vector3d a = stroke8.strokePoints[i].pos3;
-                Vector3d c = stroke8.strokePoints[i + 2].pos3;
+                Vector3d a = tubeStroke.strokePoints[i].pos3;
+                Vector3d c = tubeStroke.strokePoints[i + 2].pos3;
                 Vector3d dir = (a - c).Normalize();
                 double dist = (a - c).Length();
                 double xx = 0.2;
@@ -561,7 +561,7 @@ namespace EvteTia
                         cyclinderpoints[j + edges] = new Point3(topeoint);
                 }
                 var singleCylinder = new FoldingPlanar(cyclinderpoints);
-                stroke8.geometry.Add(singleCylinder);
+                tubeStroke.geometry.Add(singleCylinder);
             }
 
             }
@@ -584,20 +584,19 @@ namespace EvteTia
             for (int i = 0; i < geo.planarElements.Length; i++)
             {
                 Vector3d normal = geo.planarElements[i].normal;
-                var norm = center - geo.planarElements[i].center;
-                norm = norm.Normalize();
-                double cos_theta = normal.Dot(norm);
+                var toCenter = center - geo.planarElements[i].center;
+                toCenter = toCenter.Normalize();
+                double cos_theta = normal.Dot(toCenter);
                 if (cos_theta > 0)
                 {
                     geo.planarElements[i].normal = -1 * geo.planarElements[i].normal;
-                    var pointsarray3 = geo.planarElements[i].points;
+                    var points = geo.planarElements[i].points;
                     int sizehalf = geo.planarElements[i].points.Length / 2;
                     for (int j = 0; j < sizehalf; j++)
                     {
-                        Point3 temp = pointsarray3[j];
-                        Point3 temp3 = pointsarray3[sizehalf * 2 - 1 - j];
-                        pointsarray3[j] = temp3;
-                        pointsarray3[sizehalf * 2 - 1 - j] = temp;
+                        Point3 temp = points[j];
+                        points[j] = points[sizehalf * 2 - 1 - j];
+                        points[sizehalf * 2 - 1 - j] = temp;
                     }
                 }
             }
@@ -606,7 +605,7 @@ namespace EvteTia
         public void AddLight(Vector3d pos, Color col)
         {
             // Light ids start at GL_LIGHT3 and go up one per light added.
-            int lightid = GLRenderer.lightPositions.Count + (int)Gl.GL_LIGHT3;
+            int lightid = GLRenderer.lightPositions.Count + Gl.GL_LIGHT3;
             // w=0 makes this a directional light in OpenGL.
             var posarray = new float[] { (float)pos.x, (float)pos.y, (float)pos.z, 0f };
             GLRenderer.lightPositions.Add(posarray);
