@@ -146,26 +146,26 @@ namespace EvteTia
                 // and treated as the only erased end.
                 if (fromStart && fromEnd)
                 {
-                    int flag = -1;
+                    int lastBeforeGap = -1;
                     for (int j = 0; j < indices.Count - 1; j++)
                     {
-                        // flag is the last position before a gap in indices. For example, for
-                        // indices {0,1,2,9,10} flag is 2, leaving 3 at the front and 2 at the
+                        // lastBeforeGap is the last position before a gap in indices. For example, for
+                        // indices {0,1,2,9,10} lastBeforeGap is 2, leaving 3 at the front and 2 at the
                         // back, so the back cluster is dropped and fromEnd cleared.
-                        if (indices[j + 1] - indices[j] > 1) flag = j;
+                        if (indices[j + 1] - indices[j] > 1) lastBeforeGap = j;
                     }
-                    if (flag >= 0)
+                    if (lastBeforeGap >= 0)
                     {
-                        if (flag > indices.Count - flag - 1)
+                        if (lastBeforeGap > indices.Count - lastBeforeGap - 1)
                         {
-                            int count = indices.Count - flag - 1;
+                            int count = indices.Count - lastBeforeGap - 1;
                             for (int j = 0; j < count; j++)
                                 indices.RemoveAt(indices.Count - 1);
                             fromEnd = false;
                         }
                         else
                         {
-                            for (int j = 0; j <= flag; j++)
+                            for (int j = 0; j <= lastBeforeGap; j++)
                                 indices.RemoveAt(0);
                             fromStart = false;
                         }
@@ -219,7 +219,7 @@ namespace EvteTia
                         // stroke stops exactly at the eraser edge.
                         Vector2d pitr = Utils.FindLinesegmentCircleIntersection(p1.pos2, p2.pos2, pos, this.drawingRadius);
                         newStrokePoints.Insert(0, new StrokePoint(pitr));
-                        int flag = 1;
+                        int boundary = 1;
                         // splitIndex marks boundaries between straight sub-segments, and each of
                         // the three parallel lists has one entry per segment, at index j-1.
                         // Segments that lie wholly inside the erased prefix are removed from all
@@ -231,36 +231,36 @@ namespace EvteTia
                                 stroke.splitStrokeRegressionLines.RemoveAt(j-1);
                                 stroke.splitStrokeVanishingDirProb.RemoveAt(j-1);
                                 stroke.splitStrokeVanishingDirs.RemoveAt(j-1);
-                                flag = j;
+                                boundary = j;
                                 j--;
                             }
-                        double dist = (stroke.strokePoints[end].pos2 - stroke.strokePoints[stroke.splitIndex[flag]].pos2).Length();
+                        double dist = (stroke.strokePoints[end].pos2 - stroke.strokePoints[stroke.splitIndex[boundary]].pos2).Length();
                         // A shortened first segment is kept and refitted if it still exceeds
                         // min_stroke_length or if it is the only segment left. Otherwise it merges
                         // into its neighbour.
-                        if (dist > this.min_stroke_length || flag == stroke.splitIndex.Count - 1)
+                        if (dist > this.min_stroke_length || boundary == stroke.splitIndex.Count - 1)
                         {   
-                            int sz = stroke.splitIndex[flag] - end;
+                            int sz = stroke.splitIndex[boundary] - end;
                             List<StrokePoint> newList = stroke.strokePoints.GetRange(end + 1, sz);
                             MeshStroke newStroke = new MeshStroke(newList);
                             newStroke.RectLineRegression();
-                            stroke.splitStrokeRegressionLines[flag - 1] = newStroke.regressLine;
-                            stroke.splitStrokeRegressionLines[flag - 1].color = Utils.ColorMall[stroke.splitStrokeVanishingDirs[flag - 1]];
+                            stroke.splitStrokeRegressionLines[boundary - 1] = newStroke.regressLine;
+                            stroke.splitStrokeRegressionLines[boundary - 1].color = Utils.ColorMall[stroke.splitStrokeVanishingDirs[boundary - 1]];
                         }
                         else
                         {
-                            stroke.splitIndex.RemoveAt(flag);
-                            stroke.splitStrokeRegressionLines.RemoveAt(flag-1);
-                            stroke.splitStrokeVanishingDirProb.RemoveAt(flag-1);
-                            stroke.splitStrokeVanishingDirs.RemoveAt(flag-1);
-                            stroke.splitIndex[flag-1] = end;
-                            flag--;
+                            stroke.splitIndex.RemoveAt(boundary);
+                            stroke.splitStrokeRegressionLines.RemoveAt(boundary-1);
+                            stroke.splitStrokeVanishingDirProb.RemoveAt(boundary-1);
+                            stroke.splitStrokeVanishingDirs.RemoveAt(boundary-1);
+                            stroke.splitIndex[boundary-1] = end;
+                            boundary--;
                         }
                         // The erased prefix of end points is dropped from the front, so the
                         // remaining boundaries shift down by end. This is approximate, because
                         // newStrokePoints also removes any other erased indices and adds one
                         // intersection point.
-                        for (int j = flag; j < stroke.splitIndex.Count; j++)
+                        for (int j = boundary; j < stroke.splitIndex.Count; j++)
                             stroke.splitIndex[j] -= end;
                     }
                     if (fromEnd)
@@ -269,7 +269,7 @@ namespace EvteTia
                         StrokePoint p2 = newStrokePoints[newStrokePoints.Count - 1];
                         Vector2d pitr = Utils.FindLinesegmentCircleIntersection(p1.pos2, p2.pos2, pos, this.drawingRadius);
                         newStrokePoints.Add(new StrokePoint(pitr));
-                        int flag = stroke.splitIndex.Count - 1;
+                        int boundary = stroke.splitIndex.Count - 1;
                         for (int j = stroke.splitIndex.Count - 1; j > 0; j--)
                             if (start <= stroke.splitIndex[j - 1])
                             {
@@ -277,29 +277,29 @@ namespace EvteTia
                                 stroke.splitStrokeRegressionLines.RemoveAt(j-1);
                                 stroke.splitStrokeVanishingDirProb.RemoveAt(j-1);
                                 stroke.splitStrokeVanishingDirs.RemoveAt(j-1);
-                                flag = j - 1;
+                                boundary = j - 1;
                             }
-                        double dist = (stroke.strokePoints[start].pos2 - stroke.strokePoints[stroke.splitIndex[flag - 1]].pos2).Length();
-                        if (dist > this.min_stroke_length || (stroke.splitIndex.Count == 2 && flag == stroke.splitIndex.Count - 1))
+                        double dist = (stroke.strokePoints[start].pos2 - stroke.strokePoints[stroke.splitIndex[boundary - 1]].pos2).Length();
+                        if (dist > this.min_stroke_length || (stroke.splitIndex.Count == 2 && boundary == stroke.splitIndex.Count - 1))
                         {
-                            int sz = start - stroke.splitIndex[flag - 1];
-                            List<StrokePoint> newList = stroke.strokePoints.GetRange(stroke.splitIndex[flag - 1], sz);
+                            int sz = start - stroke.splitIndex[boundary - 1];
+                            List<StrokePoint> newList = stroke.strokePoints.GetRange(stroke.splitIndex[boundary - 1], sz);
                             MeshStroke newStroke = new MeshStroke(newList);
                             newStroke.RectLineRegression();
-                            stroke.splitStrokeRegressionLines[flag - 1] = newStroke.regressLine;
-                            stroke.splitStrokeRegressionLines[flag - 1].color = Utils.ColorMall[stroke.splitStrokeVanishingDirs[flag - 1]];
+                            stroke.splitStrokeRegressionLines[boundary - 1] = newStroke.regressLine;
+                            stroke.splitStrokeRegressionLines[boundary - 1].color = Utils.ColorMall[stroke.splitStrokeVanishingDirs[boundary - 1]];
                         }
                         else
                         {
-                            stroke.splitIndex.RemoveAt(flag);
-                            stroke.splitStrokeRegressionLines.RemoveAt(flag-1);
-                            stroke.splitStrokeVanishingDirProb.RemoveAt(flag-1);
-                            stroke.splitStrokeVanishingDirs.RemoveAt(flag-1);
-                            flag--;
+                            stroke.splitIndex.RemoveAt(boundary);
+                            stroke.splitStrokeRegressionLines.RemoveAt(boundary-1);
+                            stroke.splitStrokeVanishingDirProb.RemoveAt(boundary-1);
+                            stroke.splitStrokeVanishingDirs.RemoveAt(boundary-1);
+                            boundary--;
                         }
                         // The last boundary now sits at the first erased index. One intersection
                         // point is appended past it, so it points near the new end.
-                        stroke.splitIndex[flag] = start;
+                        stroke.splitIndex[boundary] = start;
                     }
 
                     stroke.strokePoints = newStrokePoints;
@@ -379,10 +379,10 @@ namespace EvteTia
                 {
                     if (!visited[i])
                     {
-                        List<MeshStroke> msk = new List<MeshStroke>();
+                        List<MeshStroke> sketchStrokes = new List<MeshStroke>();
                         visited[i] = true;
                         MeshStroke s1 = selectedStrokes[i];
-                        msk.Add(s1);
+                        sketchStrokes.Add(s1);
                         for (int j = i + 1; j < count; j++)
                         {
                             if (!visited[j])
@@ -390,20 +390,20 @@ namespace EvteTia
                                 MeshStroke s2 = selectedStrokes[j];
                                 if (s1.hostSketchObject == s2.hostSketchObject)
                                 {
-                                    msk.Add(s2);
+                                    sketchStrokes.Add(s2);
                                     visited[j] = true;
                                 }
                             }
                         }
-                        List<int> tmpIndex = new List<int>();
-                        foreach (MeshStroke ms in msk)
+                        List<int> vanishingDirs = new List<int>();
+                        foreach (MeshStroke ms in sketchStrokes)
                         {
-                            foreach (int j in ms.splitStrokeVanishingDirs)
-                                if (!tmpIndex.Contains(j)) tmpIndex.Add(j);
+                            foreach (int dir in ms.splitStrokeVanishingDirs)
+                                if (!vanishingDirs.Contains(dir)) vanishingDirs.Add(dir);
                         }
-                        if (tmpIndex.Count > 1)
+                        if (vanishingDirs.Count > 1)
                         {
-                            foreach (MeshStroke ms in msk)
+                            foreach (MeshStroke ms in sketchStrokes)
                             {
                                 RemoveStrokeFromSketch(ms);
                             }
@@ -511,17 +511,17 @@ namespace EvteTia
             if (commonNormals.Count == 0)
             {
                 System.Console.WriteLine("the strokes do not have common normals, will using the first one's normals @AssignParallel");
-                int cnt = sketches.Count - 1;
-                for (int i = 0; i < cnt; i++)
+                int last = sketches.Count - 1;
+                for (int i = 0; i < last; i++)
                 {
                     MeshSketchObject sketch = sketches[i];
                     int index = meshSketchObjects.IndexOf(sketch);
-                    int src = meshSketchObjects.IndexOf(sketches[cnt]);
-                    sketch.candidatePlaneNormals = (sketches[cnt].candidatePlaneNormals.Clone() as Vector3d[]);
+                    int src = meshSketchObjects.IndexOf(sketches[last]);
+                    sketch.candidatePlaneNormals = (sketches[last].candidatePlaneNormals.Clone() as Vector3d[]);
                     
                     System.Console.WriteLine("removed " + sketch.candidatePlanes.Count + " from " + index);
                     sketch.candidatePlanes.Clear();
-                    foreach (Plane p in sketches[cnt].candidatePlanes)
+                    foreach (Plane p in sketches[last].candidatePlanes)
                     {
                         Plane q = p.Copy();
                         q.hostSketch = sketch;
