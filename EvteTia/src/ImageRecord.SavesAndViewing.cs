@@ -87,7 +87,7 @@ namespace EvteTia
         public void SaveHostingCuboids(string filename)
         {
             StreamWriter writer = new StreamWriter(filename);
-            int num = 0;
+            int cuboid_count = 0;
             foreach (MeshSketchObject sketch in meshSketchObjects)
             {
                 Cuboid hostingCuboid = sketch.hostingCuboid;
@@ -101,14 +101,14 @@ namespace EvteTia
                         writer.Write(point.pos[2].ToString() + " ");
                         writer.WriteLine();
                     }
-                    ++num;
+                    ++cuboid_count;
                 }
             }
-            int pt_id = 0;
+            int cuboid_id = 0;
             int pl_id = 0;
-            // pt_id counts cuboids, and num counts only the non-null cuboids written above, so
+            // cuboid_id counts cuboids, and cuboid_count counts only the non-null cuboids written above, so
             // faces are emitted once per vertex block.
-            while (pt_id<num)
+            while (cuboid_id<cuboid_count)
             {
                 // Each cuboid contributes 8 consecutive vertices: the first four make one face and
                 // the next four make the opposite face. The four side faces join edge i to i+1
@@ -133,7 +133,7 @@ namespace EvteTia
                     writer.Write((pl_id + 4 + (i + 1) % 4 + 1).ToString() + " ");
                     writer.WriteLine((pl_id + 4 + i + 1).ToString() + " ");
                 }
-                ++pt_id;
+                ++cuboid_id;
                 pl_id += 8;
             }
             writer.Close();
@@ -254,9 +254,9 @@ namespace EvteTia
         public void SaveUserSketches(string filename)
         {
             StreamWriter writer = new StreamWriter(filename);
-            List<int> num = new List<int>();
+            List<int> offsets = new List<int>();
             List<MeshStroke> strokes = new List<MeshStroke>();
-            num.Add(0);
+            offsets.Add(0);
             int stroke_cnt = 0;
             foreach (MeshSketchObject sketch in meshSketchObjects)
             {
@@ -272,17 +272,16 @@ namespace EvteTia
                         writer.Write(point[2].ToString());
                         writer.WriteLine();
                     }
-                    // num holds running totals: num[k] is the number of vertices written before
-                    // stroke k. For example, strokes with 5 and 7 vertices give num = 0, 5, 12.
-                    int lastn = num[stroke_cnt];
-                    num.Add(lastn + stroke.meshVertices3.Count);
+                    // offsets holds running totals: offsets[k] is the number of vertices written before
+                    // stroke k. For example, strokes with 5 and 7 vertices give offsets = 0, 5, 12.
+                    offsets.Add(offsets[stroke_cnt] + stroke.meshVertices3.Count);
                     strokes.Add(stroke);
                     stroke_cnt++;
                 }
             }
             for (int i = 0; i < stroke_cnt; i++)
             {
-                int offset = num[i];
+                int offset = offsets[i];
                 MeshStroke stroke = strokes[i];
                 // meshFaceIndex holds triangles as triples of indices local to one stroke, so each
                 // triple is shifted by that stroke's offset and made 1-based.
@@ -496,8 +495,8 @@ namespace EvteTia
                         pts.Add(pt.pos);
                     }
                 }
-                Cuboid cd = Utils.FindBoundingBox(pts);
-                PlanarShape3 chostFace = cd.GetBottomFace();
+                Cuboid bbox = Utils.FindBoundingBox(pts);
+                PlanarShape3 chostFace = bbox.GetBottomFace();
                 double x1 = (ground.points[1].pos - ground.points[0].pos).Length();
                 double y1 = (ground.points[2].pos - ground.points[1].pos).Length();
                 double s1 = Math.Max(x1, y1);
@@ -508,7 +507,7 @@ namespace EvteTia
                 // longer side of the ground face. For example, ground 10 and copy 5 give 0.6. A
                 // zero-size footprint (s2 = 0) makes this infinite.
                 double scalescale = s1 / s2*0.3;
-                Vector3d center = cd.center.pos;
+                Vector3d center = bbox.center.pos;
                 Matrix4d translate_c = Matrix4d.TranslationMatrix(new Vector3d(0, 0, 0) - center);
                 Matrix4d scale = Matrix4d.ScalingMatrix(scalescale, scalescale, scalescale);
                 Matrix4d translate_back = Matrix4d.TranslationMatrix(center);
@@ -516,7 +515,7 @@ namespace EvteTia
                 // back, so the scaling is about the bounding box center.
                 Matrix4d resT = translate_back * scale * translate_c;
 
-                Vector3d holdcenter = cd.GetBottomFace().center;
+                Vector3d holdcenter = bbox.GetBottomFace().center;
                 // Scaling about the center moves the bottom-face center to center + s*(hold -
                 // center). This offset, (hold - center)*(1 - s), puts it back so the copies keep
                 // resting on the same base. For example, with hold 0 units below the... center at
@@ -527,8 +526,8 @@ namespace EvteTia
 
                 // The last translation takes the center of planar element 4 of the original
                 // bounding box to the paste point. It is computed from pre-transform values
-                // because cd itself is never transformed.
-                offset = mousepos3d - cd.planarElements[4].center;
+                // because bbox itself is never transformed.
+                offset = mousepos3d - bbox.planarElements[4].center;
                 Matrix4d T = Matrix4d.TranslationMatrix(offset);
                 resT = T * resT;
                 foreach (MeshSketchObject sketch in copiedObjects)
@@ -581,8 +580,8 @@ namespace EvteTia
                     pts.Add(pt.pos);
                 }
             }
-            Cuboid cd = Utils.FindBoundingBox(pts);
-            PlanarShape3 chostFace = cd.GetBottomFace();
+            Cuboid bbox = Utils.FindBoundingBox(pts);
+            PlanarShape3 chostFace = bbox.GetBottomFace();
             double x1 = (ground.points[1].pos - ground.points[0].pos).Length();
             double y1 = (ground.points[2].pos - ground.points[1].pos).Length();
             double s1 = Math.Max(x1, y1);
@@ -593,20 +592,20 @@ namespace EvteTia
             // to match the ground's longer side.
             double scalescale = s1 / s2;
 
-            Vector3d center = cd.center.pos;
+            Vector3d center = bbox.center.pos;
             Matrix4d translate_c = Matrix4d.TranslationMatrix(new Vector3d(0, 0, 0) - center);
             Matrix4d scale = Matrix4d.ScalingMatrix(scalescale, scalescale, scalescale);
             Matrix4d translate_back = Matrix4d.TranslationMatrix(center);
             Matrix4d resT = translate_back * scale * translate_c;
 
-            Vector3d holdcenter = cd.GetBottomFace().center;
+            Vector3d holdcenter = bbox.GetBottomFace().center;
             Vector3d offset = (holdcenter - (holdcenter - center) * scalescale) - center;
             Matrix4d ovT = Matrix4d.TranslationMatrix(offset);
             resT = ovT * resT;
 
             // Places the copies at the bottom-face center of the replaced geometry's bounding box,
             // using the same base-preserving scaling as Insert.
-            offset = center3d - cd.planarElements[4].center;
+            offset = center3d - bbox.planarElements[4].center;
             Matrix4d T = Matrix4d.TranslationMatrix(offset);
             resT = T * resT;
             foreach (MeshSketchObject sketch in copiedObjects)
@@ -901,7 +900,7 @@ namespace EvteTia
             if (sketches.Count == 0) return;
             // Picks the stroke point with the largest 2D y over all strokes of all given sketches,
             // and projects it onto a copy of the ground plane.
-            MeshSketchObject toGet = null; double val = double.MinValue;
+            MeshSketchObject fixedSketch = null; double maxY = double.MinValue;
             Vector2d pos2 = new Vector2d();
             foreach (MeshSketchObject sketch in sketches)
             {
@@ -909,19 +908,19 @@ namespace EvteTia
                 {
                     foreach (StrokePoint sp in ms.strokePoints)
                     {
-                        if (sp.pos2.y > val)
+                        if (sp.pos2.y > maxY)
                         {
-                            val = sp.pos2.y;
-                            toGet = sketch;
+                            maxY = sp.pos2.y;
+                            fixedSketch = sketch;
                             pos2 = sp.pos2;
                         }
                     }
                 }
             }
-            toGet.fixedPoint = new StrokePoint(pos2);
-            allFixedPoint.Add(toGet.fixedPoint);
-            toGet.fixePointPlane = new Plane(groundPlane);
-            toGet.fixedPoint.pos3 = ProjectPointToPlane(toGet.fixedPoint.pos2, toGet.fixePointPlane.center, toGet.fixePointPlane.normal);
+            fixedSketch.fixedPoint = new StrokePoint(pos2);
+            allFixedPoint.Add(fixedSketch.fixedPoint);
+            fixedSketch.fixePointPlane = new Plane(groundPlane);
+            fixedSketch.fixedPoint.pos3 = ProjectPointToPlane(fixedSketch.fixedPoint.pos2, fixedSketch.fixePointPlane.center, fixedSketch.fixePointPlane.normal);
             System.Console.WriteLine("fixed point assigned!");
         }
 
@@ -1030,8 +1029,7 @@ namespace EvteTia
         {
             // The arcball matrix is applied after currTransformation, so the mouse step acts on
             // top of the current transform.
-            Matrix4d transformed = arcBall.GetMatrix() * currTransformation;
-            modelTransformation = transformed;
+            modelTransformation = arcBall.GetMatrix() * currTransformation;
         }
     }
 }
