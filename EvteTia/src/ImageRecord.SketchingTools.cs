@@ -356,26 +356,26 @@ namespace EvteTia
         bool IsBadPerspective(MeshStroke stroke)
         {
             double angleThreshold = 10 * Math.PI / 180;
-            int t1 = -1, t2 = -1;
+            int axis1 = -1, axis2 = -1;
             for (int k = 0; k < 2; k++)
                 for (int j = k + 1; j < 3; j++)
                 {
                     if (Math.Abs(stroke.vanishingDirProb[k] - stroke.vanishingDirProb[j]) < 0.1 &&
                         stroke.vanishingDirProb[k] > 0.5)
                     {
-                        t1 = k;
-                        t2 = j;
+                        axis1 = k;
+                        axis2 = j;
                         break;
                     }
                 }
 
-            if (t1 != -1)
+            if (axis1 != -1)
             {
                 // refAxes holds one start and end point pair per axis, so axis k uses entries 2k
                 // and 2k+1.
-                Vector2d dir1 = refAxes[t1 * 2 + 1] - refAxes[t1 * 2];
+                Vector2d dir1 = refAxes[axis1 * 2 + 1] - refAxes[axis1 * 2];
                 dir1 = dir1.Normalize();
-                Vector2d dir2 = refAxes[t2 * 2 + 1] - refAxes[t2 * 2];
+                Vector2d dir2 = refAxes[axis2 * 2 + 1] - refAxes[axis2 * 2];
                 dir2 = dir2.Normalize();
                 // Abs folds opposite directions together, so theta stays within [0, π/2].
                 double theta = Math.Acos(Math.Abs(dir1.Dot(dir2)));
@@ -511,22 +511,22 @@ namespace EvteTia
                 speeds[i] = finalPoints[i].y;
             }
 
-            double mindist = double.MaxValue;
+            double minSpeed = double.MaxValue;
             for (int i = 0; i < pointCount; i++)
             {
-                if (speeds[i] > 0 && mindist > speeds[i])
-                    mindist = speeds[i];
+                if (speeds[i] > 0 && minSpeed > speeds[i])
+                    minSpeed = speeds[i];
             }
             // The floor is never below cylinderRadius, so the thickness derived from speed keeps a
             // minimum.
-            mindist = Math.Max(mindist, cylinderRadius);
+            minSpeed = Math.Max(minSpeed, cylinderRadius);
 
             List<double> result = new List<double>();
             for (int i = 0; i < pointCount; i++)
             {
-                if (speeds[i] < mindist)
+                if (speeds[i] < minSpeed)
                 {
-                    result.Add(mindist);
+                    result.Add(minSpeed);
                 }
                 else
                 {
@@ -609,12 +609,12 @@ namespace EvteTia
                             currStrokeSpeeds.Clear();
                             for (int i = 0; i < currTriMeshStroke.strokePoints.Count; i++)
                             {
-                                int t = i * step;
-                                currStrokeSpeeds.Add(smoothedSpeeds[t]);
-                                if (double.IsInfinity(smoothedSpeeds[t]) ||
-                                    double.IsNaN(smoothedSpeeds[t]))
+                                int speedIndex = i * step;
+                                currStrokeSpeeds.Add(smoothedSpeeds[speedIndex]);
+                                if (double.IsInfinity(smoothedSpeeds[speedIndex]) ||
+                                    double.IsNaN(smoothedSpeeds[speedIndex]))
                                 {
-                                    Console.WriteLine("Invaid speed" + smoothedSpeeds[t]);
+                                    Console.WriteLine("Invaid speed" + smoothedSpeeds[speedIndex]);
                                 }
                             }
                             currTriMeshStroke.RecordSpeed(this.currStrokeSpeeds, speedmax);
@@ -773,7 +773,7 @@ namespace EvteTia
             for (int i = 0; i < (int)dis + 1; i += 2)
             {
                 BrushPoint point = new BrushPoint();
-                double s = dis > 0 ? (double)(i) / (double)(dis) : 0;
+                double s = dis > 0 ? (double)(i) / dis : 0;
                 point.pos2 = prevmousepos * (1.0 - s) + mousepos * s;
                 point.size = SketchView.StrokeSize;
                 point.color = SketchView.PaintColor;
@@ -808,7 +808,7 @@ namespace EvteTia
 
                 if (this.selectedSketchObjects.Count == 1)
                 {
-                    List<MeshStroke> stack = HasCircle(this.selectedSketchObjects[0]);
+                    List<MeshStroke> stack = FindStrokeCircle(this.selectedSketchObjects[0]);
                     if (stack.Count > 0)
                     {
                         FillSketchCircle(this.selectedSketchObjects[0], stack);
@@ -829,7 +829,7 @@ namespace EvteTia
         /// start. Each link has to meet the previous stroke nearer its free end. Returns the chain,
         /// or an empty list when none is found.
         /// </summary>
-        List<MeshStroke> HasCircle(MeshSketchObject sketch)
+        List<MeshStroke> FindStrokeCircle(MeshSketchObject sketch)
         {
             int strokeCount = sketch.strokes.Count;
             for (int i = 0; i < strokeCount - 1; i++)
@@ -1080,12 +1080,12 @@ namespace EvteTia
                 i++;
             }
 
-            int count1 = 0;
+            int foreignStrokeCount = 0;
             foreach (MeshStroke s in hostSketch.strokes)
             {
-                if (s.hostSketchObject != hostSketch) count1++;
+                if (s.hostSketchObject != hostSketch) foreignStrokeCount++;
             }
-            if (hostSketch.strokes.Count == 0 || count1 == hostSketch.strokes.Count)
+            if (hostSketch.strokes.Count == 0 || foreignStrokeCount == hostSketch.strokes.Count)
             {
                 DeleteSketchObject(hostSketch);
             }
@@ -1182,8 +1182,8 @@ namespace EvteTia
                 {
                     Vector2d p0 = stroke.strokePoints[i].pos2;
                     Vector2d p1 = stroke.strokePoints[i + 1].pos2;
-                    double t = Utils.PointTolineSegmentDistance2(intersection, p0, p1);
-                    if (t < Utils.thresh)
+                    double dist = Utils.PointTolineSegmentDistance2(intersection, p0, p1);
+                    if (dist < Utils.thresh)
                     {
                         break;
                     }
@@ -1207,8 +1207,8 @@ namespace EvteTia
                 {
                     Vector2d p0 = stroke.strokePoints[i].pos2;
                     Vector2d p1 = stroke.strokePoints[i - 1].pos2;
-                    double t = Utils.PointTolineSegmentDistance2(intersection, p0, p1);
-                    if (t < Utils.thresh)
+                    double dist = Utils.PointTolineSegmentDistance2(intersection, p0, p1);
+                    if (dist < Utils.thresh)
                     {
                         break;
                     }
