@@ -89,8 +89,7 @@ namespace EvteTia
                         List<int> associatedPoints = new List<int>();
                         for (int c = 0; c < associatedPointsCount; c++)
                         {
-                            int index = int.Parse(splittedBuff[c]);
-                            associatedPoints.Add(index);
+                            associatedPoints.Add(int.Parse(splittedBuff[c]));
                         }
 
                         MeshStroke mStroke = new MeshStroke(strokePoints, widthBase);
@@ -136,8 +135,7 @@ namespace EvteTia
                                     // The indices refer to sketch objects already loaded above.
                                     // Contacts therefore have to follow the sketch section, and an
                                     // out-of-range index throws.
-                                    SketchContact tmpContact = new SketchContact(meshSketchObjects[indexA], meshSketchObjects[indexB], new Vector2d(uPosition, vPosition));
-                                    sketchContacts.Add(tmpContact);
+                                    sketchContacts.Add(new SketchContact(meshSketchObjects[indexA], meshSketchObjects[indexB], new Vector2d(uPosition, vPosition)));
                                 }
                                 if (bLoadContacts)
                                     System.Console.WriteLine("loaded sketch contacts: " + loadAutoSavedContTag);
@@ -257,13 +255,13 @@ namespace EvteTia
         /// <summary>
         /// load transformation matrix
         /// </summary>
-        /// <param name="sw"></param>
-        public void LoadTransformationMatrix(StreamReader sw) {
+        /// <param name="sr"></param>
+        public void LoadTransformationMatrix(StreamReader sr) {
             modelTransformation = new Matrix4d();
             // The 16 values are read one per line in row-major order. For example, c = 6 goes to
             // row 1, column 2. This matches SaveTransformationMatrix.
             for (int c = 0; c < 16; c++) {
-                string buff = sw.ReadLine();
+                string buff = sr.ReadLine();
                 int i = c / 4;
                 int j = c % 4;
                 modelTransformation[i, j] = double.Parse(buff);
@@ -278,7 +276,7 @@ namespace EvteTia
             // The polygon file takes the OBJ path with its extension replaced by "poly". The path
             // needs a dot, or Substring gets a negative length.
             string polylineFilename = filename.Substring(0, polylineIdx + 1) + "poly";
-            StreamWriter poly_sr = new StreamWriter(polylineFilename);
+            StreamWriter poly_sw = new StreamWriter(polylineFilename);
             int numFaces = 0;
             List<int> numFaceVertices = new List<int>();
 
@@ -308,29 +306,29 @@ namespace EvteTia
                 int vtxCount = s.points.Length;
                 // Each host loop header is "index vertexCount". ReadPolygonFile parses the index
                 // as the sketch id, which holds because numFaces counts sketches in list order.
-                poly_sr.WriteLine(numFaces.ToString() + " " + vtxCount.ToString());
+                poly_sw.WriteLine(numFaces.ToString() + " " + vtxCount.ToString());
                 foreach (Point3 v in s.points) {
-                    poly_sr.Write(v.pos.x + " ");
-                    poly_sr.Write(v.pos.y + " ");
-                    poly_sr.WriteLine(v.pos.z + " ");
+                    poly_sw.Write(v.pos.x + " ");
+                    poly_sw.Write(v.pos.y + " ");
+                    poly_sw.WriteLine(v.pos.z + " ");
                 }
                 numFaces++;
             }
 
             // The "Surface" and "Stroke" marker lines end the earlier sections. The readers detect
             // them by prefix.
-            poly_sr.WriteLine("Surface across strokes:");
+            poly_sw.WriteLine("Surface across strokes:");
             foreach (FoldingPlanar fp in surfaces) {
                 int vtxCount = fp.points.Length;
-                poly_sr.WriteLine(vtxCount.ToString());
+                poly_sw.WriteLine(vtxCount.ToString());
                 foreach (Point3 v in fp.points) {
-                    poly_sr.Write(v.pos.x + " ");
-                    poly_sr.Write(v.pos.y + " ");
-                    poly_sr.WriteLine(v.pos.z + " ");
+                    poly_sw.Write(v.pos.x + " ");
+                    poly_sw.Write(v.pos.y + " ");
+                    poly_sw.WriteLine(v.pos.z + " ");
                 }
             }
 
-            poly_sr.WriteLine("Stroke geometry:");
+            poly_sw.WriteLine("Stroke geometry:");
             int counter = 0;
             foreach (MeshSketchObject mso in meshSketchObjects) {
                 int strokeID = -1;
@@ -342,25 +340,25 @@ namespace EvteTia
                     int n = ms.geometry.Count;
                     // Each line is "sketchIndex strokeIndex elementCount". Each element that
                     // follows is a vertex count and then that many xyz lines.
-                    poly_sr.WriteLine(counter.ToString() + " " + strokeID.ToString() + " " + n.ToString());
+                    poly_sw.WriteLine(counter.ToString() + " " + strokeID.ToString() + " " + n.ToString());
                     for (int i = 0; i < n; i++) {
                         int vtxCount = ms.geometry[i].points.Length;
-                        poly_sr.WriteLine(vtxCount.ToString());
+                        poly_sw.WriteLine(vtxCount.ToString());
                         foreach (Point3 v in ms.geometry[i].points) {
-                            poly_sr.Write(v.pos.x + " ");
-                            poly_sr.Write(v.pos.y + " ");
-                            poly_sr.WriteLine(v.pos.z + " ");
+                            poly_sw.Write(v.pos.x + " ");
+                            poly_sw.Write(v.pos.y + " ");
+                            poly_sw.WriteLine(v.pos.z + " ");
                         }
                     }
                 }
                 counter++;
             }
-            poly_sr.Close();
+            poly_sw.Close();
 
             //save .obj file
             numFaces = 0;
             numFaceVertices = new List<int>();
-            StreamWriter sr = new StreamWriter(filename);
+            StreamWriter sw = new StreamWriter(filename);
             // save planar host sheet
             foreach (MeshSketchObject mso in meshSketchObjects) {
                 // This assumes every canvas is set. The .poly pass above fills in any missing
@@ -369,7 +367,7 @@ namespace EvteTia
                 foreach (Point3 v in s.points) {
                     // Only the host sheets are written with y negated; the planar elements and
                     // stroke patches below are written unchanged.
-                    sr.Write("v "); sr.Write(v.pos[0] + " "); sr.Write(-v.pos[1] + " "); sr.WriteLine(v.pos[2] + " ");
+                    sw.Write("v "); sw.Write(v.pos[0] + " "); sw.Write(-v.pos[1] + " "); sw.WriteLine(v.pos[2] + " ");
                 }
                 numFaces++;
                 numFaceVertices.Add(s.points.Length);
@@ -378,7 +376,7 @@ namespace EvteTia
             foreach (FoldingPlanar fp in surfaces) {
                 foreach (PlanarShape3 pshape in fp.planarElements) {
                     foreach (Point3 v in pshape.points) {
-                        sr.Write("v "); sr.Write(v.pos.x + " "); sr.Write(v.pos.y + " "); sr.WriteLine(v.pos.z + " ");
+                        sw.Write("v "); sw.Write(v.pos.x + " "); sw.Write(v.pos.y + " "); sw.WriteLine(v.pos.z + " ");
                     }
                     numFaces++;
                     numFaceVertices.Add(pshape.points.Length);
@@ -394,7 +392,7 @@ namespace EvteTia
                     foreach (FoldingPlanar fp in ms.geometry) {
                         foreach (PlanarShape3 pshape in fp.planarElements) {
                             foreach (Point3 v in pshape.points) {
-                                sr.Write("v "); sr.Write(v.pos.x + " "); sr.Write(v.pos.y + " "); sr.WriteLine(v.pos.z + " ");
+                                sw.Write("v "); sw.Write(v.pos.x + " "); sw.Write(v.pos.y + " "); sw.WriteLine(v.pos.z + " ");
                             }
                             numFaces++;
                             numFaceVertices.Add(pshape.points.Length);
@@ -406,19 +404,19 @@ namespace EvteTia
             // write faces
             int pointer = 0;
             for (int i = 0; i < numFaces; i++) {
-                sr.Write("f ");
+                sw.Write("f ");
                 for (int j = 0; j < numFaceVertices[i]; j++) {
                     // OBJ vertex indices are 1-based and count across the whole file. With a
                     // running pointer of 7 and a 4-vertex face, this writes "f 8 9 10 11".
-                    sr.Write((pointer + j + 1).ToString() + " ");
+                    sw.Write((pointer + j + 1).ToString() + " ");
                 }
-                sr.WriteLine();
+                sw.WriteLine();
                 // The pointer advances by this face's vertex count. Faces must be written in the
                 // same order their vertices were emitted above, or the indices point at the wrong
                 // vertices.
                 pointer += numFaceVertices[i];
             }
-            sr.Close();
+            sw.Close();
         }
         /// <summary>
         /// save camera information to file
