@@ -93,7 +93,7 @@ namespace EvteTia
             Vector3d c = new Vector3d();
             foreach (Point3 p in points)
                 c = c + p.pos;
-            c = c / (double)points.Length;
+            c = c / points.Length;
 
             center = new Point3(c);
         }
@@ -280,25 +280,24 @@ namespace EvteTia
 
             for (int i = 0; i < 3; i++)
             {
-                List<Vector2d> pl = pairlines[i];
-                int nump = pl.Count / 2;
-                Vector2d anavp = new Vector2d();
-                int numg = 0;
-                int gtr = 0;
+                List<Vector2d> lines = pairlines[i];
+                int lineCount = lines.Count / 2;
+                Vector2d vpSum = new Vector2d();
+                int lineIndex = 0;
+                int start = 0;
 
                 // Intersects consecutive lines cyclically and averages the results. With 4 lines
                 // the intersections are (0,1), (1,2), (2,3) and (3,0). An axis with no edges
                 // divides by zero at the end.
-                while (numg < nump)
+                while (lineIndex < lineCount)
                 {
-                    Vector2d gui = pl[gtr], guip1 = pl[gtr+1], gui2 = pl[(gtr+2)%pl.Count], gui23 = pl[(gtr + 3) % pl.Count];
-                    Vector2d g = Utils.GetIntersectPoint(gui, guip1, gui2, gui23);
-                    anavp += g;
-                    numg++; 
-                    gtr += 2;
+                    Vector2d a1 = lines[start], a2 = lines[start+1], b1 = lines[(start+2)%lines.Count], b2 = lines[(start + 3) % lines.Count];
+                    vpSum += Utils.GetIntersectPoint(a1, a2, b1, b2);
+                    lineIndex++; 
+                    start += 2;
                 }
 
-                vp[i] = anavp / (double)nump;
+                vp[i] = vpSum / lineCount;
             }
         }
         /// <summary>
@@ -332,10 +331,10 @@ namespace EvteTia
                 Vector2d v = VanishingDirections[i];
                 // The angle lies in [0, π/2]; 0 means the stroke points straight at that vanishing
                 // point.
-                double my_acos = Math.Acos(Math.Abs(v.Dot(dir)));
-                if (my_acos<minacos)
+                double angle = Math.Acos(Math.Abs(v.Dot(dir)));
+                if (angle<minacos)
                 {
-                    minacos = my_acos;
+                    minacos = angle;
                     ind = i;
                 }
             }
@@ -354,10 +353,10 @@ namespace EvteTia
             for (int i = 0; i < 3; i++)
             {
                 Vector2d v = VanishingDirections[i];
-                double my_acos = Math.Acos(Math.Abs(v.Dot(dir)));
-                if (my_acos < minacos)
+                double angle = Math.Acos(Math.Abs(v.Dot(dir)));
+                if (angle < minacos)
                 {
-                    minacos = my_acos;
+                    minacos = angle;
                     ind = i;
                 }
             }
@@ -548,23 +547,21 @@ namespace EvteTia
             double rad = 0.5; //must be half to make center on (0,0,0)
             int N = 20;
 
-            double a = 2 * Math.PI / N;
-            double bottomZ = rad / 2, topZ = -rad / 2;
+            double step = 2 * Math.PI / N;
+            double topZ = rad / 2, bottomZ = -rad / 2;
 
             List<Point3> t = new List<Point3>(), b = new List<Point3>();
             for (int i = 0; i < N; i++)
             {
-                double angle = a * i;
+                double angle = step * i;
                 double x = rad * Math.Cos(angle);
                 double y = rad * Math.Sin(angle);
-                b.Add(new Point3(new Vector3d(x, y, topZ)));
-                t.Add(new Point3(new Vector3d(x, y, bottomZ)));
+                b.Add(new Point3(new Vector3d(x, y, bottomZ)));
+                t.Add(new Point3(new Vector3d(x, y, topZ)));
             }
 
             b.AddRange(t);
-            Prism prism = new Prism(b.ToArray());
-
-            return prism;
+            return new Prism(b.ToArray());
         }
     }
 }

@@ -141,8 +141,7 @@ namespace EvteTia
         {
             MyGeometry.Vector3d v1 = points[1].pos - points[0].pos;
             MyGeometry.Vector3d v2 = points[2].pos - points[1].pos;
-            MyGeometry.Vector3d nor = v2.Cross(v1);
-            this.normal = nor.Normalize();
+            this.normal = v2.Cross(v1).Normalize();
         }
 
         public void ComputeCenter()
@@ -214,8 +213,7 @@ namespace EvteTia
                 this.edgePoints[i * 2] = new Point3(s);
                 this.edgePoints[i * 2 + 1] = new Point3(e);
 
-                MyGeometry.Vector3d x_temp = this.normal.Cross(direct);
-                MyGeometry.Vector3d x = x_temp.Normalize();
+                MyGeometry.Vector3d x = this.normal.Cross(direct).Normalize();
 
                 MyGeometry.Vector3d center = (P1 + P2) / 2;
                 for (int j = 0; j < strokeNum; j++)
@@ -265,7 +263,7 @@ namespace EvteTia
             this.texCoord = new MyGeometry.Vector2d[pointNum];
             for (int i = 0; i < pointNum; ++i)
             {
-                this.texCoord[i] = new MyGeometry.Vector2d((double)this.points2[i].pos.x / imgwidth, (double)this.points2[i].pos.y / imgheight);
+                this.texCoord[i] = new MyGeometry.Vector2d(this.points2[i].pos.x / imgwidth, this.points2[i].pos.y / imgheight);
             }
         }
 
@@ -470,8 +468,7 @@ namespace EvteTia
             pts[1] = new Point3(-radii, height, radii);
             pts[2] = new Point3(radii, height, radii);
             pts[3] = new Point3(radii, height, -radii);
-            Quad3D quad = new Quad3D(pts);
-            return quad;
+            return new Quad3D(pts);
         }
 
         public object Clone()
@@ -628,21 +625,20 @@ namespace EvteTia
                 return;
             CoordinateFrame cFrame = this.GetCoordFrame();
 
-            System.Collections.Generic.List<Loyc.Geometry.Point<double>> data_A = new System.Collections.Generic.List<Loyc.Geometry.Point<double>>();
+            System.Collections.Generic.List<Loyc.Geometry.Point<double>> localPoints = new System.Collections.Generic.List<Loyc.Geometry.Point<double>>();
 
             foreach (var s in this.hostSketch.strokes)
             {
                 foreach (StrokePoint spt in s.strokePoints)
                 {
                     MyGeometry.Vector2d t = cFrame.GetPointLocalCoord(spt.pos3).ToVector2d();
-                    Loyc.Geometry.Point<double> pt = new Loyc.Geometry.Point<double>(t.x, t.y);
-                    data_A.Add(pt);
+                    localPoints.Add(new Loyc.Geometry.Point<double>(t.x, t.y));
                 }
             }
 
-            System.Collections.Generic.List<Loyc.Geometry.Point<double>> points = System.Linq.Enumerable.ToList(Loyc.Geometry.PointMath.ComputeConvexHull(data_A));
+            System.Collections.Generic.List<Loyc.Geometry.Point<double>> hull = System.Linq.Enumerable.ToList(Loyc.Geometry.PointMath.ComputeConvexHull(localPoints));
             System.Collections.Generic.List<Point3> refConvexHull = new System.Collections.Generic.List<Point3>();
-            foreach (Loyc.Geometry.Point<double> ppt in points)
+            foreach (Loyc.Geometry.Point<double> ppt in hull)
             {
                 MyGeometry.Vector3d p = new MyGeometry.Vector3d(ppt.X, ppt.Y, 0);
                 MyGeometry.Vector3d p_model = cFrame.GetPointSpaceCoord(p);
@@ -688,12 +684,12 @@ namespace EvteTia
             MyGeometry.Matrix4d newFrame4 = new MyGeometry.Matrix4d(newFrame);
             newFrame4[3, 3] = 1;
 
-            // Despite their names, T_from_origin moves the current center to the origin and
-            // T_to_origin moves the origin to new_center.
-            MyGeometry.Matrix4d T_from_origin = MyGeometry.Matrix4d.TranslationMatrix(new MyGeometry.Vector3d() - this.center);
-            MyGeometry.Matrix4d T_to_origin = MyGeometry.Matrix4d.TranslationMatrix(new_center);
+            // T_to_origin moves the current center to the origin and T_from_origin moves the
+            // origin to new_center.
+            MyGeometry.Matrix4d T_to_origin = MyGeometry.Matrix4d.TranslationMatrix(new MyGeometry.Vector3d() - this.center);
+            MyGeometry.Matrix4d T_from_origin = MyGeometry.Matrix4d.TranslationMatrix(new_center);
 
-            var T = T_to_origin * newFrame4 * oldFrame * T_from_origin;
+            var T = T_from_origin * newFrame4 * oldFrame * T_to_origin;
             this.Transform(T);
         }
 
