@@ -38,7 +38,7 @@ namespace EvteTia
         public void ExtractCurves()
         {
             // Arrays from Canny are indexed [x, y], so width is dimension 0; Emgu images are
-            // indexed [row, col], hence temp[j, i] below.
+            // indexed [row, col], hence edgeImage[j, i] below.
             Canny canny = new Canny(input_);
 
             float[,] orien = canny.Tangent;
@@ -50,15 +50,15 @@ namespace EvteTia
             // Thinning runs before the pixel graph is built so that each stroke is one pixel wide
             // and interior pixels end up with exactly two neighbours.
             thinning(edgemap);
-            Image<Bgr, byte> temp = input_.CopyBlank();
+            Image<Bgr, byte> edgeImage = input_.CopyBlank();
             for (int i = 0; i <= nwidth - 1; i++)
             {
                 for (int j = 0; j <= nheight - 1; j++)
                 {
                     // Thinning leaves the edge map as 0 or 1, so this maps stroke pixels to white
                     // (255) and background to black.
-                    double temp_color = edgemap[i, j] * 255;
-                    temp[j, i] = new Bgr(temp_color, temp_color, temp_color);
+                    double grey = edgemap[i, j] * 255;
+                    edgeImage[j, i] = new Bgr(grey, grey, grey);
                 }
             }
 
@@ -308,14 +308,14 @@ namespace EvteTia
                 }
             }
             List<CubicSpline2> new_curves = new List<CubicSpline2>();
-            int count = 0;
-            foreach (var val in valid_curves)
+            int index = 0;
+            foreach (var valid in valid_curves)
             {
-                if (val)
+                if (valid)
                 {
-                    new_curves.Add(imageCurves_[count]);
+                    new_curves.Add(imageCurves_[index]);
                 }
-                count++;
+                index++;
             }
             imageCurves_ = new_curves;
         }
@@ -431,18 +431,18 @@ namespace EvteTia
         private void VisualizeCurvesCV(string name)
         {
             int count = 0;
-            Image<Bgr, byte> temp = input_.CopyBlank();
+            Image<Bgr, byte> canvas = input_.CopyBlank();
             foreach (var chain in pixelChains_)
             {
                 Color color = Utils.ColorMall[count++ % Utils.ColorMall.Length];
                 Bgr col_scalar = new Bgr(color);
                 foreach (var cp in chain)
                 {
-                    temp[cp.j_, cp.i_] = col_scalar;
+                    canvas[cp.j_, cp.i_] = col_scalar;
                 }
             }
-            ImageViewer viewer1 = new ImageViewer(temp, name);
-            viewer1.Show();
+            ImageViewer viewer = new ImageViewer(canvas, name);
+            viewer.Show();
         }
 
         /// <summary>

@@ -56,12 +56,12 @@ namespace EvteTia
             SetDefaultMaterial();
             SetDefaultLight();
             SetAdditionalLight();
-            float[] mFogColor = { 0.3f, 0.3f, 0.4f, 1f };
+            float[] fogColor = { 0.3f, 0.3f, 0.4f, 1f };
             // Linear fog blends from no fog at depth 5 to full fog colour at depth 25.
             // GL_FOG_DENSITY only affects the exponential fog modes, so the 0.35 value has no
             // effect while the mode is linear.
             Gl.glFogi(Gl.GL_FOG_MODE, Gl.GL_LINEAR);
-            Gl.glFogfv(Gl.GL_FOG_COLOR, mFogColor);
+            Gl.glFogfv(Gl.GL_FOG_COLOR, fogColor);
             Gl.glFogf (Gl.GL_FOG_DENSITY, 0.35f);
             Gl.glHint (Gl.GL_FOG_HINT, Gl.GL_DONT_CARE);
             Gl.glFogf (Gl.GL_FOG_START,5.0f);
@@ -131,8 +131,8 @@ namespace EvteTia
             // A closed shape draws n edges, including the wrap-around edge from the last point to
             // the first. An open shape draws n-1 edges. With 5 points, that is 5 segments when
             // closed and 4 when open. A shape with zero points draws nothing.
-            int incr = shape.isClosed ? shape.points.Length : shape.points.Length - 1;
-            for (int i = 0; i < incr; i++)
+            int edgeCount = shape.isClosed ? shape.points.Length : shape.points.Length - 1;
+            for (int i = 0; i < edgeCount; i++)
             {
                 Point3 a = shape.points[i];
                 Point3 b = shape.points[(i + 1) % shape.points.Length];
@@ -163,8 +163,8 @@ namespace EvteTia
             Gl.glColor3ub(128, 128, 128);
             Gl.glLineWidth(1.0f);
             Gl.glBegin(Gl.GL_LINES);
-            int incr = shape.isClosed ? shape.points.Length : shape.points.Length - 1;
-            for (int i = 0; i < incr; i++)
+            int edgeCount = shape.isClosed ? shape.points.Length : shape.points.Length - 1;
+            for (int i = 0; i < edgeCount; i++)
             {
                 Point3 a = shape.points[i];
                 Point3 b = shape.points[(i + 1) % shape.points.Length];
@@ -187,8 +187,8 @@ namespace EvteTia
             Gl.glColor3ub(c.R, c.G, c.B);
             Gl.glLineWidth(1.0f);
             Gl.glBegin(Gl.GL_LINES);
-            int incr = shape.isClosed ? shape.points.Length : shape.points.Length - 1;
-            for (int i = 0; i < incr; i++)
+            int edgeCount = shape.isClosed ? shape.points.Length : shape.points.Length - 1;
+            for (int i = 0; i < edgeCount; i++)
             {
                 Point3 a = shape.points[i];
                 Point3 b = shape.points[(i + 1) % shape.points.Length];
@@ -337,8 +337,8 @@ namespace EvteTia
             Gl.glColor3ub(92, 92, 92);
             Gl.glLineWidth(1.0f);
             Gl.glBegin(Gl.GL_LINES);
-            int incr = shape.isClosed ? shape.points.Length : shape.points.Length - 1;
-            for (int i = 0; i < incr; i++)
+            int edgeCount = shape.isClosed ? shape.points.Length : shape.points.Length - 1;
+            for (int i = 0; i < edgeCount; i++)
             {
                 Point3 a = shape.points[i];
                 Point3 b = shape.points[(i + 1) % shape.points.Length];
