@@ -81,8 +81,7 @@ namespace EvteTia
         {
             // There is one residual per point, so the problem size is the number of points and not
             // the number of coordinates.
-            int multivariates = _samplePoints.Length / 2;
-            this.multivariate = multivariates;
+            this.multivariate = _samplePoints.Length / 2;
             this.initialx = _initialX;
             this.samplepoints = _samplePoints;
         }
@@ -92,17 +91,17 @@ namespace EvteTia
         {
             double[] x = initialx;
 
-            // Stops when the change in function value drops below 1e-10 or after 100 iterations.
-            // epsx and stpmax set to 0 turn those limits off.
-            double epsf = 0.0000000001;
+            // Stops when the gradient norm drops below 1e-10 or after 100 iterations.
+            // epsf and epsx set to 0 turn those limits off.
+            double epsg = 0.0000000001;
+            double epsf = 0;
             double epsx = 0;
-            double stpmax = 0;
 
             int maxits = 100;
 
             alglib.minlmstate state;
             alglib.minlmcreatevj(multivariate, x, out state);
-            alglib.minlmsetcond(state, epsf, epsx, stpmax, maxits);
+            alglib.minlmsetcond(state, epsg, epsf, epsx, maxits);
 
             alglib.minlmoptimize(state, function, jacobi, null, null);
             alglib.minlmreport rep;

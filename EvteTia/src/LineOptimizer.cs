@@ -17,25 +17,24 @@ namespace EvteTia
 
         public void Init(List<Vector2d> points, double[] init_x)
         {
-            int multivariates = points.Count;
             this.initialx = init_x;
             this.points = points;
-            this.multivariate = multivariates;
+            this.multivariate = points.Count;
         }
 
         public double[] Optimize()
         {
             double[] x = initialx;
 
-            double epsf = 0.0000000001;
+            double epsg = 0.0000000001;
+            double epsf = 0;
             double epsx = 0;
-            double stpmax = 0;
 
             int maxits = 100;
 
             alglib.minlmstate state;
             alglib.minlmcreatevj(multivariate, x, out state);
-            alglib.minlmsetcond(state, epsf, epsx, stpmax, maxits);
+            alglib.minlmsetcond(state, epsg, epsf, epsx, maxits);
 
             // The residual is the true distance, so scaling (a, b, c) does not lower it and the
             // fit cannot run off to a=b=c=0. The result is not normalised.
@@ -84,8 +83,7 @@ namespace EvteTia
                 param[1] = x[1];
                 param[2] = x[2];
 
-                double val = (param[0] * p.x + param[1] * p.y + param[2]) / Math.Sqrt(param[0] * param[0] + param[1] * param[1]);
-                func[cur] = val;
+                func[cur] = (param[0] * p.x + param[1] * p.y + param[2]) / Math.Sqrt(param[0] * param[0] + param[1] * param[1]);
                 cur ++;
             }
         }
@@ -120,8 +118,7 @@ namespace EvteTia
                 Console.Write(x[i].ToString("f3") + ",");
             Console.WriteLine("]");
 
-            double eng = GetFittingError(x);
-            Console.WriteLine(prefix_text + " energy = " + eng);
+            Console.WriteLine(prefix_text + " energy = " + GetFittingError(x));
         }
     }
 }

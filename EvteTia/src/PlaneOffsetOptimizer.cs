@@ -55,11 +55,11 @@ namespace EvteTia
             // initialx is passed straight in as the start point. minlmresults then assigns a new
             // array to x, so callers get a fresh result.
             double[] x = initialx;
-            // epsf and diffStep are zero, so the solver stops on step size or on maxits only. The
+            // epsf and epsx are zero, so the solver stops on a small gradient or on maxits only. The
             // analytic Jacobian makes a differencing step unnecessary.
-            double epsX = 0.0000000001;
+            double epsg = 0.0000000001;
             double epsf = 0.0;
-            double diffStep = 0.0;
+            double epsx = 0.0;
             int maxits = 100;
             OutputEnergy(x, "before:");
 
@@ -76,7 +76,7 @@ namespace EvteTia
 
             alglib.minlmcreatevj(multivariate, x, out state);
             alglib.minlmsetbc(state, bndl, bndu);
-            alglib.minlmsetcond(state, epsX, epsf, diffStep, maxits);
+            alglib.minlmsetcond(state, epsg, epsf, epsx, maxits);
             alglib.minlmoptimize(state, function, jacobi, null, null);
             alglib.minlmresults(state, out x, out rep);
             OutputEnergy(x, "after:");
@@ -88,8 +88,7 @@ namespace EvteTia
             int it = 0;
             foreach (SketchContact sc in sketchContacts)
             {
-                MyGeometry.Vector2d sp = sc.pos2;
-                MyGeometry.Vector3d[] p = GetParams(sp);
+                MyGeometry.Vector3d[] p = GetParams(sc.pos2);
                 MyGeometry.Vector3d r0 = p[0], r1 = p[1];//ray direction
                 double[] val = new double[2];
                 double line_scale = (r0 - r1).Length();
@@ -100,11 +99,11 @@ namespace EvteTia
                     // be in planes. A -1 index throws.
                     int index = planes.IndexOf(plane);
                     Vector3d pnormal = plane.normal;
-                    Vector3d cnormal = plane.center + x[index] * pnormal;
+                    Vector3d offset_center = plane.center + x[index] * pnormal;
                     // This is the ray parameter where the pick ray through the contact meets the
                     // offset plane. It is measured from r1 toward r0. A ray parallel to the plane
                     // gives a zero denominator and an infinite or NaN value.
-                    val[i] = (cnormal - r1).Dot(pnormal) / (r0 - r1).Dot(pnormal);
+                    val[i] = (offset_center - r1).Dot(pnormal) / (r0 - r1).Dot(pnormal);
                 }
                 // This residual is zero when both planes meet the same contact ray at the same
                 // depth. It is not scaled by line_scale, although OutputEnergy does scale it.
@@ -124,8 +123,8 @@ namespace EvteTia
                         MyGeometry.Vector3d[] p = GetParams(plane.hostSketch.fixedPoint.pos2);
                         MyGeometry.Vector3d r0 = p[0], r1 = p[1];//ray direction
                         var pnormal = plane.normal;
-                        var cnormal = plane.center + x[index] * pnormal;
-                        double val = (cnormal - r1).Dot(pnormal) / (r0 - r1).Dot(pnormal);
+                        var offset_center = plane.center + x[index] * pnormal;
+                        double val = (offset_center - r1).Dot(pnormal) / (r0 - r1).Dot(pnormal);
                         var point_on_opt_plane = r1 + (r0 - r1) * val;
                         Plane fixed_plane = plane.hostSketch.fixePointPlane;
                         func[it] = (point_on_opt_plane - fixed_plane.center).Dot(fixed_plane.normal) * constraint_weight;                        
@@ -142,8 +141,7 @@ namespace EvteTia
             int it = 0;
             foreach (SketchContact sc in sketchContacts)
             {
-                MyGeometry.Vector2d sp = sc.pos2;
-                MyGeometry.Vector3d[] p = GetParams(sp);
+                MyGeometry.Vector3d[] p = GetParams(sc.pos2);
                 MyGeometry.Vector3d r0 = p[0], r1 = p[1];//ray direction
                 double line_scale = (r0 - r1).Length();
                 double val_ij = 0;
@@ -152,10 +150,10 @@ namespace EvteTia
                     Plane plane = (i == 0 ? sc.sketch1.hostPlane : sc.sketch2.hostPlane);
                     int index = planes.IndexOf(plane);
                     Vector3d pnormal = plane.normal;
-                    Vector3d cnormal = plane.center + x[index] * pnormal;
-                    double val = (cnormal - r1).Dot(pnormal) / (r0 - r1).Dot(pnormal);
+                    Vector3d offset_center = plane.center + x[index] * pnormal;
+                    double val = (offset_center - r1).Dot(pnormal) / (r0 - r1).Dot(pnormal);
                     double sign = (i == 0 ? -1 : 1);
-                    val_ij += sign  * (double)val;
+                    val_ij += sign  * val;
                     // The parameter is linear in x[index] with slope 1/((r0-r1)·n), because n is
                     // assumed unit length. For example, (r0-r1)·n = 4 gives a slope of 0.25 for
                     // sketch2 and -0.25 for sketch1.
@@ -176,8 +174,8 @@ namespace EvteTia
                         MyGeometry.Vector3d[] p = GetParams(plane.hostSketch.fixedPoint.pos2);
                         MyGeometry.Vector3d r0 = p[0], r1 = p[1];//ray direction
                         var pnormal = plane.normal;
-                        var cnormal = plane.center + x[index] * pnormal;
-                        double val = (cnormal - r1).Dot(pnormal) / (r0 - r1).Dot(pnormal);
+                        var offset_center = plane.center + x[index] * pnormal;
+                        double val = (offset_center - r1).Dot(pnormal) / (r0 - r1).Dot(pnormal);
                         var point_on_opt_plane = r1 + (r0 - r1) * val;
                         Plane fixed_plane = plane.hostSketch.fixePointPlane;
                         func[it] = (point_on_opt_plane - fixed_plane.center).Dot(fixed_plane.normal) * constraint_weight;
@@ -225,8 +223,7 @@ namespace EvteTia
             double sum_contact_err = 0;
             foreach (SketchContact sc in sketchContacts)
             {
-                MyGeometry.Vector2d sp = sc.pos2;
-                MyGeometry.Vector3d[] p = GetParams(sp);
+                MyGeometry.Vector3d[] p = GetParams(sc.pos2);
                 MyGeometry.Vector3d r0 = p[0], r1 = p[1];//ray direction
                 double line_scale = (r0 - r1).Length();
                 double[] val = new double[2];
@@ -235,8 +232,8 @@ namespace EvteTia
                     Plane plane = (i == 0 ? sc.sketch1.hostPlane : sc.sketch2.hostPlane);
                     int index = planes.IndexOf(plane);
                     Vector3d pnormal = plane.normal;
-                    Vector3d cnormal = plane.center + x[index] * pnormal;
-                    val[i] = (cnormal - r1).Dot(pnormal) / (r0 - r1).Dot(pnormal);
+                    Vector3d offset_center = plane.center + x[index] * pnormal;
+                    val[i] = (offset_center - r1).Dot(pnormal) / (r0 - r1).Dot(pnormal);
                 }
                 double contact_err = val[1] - val[0];
                 sum_contact_err += Math.Abs(contact_err) * line_scale;
@@ -252,8 +249,8 @@ namespace EvteTia
                         MyGeometry.Vector3d[] p = GetParams(plane.hostSketch.fixedPoint.pos2);
                         MyGeometry.Vector3d r0 = p[0], r1 = p[1];//ray direction
                         var pnormal = plane.normal;
-                        var cnormal = plane.center + x[index] * pnormal;
-                        double val = (cnormal - r1).Dot(pnormal) / (r0 - r1).Dot(pnormal);
+                        var offset_center = plane.center + x[index] * pnormal;
+                        double val = (offset_center - r1).Dot(pnormal) / (r0 - r1).Dot(pnormal);
                         var point_on_opt_plane = r1 + (r0 - r1) * val;
                         Plane fixed_plane = plane.hostSketch.fixePointPlane;
                         double cond_val = (point_on_opt_plane - fixed_plane.center).Dot(fixed_plane.normal) * constraint_weight;

@@ -73,9 +73,9 @@ namespace EvteTia
                 return null;
             }
             double[] x = initialx;
-            double epsX = 0.0000000001;
+            double epsg = 0.0000000001;
             double epsf = 0.0;
-            double diffStep = 0.0;
+            double epsx = 0.0;
             int maxits = 100;
             OutputEnergy(x, "before offset optimization:");
 
@@ -94,7 +94,7 @@ namespace EvteTia
             // Jacobian in jacobi ignores the hinge rotation, so it does not match function.
             alglib.minlmcreatev(multivariate, x,0.0001, out state);
             alglib.minlmsetbc(state, bndl, bndu);
-            alglib.minlmsetcond(state, epsX, epsf, diffStep, maxits);
+            alglib.minlmsetcond(state, epsg, epsf, epsx, maxits);
             alglib.minlmoptimize(state, function, null, null);
             alglib.minlmresults(state, out x, out rep);
             OutputEnergy(x, "after offset optimization:");
@@ -135,8 +135,7 @@ namespace EvteTia
             int it = 0;
             foreach (SketchContact sc in sketchContacts) // + 平面間の接点での位置合わせの拘束
             {
-                MyGeometry.Vector2d sp = sc.pos2;
-                MyGeometry.Vector3d[] p = GetParams(sp);
+                MyGeometry.Vector3d[] p = GetParams(sc.pos2);
                 MyGeometry.Vector3d r0 = p[0], r1 = p[1];//ray direction
 
                 MeshSketchObject[] sketch_pair = { sc.sketch1, sc.sketch2 };
@@ -157,8 +156,8 @@ namespace EvteTia
                     else
                     {
                         Vector3d pnormal = plane.normal;
-                        Vector3d cnormal = plane.center + x[index] * pnormal;
-                        val[i] = (cnormal - r1).Dot(pnormal) / (r0 - r1).Dot(pnormal);
+                        Vector3d offset_center = plane.center + x[index] * pnormal;
+                        val[i] = (offset_center - r1).Dot(pnormal) / (r0 - r1).Dot(pnormal);
                     }
                 }
                 // Scaling by the ray length turns the parameter gap into a world-space distance
@@ -193,8 +192,8 @@ namespace EvteTia
                         else
                         {
                             var pnormal = plane.normal;
-                            var cnormal = plane.center + x[index] * pnormal;
-                            double val = (cnormal - r1).Dot(pnormal) / (r0 - r1).Dot(pnormal);
+                            var offset_center = plane.center + x[index] * pnormal;
+                            double val = (offset_center - r1).Dot(pnormal) / (r0 - r1).Dot(pnormal);
                             var point_on_opt_plane = r1 + (r0 - r1) * val;
                             {
                                 Plane fixed_plane = plane.hostSketch.fixePointPlane;
@@ -231,8 +230,7 @@ namespace EvteTia
             int it = 0;
             foreach (SketchContact sc in sketchContacts)
             {
-                MyGeometry.Vector2d sp = sc.pos2;
-                MyGeometry.Vector3d[] p = GetParams(sp);
+                MyGeometry.Vector3d[] p = GetParams(sc.pos2);
                 MyGeometry.Vector3d r0 = p[0], r1 = p[1];//ray direction
                 double line_scale = (r0 - r1).Length();
                 double val_ij = 0;
@@ -241,10 +239,10 @@ namespace EvteTia
                     Plane plane = (i == 0 ? sc.sketch1.hostPlane : sc.sketch2.hostPlane);
                     int index = planes.IndexOf(plane);
                     Vector3d pnormal = plane.normal;
-                    Vector3d cnormal = plane.center + x[index] * pnormal;
-                    double val = (cnormal - r1).Dot(pnormal) / (r0 - r1).Dot(pnormal);
+                    Vector3d offset_center = plane.center + x[index] * pnormal;
+                    double val = (offset_center - r1).Dot(pnormal) / (r0 - r1).Dot(pnormal);
                     double sign = (i == 0 ? -1 : 1);
-                    val_ij += sign  * (double)val;
+                    val_ij += sign  * val;
                     jacoi[it, index] = sign / (r0 - r1).Dot(pnormal);
                 }
                 func[it] = val_ij;
@@ -260,8 +258,8 @@ namespace EvteTia
                         MyGeometry.Vector3d[] p = GetParams(plane.hostSketch.fixedPoint.pos2);
                         MyGeometry.Vector3d r0 = p[0], r1 = p[1];//ray direction
                         var pnormal = plane.normal;
-                        var cnormal = plane.center + x[index] * pnormal;
-                        double val = (cnormal - r1).Dot(pnormal) / (r0 - r1).Dot(pnormal);
+                        var offset_center = plane.center + x[index] * pnormal;
+                        double val = (offset_center - r1).Dot(pnormal) / (r0 - r1).Dot(pnormal);
                         var point_on_opt_plane = r1 + (r0 - r1) * val;
                         Plane fixed_plane = plane.hostSketch.fixePointPlane;
                         func[it] = (point_on_opt_plane - fixed_plane.center).Dot(fixed_plane.normal) * constraint_weight;
@@ -373,8 +371,7 @@ namespace EvteTia
             double sum_contact_err = 0;
             foreach (SketchContact sc in sketchContacts)
             {
-                MyGeometry.Vector2d sp = sc.pos2;
-                MyGeometry.Vector3d[] p = GetParams(sp);
+                MyGeometry.Vector3d[] p = GetParams(sc.pos2);
                 MyGeometry.Vector3d r0 = p[0], r1 = p[1];//ray direction
                 MeshSketchObject[] sketch_pair = { sc.sketch1, sc.sketch2 };
                 double line_scale = (r0 - r1).Length();
@@ -394,8 +391,8 @@ namespace EvteTia
                     else
                     {
                         Vector3d pnormal = plane.normal;
-                        Vector3d cnormal = plane.center + x[index] * pnormal;
-                        val[i] = (cnormal - r1).Dot(pnormal) / (r0 - r1).Dot(pnormal);
+                        Vector3d offset_center = plane.center + x[index] * pnormal;
+                        val[i] = (offset_center - r1).Dot(pnormal) / (r0 - r1).Dot(pnormal);
                     }
                 }
                 double contact_err = val[1] - val[0];
@@ -426,8 +423,8 @@ namespace EvteTia
                         else
                         {
                             var pnormal = plane.normal;
-                            var cnormal = plane.center + x[index] * pnormal;
-                            double val = (cnormal - r1).Dot(pnormal) / (r0 - r1).Dot(pnormal);
+                            var offset_center = plane.center + x[index] * pnormal;
+                            double val = (offset_center - r1).Dot(pnormal) / (r0 - r1).Dot(pnormal);
                             var point_on_opt_plane = r1 + (r0 - r1) * val;
                             {
                                 Plane fixed_plane = plane.hostSketch.fixePointPlane;
