@@ -259,7 +259,7 @@ namespace EvteTia
             Gl.glBlendFunc(Gl.GL_SRC_ALPHA, Gl.GL_ONE_MINUS_SRC_ALPHA);
 
             // Uses the parent control's height, not this.Height.
-            int win_height = (parentView as Control).Height;
+            int win_height = parentView.Height;
 
             Gl.glPolygonMode(Gl.GL_FRONT_AND_BACK, Gl.GL_FILL);
             Gl.glColor3ub(128, 128, 128);

@@ -24,8 +24,7 @@ namespace EvteTia
 
         public void Transform(MyGeometry.Matrix4d T)
         {
-            MyGeometry.Vector3d p1 = (T * new MyGeometry.Vector4d(pos)).XYZ();
-            pos = p1;
+            pos = (T * new MyGeometry.Vector4d(pos)).XYZ();
         }
 
         /// <summary>
@@ -33,8 +32,7 @@ namespace EvteTia
         /// </summary>
         public void Transform_from_origin(MyGeometry.Matrix4d T)
         {
-            MyGeometry.Vector3d p1 = (T * new MyGeometry.Vector4d(origin_pos)).XYZ();
-            pos = p1;
+            pos = (T * new MyGeometry.Vector4d(origin_pos)).XYZ();
         }
 
         /// <summary>
@@ -42,20 +40,17 @@ namespace EvteTia
         /// </summary>
         public void Transform_to_origin(MyGeometry.Matrix4d T)
         {
-            MyGeometry.Vector3d p1 = (T * new MyGeometry.Vector4d(pos)).XYZ();
-            origin_pos = p1;
+            origin_pos = (T * new MyGeometry.Vector4d(pos)).XYZ();
         }
 
         public MyGeometry.Vector3d CalTransform(MyGeometry.Matrix4d T)
         {
-            MyGeometry.Vector3d p1 = (T * new MyGeometry.Vector4d(pos)).XYZ();
-            return p1;
+            return (T * new MyGeometry.Vector4d(pos)).XYZ();
         }
 
         public object Clone()
         {
-            Point3 p = new Point3(this.pos);
-            return p;
+            return new Point3(this.pos);
         }
     }
 

@@ -130,13 +130,13 @@ namespace EvteTia
 
             foreach (var imgrecord in imageRecords_)
             {
-                foreach (var plane in imgrecord.allPolygon2s_)
+                foreach (var polygon in imgrecord.allPolygon2s_)
                 {
-                    if (plane.ContainsPoint(mousepos))
+                    if (polygon.ContainsPoint(mousepos))
                     {
                         currImageRecord_ = imgrecord;
                         parentView.CurrImageRecord = currImageRecord_;
-                        currPolygon = plane;
+                        currPolygon = polygon;
                         notDone = false;
                         break;
                     }
@@ -241,9 +241,9 @@ namespace EvteTia
             // Textured polygons are drawn after the strokes, so they cover them.
             foreach (var record in imageRecords_)
             {
-                foreach (var plane in record.allPolygon2s_)
+                foreach (var polygon in record.allPolygon2s_)
                 {
-                    plane.DrawWithTexture(1.0f);
+                    polygon.DrawWithTexture(1.0f);
                 }
             }
             Gl.glDisable(Gl.GL_BLEND);
