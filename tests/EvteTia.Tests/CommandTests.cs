@@ -9,7 +9,7 @@ using EvteTia;
 using MyGeometry;
 using Xunit;
 
-// The menu commands of issue 7 (jobs 4, 17, 18, 20, 21, 26-29, 31), run through their menu items.
+// The menu commands, run through their menu items.
 [Collection("GL")]
 public class CommandTests
 {

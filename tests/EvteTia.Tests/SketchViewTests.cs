@@ -8,7 +8,7 @@ using MyGeometry;
 using Xunit;
 using Mode = EvteTia.SketchView.EnumOperationMode;
 
-// The jobs of the main window, each driven through the view's own mouse and key handlers.
+// The main window's tools, each driven through the view's own mouse and key handlers.
 [Collection("GL")]
 public class SketchViewTests
 {
