@@ -189,15 +189,15 @@ namespace EvteTia
 
         public void Draw()
         {          
-            int x = Width,y=Height;
+            int w = Width,h=Height;
             Gl.glPushMatrix();
 
-            // y equals Height, so the viewport starts at 0.
-            Gl.glViewport(0, Height -y, x, y);
+            // h equals Height, so the viewport starts at 0.
+            Gl.glViewport(0, Height -h, w, h);
             Gl.glMatrixMode(Gl.GL_PROJECTION);
             Gl.glLoadIdentity();
             // Bottom and top are swapped so y grows downward, as in screen pixels.
-            Glu.gluOrtho2D(0, x, y, 0);//(0,width,height,0) is the world space
+            Glu.gluOrtho2D(0, w, h, 0);//(0,width,height,0) is the world space
 
 
             Gl.glMatrixMode(Gl.GL_MODELVIEW);//where we transform a model.
