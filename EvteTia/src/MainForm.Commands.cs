@@ -283,7 +283,7 @@ namespace EvteTia
         public void CollageWheel(float ratio)
         {
             if (collageSketches)
-                sketchCollager.ScaleSelectedSketchObject(ratio);
+                sketchCollager.ScaleSelectedCollageObject(ratio);
         }
     }
 }

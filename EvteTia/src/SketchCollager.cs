@@ -74,7 +74,7 @@ namespace EvteTia
         /// <summary>
         /// Scales the selected polygon about the center of its bounding box.
         /// </summary>
-        public void ScaleSelectedSketchObject(float ratio)
+        public void ScaleSelectedCollageObject(float ratio)
         {
             if (currImageRecord_ != null && currPolygon != null)
             {
