@@ -326,9 +326,9 @@ namespace EvteTia
             //search the adjustable points
             this.isAdjustingRoom = false;
             Point2 nearestpoint = null;            
-            // minPointDist still holds the nearest endpoint distance, so a room point is chosen only when
-            // it is nearer than every calibrator endpoint. It then replaces any point or segment
-            // selected above.
+            // minPointDist still holds the nearest endpoint distance, so a room point is chosen only
+            // when it is nearer than every calibrator endpoint. It then replaces any point or
+            // segment selected above.
             foreach (Point2 ap in Camera.adjustablePoints)
             {
                 double dist = (ap.pos - actualpoint).Length();

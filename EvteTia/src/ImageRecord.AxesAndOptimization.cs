@@ -314,8 +314,8 @@ namespace EvteTia
             cubePoints[1] = new Point3(minPoint + dir * halfExtent - v1 * halfExtent - n * halfExtent);
             cubePoints[2] = new Point3(minPoint - dir * halfExtent - v1 * halfExtent - n * halfExtent);
             cubePoints[3] = new Point3(minPoint - dir * halfExtent + v1 * halfExtent - n * halfExtent);
-            // The top four corners are the bottom four moved 2 * halfExtent along n, which closes the
-            // box.
+            // The top four corners are the bottom four moved 2 * halfExtent along n, which closes
+            // the box.
             for (int i = 4; i < 8; i++)
                 cubePoints[i] = new Point3(cubePoints[i - 4].pos + n * halfExtent * 2);
 

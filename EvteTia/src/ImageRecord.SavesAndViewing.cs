@@ -106,8 +106,8 @@ namespace EvteTia
             }
             int cuboid_id = 0;
             int pl_id = 0;
-            // cuboid_id counts cuboids, and cuboid_count counts only the non-null cuboids written above, so
-            // faces are emitted once per vertex block.
+            // cuboid_id counts cuboids, and cuboid_count counts only the non-null cuboids written
+            // above, so faces are emitted once per vertex block.
             while (cuboid_id<cuboid_count)
             {
                 // Each cuboid contributes 8 consecutive vertices: the first four make one face and
@@ -272,8 +272,9 @@ namespace EvteTia
                         writer.Write(point[2].ToString());
                         writer.WriteLine();
                     }
-                    // offsets holds running totals: offsets[k] is the number of vertices written before
-                    // stroke k. For example, strokes with 5 and 7 vertices give offsets = 0, 5, 12.
+                    // offsets holds running totals: offsets[k] is the number of vertices written
+                    // before stroke k. For example, strokes with 5 and 7 vertices give offsets =
+                    // 0, 5, 12.
                     offsets.Add(offsets[stroke_cnt] + stroke.meshVertices3.Count);
                     strokes.Add(stroke);
                     stroke_cnt++;

@@ -675,8 +675,8 @@ namespace EvteTia
             Gl.glGetIntegerv(Gl.GL_SAMPLE_BUFFERS, out enable);
             Gl.glGetIntegerv(Gl.GL_SAMPLES, out samples);
 
-            // Zero samples means no multisample buffer, so polygon
-            // smoothing with blending is used instead.
+            // Zero samples means no multisample buffer, so polygon smoothing with blending is used
+            // instead.
             if (samples == 0)
             {
                 Gl.glEnable(Gl.GL_DEPTH_TEST);

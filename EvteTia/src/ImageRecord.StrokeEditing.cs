@@ -149,9 +149,9 @@ namespace EvteTia
                     int lastBeforeGap = -1;
                     for (int j = 0; j < indices.Count - 1; j++)
                     {
-                        // lastBeforeGap is the last position before a gap in indices. For example, for
-                        // indices {0,1,2,9,10} lastBeforeGap is 2, leaving 3 at the front and 2 at the
-                        // back, so the back cluster is dropped and fromEnd cleared.
+                        // lastBeforeGap is the last position before a gap in indices. For example,
+                        // for indices {0,1,2,9,10} lastBeforeGap is 2, leaving 3 at the front and 2
+                        // at the back, so the back cluster is dropped and fromEnd cleared.
                         if (indices[j + 1] - indices[j] > 1) lastBeforeGap = j;
                     }
                     if (lastBeforeGap >= 0)

@@ -55,8 +55,8 @@ namespace EvteTia
             // initialx is passed straight in as the start point. minlmresults then assigns a new
             // array to x, so callers get a fresh result.
             double[] x = initialx;
-            // epsf and epsx are zero, so the solver stops on a small gradient or on maxits only. The
-            // analytic Jacobian makes a differencing step unnecessary.
+            // epsf and epsx are zero, so the solver stops on a small gradient or on maxits only.
+            // The analytic Jacobian makes a differencing step unnecessary.
             double epsg = 0.0000000001;
             double epsf = 0.0;
             double epsx = 0.0;
