@@ -608,6 +608,14 @@ namespace EvteTia
             for (int i = 0; i < sketches.Count; i++ )
             {
                 MeshSketchObject ms = sketches[i];
+                // An excluded sketch leaves the active list and stays unlifted, as in
+                // NeedAdaptiveOptimization.
+                if (ms.excludeFromOptimization)
+                {
+                    sketches.RemoveAt(i);
+                    i--;
+                    continue;
+                }
                 SampleSketchCandidatePlanes(ms);
                 if (ms.candidatePlaneGroups.Count == 0)
                 {
@@ -884,7 +892,10 @@ namespace EvteTia
             for (int i = 0; i < ori_sketches.Count; i++)
             {
                 MeshSketchObject ms = ori_sketches[i];
-                // hostPlanes[i] must match sketches[i] by position.
+                // hostPlanes[i] must match sketches[i] by position. A sketch without a plane is
+                // copied unlifted.
+                if (hostPlanes[i] == null)
+                    continue;
                 ms.hostPlane = hostPlanes[i].Copy();
                 ProjectMeshSketchObject2Plane(ms, ms.hostPlane.center, ms.hostPlane.normal);
                 ms.hostPlane.hostSketch = ms;

@@ -570,6 +570,9 @@ namespace EvteTia
 					Vector3d vp = s.fixedPoint.pos3;
 					s.fixedPoint.pos2 = Camera.Project(vp.x, vp.y, vp.z).XY();
 				}
+				// The strokes of a sketch not lifted yet have no 3D, so they keep their 2D place.
+				if (s.hostPlane == null)
+					continue;
 
 				foreach (MeshStroke stk in s.strokes)
 				{
