@@ -253,6 +253,9 @@ namespace EvteTia
             bool ignoreCtrlPoints;
             foreach (MeshSketchObject meshSketchObj in meshSketchObjects)
             {
+                // A sketch not lifted yet has no plane to shade its strokes with.
+                if (meshSketchObj.hostPlane == null)
+                    continue;
                 cc = System.Drawing.Color.Black;
                 ignoreCtrlPoints = false;
                 if (ShowGroups)
