@@ -492,8 +492,9 @@ namespace EvteTia
 			if (viewRoomBox == null)
 				return;
 
-			// Views are not updated until the first sketch has a host plane.
-			if (meshSketchObjects.Count > 0 && meshSketchObjects[0].hostPlane == null)
+			// Views are not updated until a sketch has a host plane. The lift puts sketches left
+			// out of it first, so the first sketch alone does not tell.
+			if (meshSketchObjects.Count > 0 && meshSketchObjects.TrueForAll(s => s.hostPlane == null))
 				return;
 
 			// calculate transfrom matrix
