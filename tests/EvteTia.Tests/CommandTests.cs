@@ -55,6 +55,36 @@ public class CommandTests
         }
     }
 
+    // An excluded sketch keeps no plane through either lift while the others are lifted, and the
+    // scene still draws and turns in the view tool.
+    [Theory]
+    [InlineData("Optimize planes")]
+    [InlineData("Optimize planes (old)")]
+    public void AnExcludedSketchStaysUnliftedAndTheOthersLift(string lift)
+    {
+        using (var s = new TestScene())
+        {
+            ImageRecord r = s.record;
+            s.view.Drag(150, 75, 150, 165);
+            s.view.Drag(170, 125, 230, 125);
+            s.view.Drag(85, 150, 120, 165);
+            MeshSketchObject excluded = r.meshSketchObjects[2];
+            r.selectedSketchObjects.Add(excluded);
+            Click(s.form, "Lift", "Exclude selection from optimization");
+            Click(s.form, "Edit", "Release selection");
+            Click(s.form, "Lift", lift);
+            Assert.Equal(3, r.meshSketchObjects.Count);
+            Assert.Null(excluded.hostPlane);
+            Assert.All(r.meshSketchObjects.Where(o => o != excluded), o => Assert.NotNull(o.hostPlane));
+            s.view.SetMode(SketchView.EnumOperationMode.Viewing);
+            Vector3d corner = r.viewRoomBox.points[1].pos;
+            s.view.Drag(300, 300, 340, 310);
+            Assert.NotEqual(corner, r.viewRoomBox.points[1].pos);
+            s.view.MakeCurrent();
+            r.Draw();
+        }
+    }
+
     // A fixed point on a floor loop survives lifting, a double-click on a candidate view and
     // Post-optimize, which needs it as its one constraint.
     [Fact]
