@@ -637,8 +637,10 @@ namespace EvteTia
                 foreach (SketchContact c in ms.contacts)
                 {
                     // A contact between two sketches appears in both of their lists, so it is
-                    // added only once.
-                    if (!contacts.Contains(c))
+                    // added only once. A contact with an excluded sketch is left out, as in
+                    // GetAxisAlignedSketchesToOptimize.
+                    if (!contacts.Contains(c) &&
+                        !c.sketch1.excludeFromOptimization && !c.sketch2.excludeFromOptimization)
                         contacts.Add(c);
                 }
             }
