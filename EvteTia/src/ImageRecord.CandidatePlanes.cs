@@ -595,6 +595,9 @@ namespace EvteTia
 
 			foreach (SketchContact cont in contacts)
 			{
+				// A contact with a sketch not lifted yet has no 3D point to move.
+				if (cont.pos3 == null)
+					continue;
 				if (reset)
 				{
 					cont.Transform_from_origin(T);
