@@ -694,7 +694,10 @@ namespace EvteTia
         // post optimization
         public void PlanePostOptimization()
         {
-            this.PlanePostOptimization(meshSketchObjects, sketchContacts);
+            // A sketch without a plane, and its contacts, are left out.
+            List<MeshSketchObject> lifted = meshSketchObjects.Where(s => s.hostPlane != null).ToList();
+            this.PlanePostOptimization(lifted,
+                sketchContacts.Where(c => lifted.Contains(c.sketch1) && lifted.Contains(c.sketch2)).ToList());
         }
         /// <summary>
         /// Returns MaxValue when there are no sketches. Otherwise it returns the optimiser's final
