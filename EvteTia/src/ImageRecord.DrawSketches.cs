@@ -390,6 +390,9 @@ namespace EvteTia
             //compute depth for each canvas
             foreach (PlanarShape3 plane in allHostingPlanes)
             {
+                // The list holds null for a sketch without a plane after DecidePlaneOptimization.
+                if (plane == null)
+                    continue;
                 // Depth is the projected window-space z of the plane center. Sorting relies on
                 // PlanarShape3's own comparison of this depth, for back-to-front or front-to-back
                 // blending order.
@@ -423,8 +426,9 @@ namespace EvteTia
             for (int i = 0; i < allHostingPlanes.Count; ++i)
             {
                 PlanarShape3 planar = allHostingPlanes[i];
-                // Clipped canvases have no outline drawn.
-                if (planar.clipped)
+                // Clipped canvases, and the null entry of a sketch without a plane, have no
+                // outline drawn.
+                if (planar == null || planar.clipped)
                 {
                     continue;
                 }

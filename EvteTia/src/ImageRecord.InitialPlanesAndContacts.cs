@@ -412,6 +412,9 @@ namespace EvteTia
             Vector3d eyepos = this.Camera.GetEyePosition();
             foreach (Plane plane in planes)
             {
+                // The list holds null for a sketch without a plane after DecidePlaneOptimization.
+                if (plane == null)
+                    continue;
                 Vector3d eye2plane = eyepos - plane.center;
                 if (eye2plane.Dot(plane.normal) < 0)
                     plane.normal = new Vector3d() - plane.normal.Normalize();

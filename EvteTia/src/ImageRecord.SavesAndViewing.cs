@@ -310,6 +310,9 @@ namespace EvteTia
             if (allHostingPlanes.Count == 0) return true;
             foreach (Plane p in allHostingPlanes)
             {
+                // The list holds null for a sketch without a plane after DecidePlaneOptimization.
+                if (p == null)
+                    continue;
                 foreach(StrokePoint sp in p.paintStrokePoints)
                 {
                     if(sp==null|| Utils.isNull(sp.pos2) || Utils.isNull(sp.pos3))
@@ -341,8 +344,9 @@ namespace EvteTia
             // hostSketch.index. ReadPaintingStrokes uses that index directly into
             // meshSketchObjects, so sketches must be in the same order when the file is read back.
             AssignSketchIndex();
-            writer.WriteLine(allHostingPlanes.Count);
-            foreach (Plane plane in allHostingPlanes)
+            List<Plane> planes = allHostingPlanes.FindAll(p => p != null);
+            writer.WriteLine(planes.Count);
+            foreach (Plane plane in planes)
             {
                 // Layout: plane count; then per plane "sketchIndex pointCount"; then per point an
                 // "A R G B" line, a "size x2 y2 x3 y3 z3" line and one line per texture-quad
