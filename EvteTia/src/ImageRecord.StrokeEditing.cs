@@ -82,6 +82,15 @@ namespace EvteTia
                 parent.AddStroke(stroke2);
             }
             else stroke2 = null;
+            // The pieces of a stroke on a plane are put on it, as ToneStroke does a trimmed one.
+            foreach (MeshStroke piece in new[] { stroke1, stroke2 })
+            {
+                if (piece != null && parent.hostPlane != null)
+                {
+                    this.ProjectMeshStroke2Plane(piece, parent.hostPlane.center, parent.hostPlane.normal);
+                    piece.Transform_to_origin(invViewMatrix);
+                }
+            }
             // Each contact on the erased stroke moves to whichever surviving piece lies nearer,
             // measured by the distance to that piece's own two endpoints in the original indexing.
             // If both pieces are gone, the contact keeps a null stroke.
