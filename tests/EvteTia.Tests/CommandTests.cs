@@ -55,8 +55,9 @@ public class CommandTests
         }
     }
 
-    // An excluded sketch keeps no plane through either lift while the others are lifted, and the
-    // scene still draws and turns in the view tool.
+    // An excluded sketch with a contact to the first keeps no plane through either lift while the
+    // others are lifted. Post-optimize, an erase across the first, a turn in the view tool, the
+    // canvas outlines and a painting save then go on without it.
     [Theory]
     [InlineData("Optimize planes")]
     [InlineData("Optimize planes (old)")]
@@ -69,6 +70,9 @@ public class CommandTests
             s.view.Drag(170, 125, 230, 125);
             s.view.Drag(85, 150, 120, 165);
             MeshSketchObject excluded = r.meshSketchObjects[2];
+            r.selectedSketchObjects.AddRange(new[] { r.meshSketchObjects[0], excluded });
+            Click(s.form, "Edit", "Add contact");
+            Click(s.form, "Edit", "Release selection");
             r.selectedSketchObjects.Add(excluded);
             Click(s.form, "Lift", "Exclude selection from optimization");
             Click(s.form, "Edit", "Release selection");
@@ -76,12 +80,19 @@ public class CommandTests
             Assert.Equal(3, r.meshSketchObjects.Count);
             Assert.Null(excluded.hostPlane);
             Assert.All(r.meshSketchObjects.Where(o => o != excluded), o => Assert.NotNull(o.hostPlane));
+            Click(s.form, "Lift", "Post-optimize planes");
+            s.view.SetMode(SketchView.EnumOperationMode.Erasing);
+            s.view.Drag(142, 100, 158, 100);
             s.view.SetMode(SketchView.EnumOperationMode.Viewing);
             Vector3d corner = r.viewRoomBox.points[1].pos;
             s.view.Drag(300, 300, 340, 310);
             Assert.NotEqual(corner, r.viewRoomBox.points[1].pos);
+            r.ShowOutLines = true;
             s.view.MakeCurrent();
             r.Draw();
+            string path = Path.Combine(s.dir, "a.paint");
+            s.form.fileWork["Save painting..."](r, path);
+            Assert.Equal("2", File.ReadLines(path).First());
         }
     }
 
