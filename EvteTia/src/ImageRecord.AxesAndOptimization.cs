@@ -571,7 +571,7 @@ namespace EvteTia
                     SampleSketchCandidatePlanes_old(sketch);
                     if (sketch.candidatePlanes.Count == 0)
                     {
-                        SampleSketchCandidatePlanes_old(sketch);
+                        SampleSketchCandidatePlanes(sketch);
                         sketch.candidatePlanes = new List<Plane>();
                         for (i = 0; i < sketch.candidatePlaneGroups.Count; i++)
                         {
