@@ -562,9 +562,10 @@ namespace EvteTia
             }
             foreach (var mko in all_sketches)
             {
-                // The seed set is undetermined sketches that are axis-aligned, not excluded and
-                // not on a rotatable hinge.
-                if (!mko.determined && !mko.isNonAxisAligned && !mko.excludeFromOptimization && !IsSketchHingeRotational(mko))
+                // The seed set is undetermined sketches that are axis-aligned, not excluded, not
+                // deleted above and not on a rotatable hinge.
+                if (!mko.determined && !mko.isNonAxisAligned && !mko.excludeFromOptimization && !ill_posed_sketch.Contains(mko) &&
+                    !IsSketchHingeRotational(mko))
                 {
                     sketches.Add(mko);
                 }
