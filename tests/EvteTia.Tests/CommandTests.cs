@@ -42,16 +42,35 @@ public class CommandTests
         return (box[0].pos + box[2].pos) / 2;
     }
 
-    [Fact]
-    public void OptimizeLiftsEverySketchOntoAPlane()
+    [Theory]
+    [InlineData("Optimize planes")]
+    [InlineData("Optimize planes (old)")]
+    public void OptimizeLiftsEverySketchOntoAPlane(string lift)
     {
         using (var s = Sketched(false))
         {
             Assert.All(s.record.meshSketchObjects, o => Assert.Null(o.hostPlane));
-            Click(s.form, "Lift", "Optimize planes");
+            Click(s.form, "Lift", lift);
             Assert.Equal(2, s.record.meshSketchObjects.Count);
             Assert.All(s.record.meshSketchObjects, o => Assert.NotNull(o.hostPlane));
-            Assert.NotEmpty(s.form.candViews[0].sketches);
+            if (lift == "Optimize planes")
+                Assert.NotEmpty(s.form.candViews[0].sketches);
+        }
+    }
+
+    // The old lift deletes a sketch that its sampling finds no plane for, a stroke high on the
+    // wall, and lifts the other.
+    [Fact]
+    public void OldLiftDeletesASketchWithNoCandidatePlane()
+    {
+        using (var s = new TestScene())
+        {
+            s.view.Drag(150, 75, 150, 165);
+            s.view.Drag(200, 75, 250, 75);
+            MeshSketchObject kept = s.record.meshSketchObjects[0];
+            Click(s.form, "Lift", "Optimize planes (old)");
+            Assert.Same(kept, Assert.Single(s.record.meshSketchObjects));
+            Assert.NotNull(kept.hostPlane);
         }
     }
 
